@@ -1,0 +1,55 @@
+using System.Runtime.InteropServices;
+
+namespace ADODB;
+
+[Guid("00000533-0000-0010-8000-00AA006D2EA4")]
+[TypeIdentifier("2a75196c-d9eb-4129-b803-931327f72d5c", "ADODB.SchemaEnum")]
+public enum SchemaEnum
+{
+	adSchemaProviderSpecific = -1,
+	adSchemaAsserts = 0,
+	adSchemaCatalogs = 1,
+	adSchemaCharacterSets = 2,
+	adSchemaCollations = 3,
+	adSchemaColumns = 4,
+	adSchemaCheckConstraints = 5,
+	adSchemaConstraintColumnUsage = 6,
+	adSchemaConstraintTableUsage = 7,
+	adSchemaKeyColumnUsage = 8,
+	adSchemaReferentialContraints = 9,
+	adSchemaReferentialConstraints = 9,
+	adSchemaTableConstraints = 10,
+	adSchemaColumnsDomainUsage = 11,
+	adSchemaIndexes = 12,
+	adSchemaColumnPrivileges = 13,
+	adSchemaTablePrivileges = 14,
+	adSchemaUsagePrivileges = 15,
+	adSchemaProcedures = 16,
+	adSchemaSchemata = 17,
+	adSchemaSQLLanguages = 18,
+	adSchemaStatistics = 19,
+	adSchemaTables = 20,
+	adSchemaTranslations = 21,
+	adSchemaProviderTypes = 22,
+	adSchemaViews = 23,
+	adSchemaViewColumnUsage = 24,
+	adSchemaViewTableUsage = 25,
+	adSchemaProcedureParameters = 26,
+	adSchemaForeignKeys = 27,
+	adSchemaPrimaryKeys = 28,
+	adSchemaProcedureColumns = 29,
+	adSchemaDBInfoKeywords = 30,
+	adSchemaDBInfoLiterals = 31,
+	adSchemaCubes = 32,
+	adSchemaDimensions = 33,
+	adSchemaHierarchies = 34,
+	adSchemaLevels = 35,
+	adSchemaMeasures = 36,
+	adSchemaProperties = 37,
+	adSchemaMembers = 38,
+	adSchemaTrustees = 39,
+	adSchemaFunctions = 40,
+	adSchemaActions = 41,
+	adSchemaCommands = 42,
+	adSchemaSets = 43
+}

@@ -1,0 +1,113 @@
+using System;
+using System.Windows.Forms;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.HtmlControls;
+using System.Web.SessionState;
+
+
+namespace view.mvc
+{
+    public class catalogue1 : System.Web.IHttpHandler, System.Web.SessionState.IReadOnlySessionState, System.Web.SessionState.IRequiresSessionState
+    {
+        public void ProcessRequest(System.Web.HttpContext context)
+        {
+            bool requestFromAjax = context.Request.QueryString["_ajax"] != null;
+
+            comvcLib.Icolloa_catalogue catalogue = (comvcLib.Icolloa_catalogue)context.Session["catalogue"];
+            if (catalogue == null)
+            {
+                if (requestFromAjax)
+                {
+                    if (context.Request.UrlReferrer != null && ((string)context.Application["system.webService.rightX"]).IndexOf(("," + context.Request.UrlReferrer.Host + ",")) < 0)
+                    {
+                        context.Response.Write("error# invalid context.Session and no right for system.webService on " + context.Request.UrlReferrer.Host);
+                        return;
+                    }
+
+                    catalogue = (comvcLib.Icolloa_catalogue)((melrovelLib.Icolloa_session)context.Application["colloacontext.Session"])["catalogue"];
+                }
+                else if (Global.melrovelLogin(context.Application, context.Session, context.Request, context.Response))
+                {
+                    catalogue = (comvcLib.Icolloa_catalogue)context.Session["catalogue"];
+                }
+                else
+                    return;
+            }
+
+            if (requestFromAjax)
+            {
+                context.Response.Expires = -1;
+                context.Response.Buffer = true;
+            }
+            else
+            {
+                context.Response.Expires = (int)context.Application["system.ui.expires"];
+                context.Response.Buffer = true;
+                context.Response.Write(((string)context.Session["system.form.head"]).Replace("[!name]", context.Server.HtmlEncode(context.Server.UrlDecode(context.Request.QueryString["name"]))));
+            }
+
+            dynamic tid = 0;
+            int sid = 0;
+            string sidText = context.Request.QueryString["sid"];
+            if (sidText != null)
+            {
+                sid = Convert.ToInt32(sidText);
+                tid = catalogue.getStypeBySid(sid);
+            }
+            else
+                sid = catalogue.getSidByName(context.Request.QueryString["name"], ref tid);
+
+            if ((long)tid == 10)
+            {
+                try
+                {
+                    String postx = "";
+                    for (int i = 0; i < context.Request.Form.Count; i++)
+                        postx += "&" + context.Request.Form.GetKey(i) + "=" + context.Request.Form[i];
+                    context.Response.Write(catalogue.getView2(sid, (context.Request.QueryString["selfDecode"] != null) ? (context.Request.QueryString.ToString() + postx) : (context.Server.UrlDecode(context.Request.QueryString.ToString()) + postx), (context.Request.QueryString["viewType"] != null) ? context.Request.QueryString["viewType"] : catalogue.viewType, (context.Request.QueryString["pageRows"] != null) ? Convert.ToInt32(context.Request.QueryString["pageRows"]) : catalogue.pageRows));
+                }
+                catch (Exception eX)
+                {
+                    context.Response.Write((requestFromAjax ? "error# " + eX.Message : ((string)context.Application["system.ui.error"]).Replace("[!error]", eX.Message)));
+                }
+            }
+            else
+            {
+                couserLib.Icolloa_user user = (couserLib.Icolloa_user)context.Session["user"];
+                if (user != null && user.checkRightObject("catalogueX", sid, 0) > 0)
+                {
+                    try
+                    {
+                        String postx = "";
+                        for (int i = 0; i < context.Request.Form.Count; i++)
+                            postx += "&" + context.Request.Form.GetKey(i) + "=" + context.Request.Form[i];
+                        context.Response.Write(catalogue.getView2(sid, (context.Request.QueryString["selfDecode"] != null) ? (context.Request.QueryString.ToString() + postx) : (context.Server.UrlDecode(context.Request.QueryString.ToString()) + postx), (context.Request.QueryString["viewType"] != null) ? context.Request.QueryString["viewType"] : catalogue.viewType, (context.Request.QueryString["pageRows"] != null) ? Convert.ToInt32(context.Request.QueryString["pageRows"]) : catalogue.pageRows));
+                    }
+                    catch (Exception eX)
+                    {
+                        context.Response.Write((requestFromAjax ? "error# " + eX.Message : ((string)context.Application["system.ui.error"]).Replace("[!error]", eX.Message)));
+                    }
+                }
+                else
+                    context.Response.Write((requestFromAjax ? "error# no right" : ((string)context.Application["system.ui.error"]).Replace("[!error]", "no right")));
+                user = null;
+            }
+
+            if (!requestFromAjax)
+            {
+                context.Response.Write(context.Session["system.form.foot"]);
+            }
+            catalogue = null;
+        }
+
+        public bool IsReusable
+        {
+            get
+            {
+                return true;
+            }
+        }
+    }
+}

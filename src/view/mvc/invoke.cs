@@ -1,0 +1,29 @@
+using System.Data.Odbc;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.SessionState;
+using couserLib;
+using colloaLib;
+using codataLib;
+using cosvrLib;
+using comvcLib;
+using comclsLib;
+using comvmLib;
+using coemailLib;
+using Newtonsoft.Json;
+using ADODB;
+
+namespace view.mvc
+{
+    public partial class invoke : IHttpHandler, IReadOnlySessionState
+    {
+        public bool IsReusable
+        {
+            get
+            {
+                return true;
+            }
+        }
+    }
+}

@@ -1,0 +1,109 @@
+using System;
+using System.Windows.Forms;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.HtmlControls;
+using System.Web.SessionState;
+
+
+namespace view.mvc
+{
+    public class workflowStop : System.Web.IHttpHandler, System.Web.SessionState.IReadOnlySessionState, System.Web.SessionState.IRequiresSessionState
+    {
+        public void ProcessRequest(System.Web.HttpContext context)
+        {
+            context.Response.Expires = -1;
+            context.Response.Buffer = true;
+
+            if (context.Request.QueryString["flag"] == "1")
+            {
+                try
+                {
+                    comvcLib.Icolloa_workflow workflow = (comvcLib.Icolloa_workflow)context.Session["workflow"];
+                    workflow.stop(Convert.ToInt32(context.Request.QueryString["context"]));
+                    workflow = null;
+                }
+                catch (Exception) { }
+            }
+            else
+            {
+                comvcLib.Icolloa_workflow workflow = (comvcLib.Icolloa_workflow)context.Session["workflow"];
+                if (workflow == null)
+                {
+                    Global.melrovelLogin(context.Application, context.Session, null, context.Response);
+                    return;
+                }
+
+                context.Response.Write(((string)context.Session["system.form.head"]).Replace("[!name]", context.Server.HtmlEncode(context.Server.UrlDecode(context.Request.QueryString["name"]))));
+
+                int wfContext = Convert.ToInt32(context.Request.QueryString["context"]);
+                try
+                {
+                    object infor = Type.Missing;
+                    object info = Type.Missing;
+                    object error = Type.Missing;
+
+                    object columnX = System.Reflection.Missing.Value;
+	                object columnY = System.Reflection.Missing.Value;
+                    workflow.onInput(wfContext, ref infor, ref info, ref error, ref columnX, ref columnY);
+
+                    String wfActionRefreshed = "false";
+                    if (workflow.lastAction(wfContext, 1) > 0 && error != Type.Missing && (int)error != 10)
+                        wfActionRefreshed = "true";
+                    String wfActionScript = "windowClose(-1," + wfActionRefreshed + ")";
+                    if (infor != Type.Missing && (infor != Convert.DBNull))
+                    {
+                        context.Response.Write(((string)context.Application["system.ui.error"]).Replace("[!error]", infor.ToString()).Replace("windowClose()", wfActionScript));
+                    }
+                    else if (info != Type.Missing && (info != Convert.DBNull))
+                    {
+                        if ((string)info == "system.catalogue.refresh")
+                        {
+                            couserLib.Icolloa_user user = (couserLib.Icolloa_user)context.Session["user"];
+                            user.set_profile("propery.refresh", "1");
+                            user = null;
+
+                            comvcLib.Icolloa_catalogue catalogue = (comvcLib.Icolloa_catalogue)context.Session["catalogue"];
+                            object headType = System.Reflection.Missing.Value;
+                            context.Session["system.catalogue.head"] = catalogue.getView(catalogue.getSidByName("system.catalogue.head", ref headType), "");
+                            object footType = System.Reflection.Missing.Value;
+                            context.Session["system.catalogue.foot"] = catalogue.getView(catalogue.getSidByName("system.catalogue.foot", ref footType), "");
+                            catalogue = null;
+
+                            context.Response.Write(((string)context.Application["system.ui.inform"]).Replace("[!inform]", "operation finished").Replace("windowClose()", wfActionScript));
+                        }
+                        else if (((string)info).IndexOf("</script>") > 0)
+                            context.Response.Write(((string)context.Application["system.ui.informWithScript"]).Replace("[!inform]", (string)info).Replace("windowClose()", wfActionScript));
+                        else
+                            context.Response.Write(((string)context.Application["system.ui.inform"]).Replace("[!inform]", (string)info).Replace("windowClose()", wfActionScript));
+                        context.Response.Write("<script language=javaScript>setTimeout(\"var ecInputs=document.getElementsByTagName('INPUT');if(ecInputs.length>0) ecInputs[0].click();\",3000);</script>");
+                    }
+                    else if (workflow.lastAction(wfContext, 0) > 0)
+                    {
+                        context.Response.Write(((string)context.Application["system.ui.inform"]).Replace("[!inform]", "operation finished").Replace("windowClose()", wfActionScript));
+                        context.Response.Write("<script language=javaScript>setTimeout(\"var ecInputs=document.getElementsByTagName('INPUT');if(ecInputs.length>0) ecInputs[0].click();\",3000);</script>");
+                    }
+                    else
+                        context.Response.Write("<script language=javaScript>" + wfActionScript + ";</script>");
+
+                    workflow.stop(wfContext);
+                }
+                catch (Exception eX)
+                {
+                    context.Response.Write(((string)context.Application["system.ui.error"]).Replace("[!error]", eX.Message));
+                }
+                context.Response.Write(context.Session["system.form.foot"]);
+                workflow = null;
+            }
+        }
+
+        public bool IsReusable
+        {
+            get
+            {
+                return true;
+            }
+        }
+    }
+}

@@ -1,0 +1,105 @@
+using System;
+using System.Data;
+using System.Windows.Forms;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.HtmlControls;
+using System.Web.SessionState;
+
+
+namespace view.view
+{
+    public class developer : System.Web.IHttpHandler, System.Web.SessionState.IReadOnlySessionState, System.Web.SessionState.IRequiresSessionState
+    {
+        public void ProcessRequest(System.Web.HttpContext context)
+        {
+            context.Response.Expires = (int)context.Application["system.ui.expires"];
+            context.Response.Buffer = true;
+            context.Response.ContentType = "text/html";
+            try
+            {
+                int sid = -99999;
+                if (context.Request.QueryString["sid"] != null)
+                    sid = Convert.ToInt32(context.Request.QueryString["sid"]);
+
+                comvcLib.Icolloa_catalogue catalogue = null;
+
+                melrovelLib.Icolloa_session melrovelSession = (melrovelLib.Icolloa_session)context.Session["melrovel"];
+                if (melrovelSession == null || melrovelSession.sid <= 0)
+                {
+                    melrovelSession = (melrovelLib.Icolloa_session)context.Application["melrovelSession"];
+                    catalogue = melrovelSession["catalogue"];
+                    if (sid == -99999)
+                    {
+                        string fullName = context.Request.Path;
+                        fullName = fullName.Substring(fullName.LastIndexOf("/") + 1).Replace(".ashx", "");
+                        object tid = System.Reflection.Missing.Value;
+                        sid = catalogue.getSidByName(fullName, ref tid);
+                    }
+                    if (sid < 950000 || sid >= 960000)
+                    {
+                        if (Global.melrovelLogin(context.Application, context.Session, context.Request, context.Response))
+                        {
+                            melrovelSession = (melrovelLib.Icolloa_session)context.Session["melrovel"];
+                            catalogue = melrovelSession["catalogue"];
+                        }
+                        else
+                            return;
+                    }
+                }
+                else
+                {
+                    catalogue = melrovelSession["catalogue"];
+                    if (sid == -99999)
+                    {
+                        string fullName = context.Request.Path;
+                        fullName = fullName.Substring(fullName.LastIndexOf("/") + 1).Replace(".ashx", "");
+                        object tid = System.Reflection.Missing.Value;
+                        sid = catalogue.getSidByName(fullName, ref tid);
+                    }
+                }
+
+                string postx = null;
+                int xl = (int)context.Request.InputStream.Length;
+                if (xl > 0)
+                {
+                    byte[] xg = new byte[xl];
+                    context.Request.InputStream.Read(xg, 0, xl);
+                    postx = context.Server.UrlDecode(System.Text.Encoding.Default.GetString(xg));
+                }
+
+                if (sid >= 950000 && sid < 960000)
+                    context.Response.Write(catalogue.getView2(sid, context.Request.QueryString.ToString() + (xl > 0 ? "&active.post=" + postx : ""), catalogue.viewType, (context.Request.QueryString["pageRows"] != null) ? Convert.ToInt32(context.Request.QueryString["pageRows"]) : catalogue.pageRows));
+                else
+                {
+                    couserLib.Icolloa_user user = (couserLib.Icolloa_user)melrovelSession["user"];
+                    if (user.checkRightObject("catalogueX", sid, 0) > 0)
+                    {
+                        string txt = catalogue.getView2(sid, context.Request.QueryString.ToString() + (xl > 0 ? "&active.post=" + postx : ""), catalogue.viewType, (context.Request.QueryString["pageRows"] != null) ? Convert.ToInt32(context.Request.QueryString["pageRows"]) : catalogue.pageRows);
+                        if(txt.IndexOf("../skin") > 0 && (bool)context.Application["presentWithoutSkinPath"])
+                            txt = txt.Replace("../skin", "../pad/skin").Replace("/view.css", ".css");
+                        context.Response.Write(txt);
+                    }
+                    else
+                        context.Response.Write("error# no right");
+                    user = null;
+                }
+                catalogue = null;
+                melrovelSession = null;
+            }
+            catch (Exception eX)
+            {
+                context.Response.Write("error# " + eX.Message);
+            }
+        }
+
+        public bool IsReusable
+        {
+            get
+            {
+                return true;
+            }
+        }
+    }
+}

@@ -1,0 +1,94 @@
+using System;
+using System.Web;
+using System.Web.SessionState;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.HtmlControls;
+
+namespace view.view
+{
+	public class workflowForm : System.Web.UI.Page
+	{
+	
+		protected void Page_Load(object sender, System.EventArgs e)
+		{
+			HttpResponse Response=this.Response;
+			HttpRequest Request=this.Request;
+			this.Response.Expires=-1; this.Response.Buffer=true;
+			string action = this.Request.QueryString["action"];
+			int context = System.Convert.ToInt32(this.Request.QueryString["context"]);
+			if(action == null)
+			{ // show...
+#pragma warning disable 0219
+				comvcLib.Icolloa_workflow workflow = (comvcLib.Icolloa_workflow)this.Session["workflow"];
+				if (workflow == null) {
+					Global.colloaLogin(this.Application, this.Session, null, Response);
+					return;
+				}
+				try
+				{
+					Response.Write(((string)this.Session["system.form.head"]).Replace("[!name]",Server.HtmlEncode(Server.UrlDecode(Request.QueryString["name"]))));
+					object html, actions, saveData, loadData, context_instance;
+					html = actions = saveData = loadData = context_instance = System.Type.Missing;
+					workflow.onInput(context, ref html, ref actions, ref saveData, ref loadData, ref context_instance);
+					if(html.GetType()==typeof(string)) {	//Show notice
+						Response.Write("<p><img src='../images/information.gif'> "+(string)html+"</p>");
+					}
+					if(actions.GetType()==typeof(string)) {	//form
+						Response.Write("<form onsubmit='return false;'>"+(string)actions+"</form>");
+						Response.Write("<form method='post'><input type=hidden id=viewState name=viewState></form>");
+					}
+					if(loadData.GetType()==typeof(string)) {
+						Response.Write((string)loadData);
+					}
+					Response.Write("<script language=javaScript>workflowActionsShow(\"");
+					if(context_instance.GetType()==typeof(string)) {
+						Response.Write((string)context_instance);
+					}
+					if(saveData.GetType()==typeof(string)) {
+						Response.Write("\",\"");
+						Response.Write(((string)saveData).Replace("\"", "&quot;"));
+					}
+					Response.Write("\");formOnLoad();</script>");
+					Response.Write(this.Session["system.form.foot"]);
+				}
+				catch (Exception ex)
+				{
+					Response.Clear();
+					Response.Write(((string)this.Session["system.form.head"]).Replace("[!name]","Error"));
+					Response.Write(((string)this.Application["system.ui.error"]).Replace("[!error]",ex.Message));
+					Response.Write(this.Session["system.form.foot"]);
+				}
+				workflow=null;
+				return;
+			}
+			// attempt to submit & visit new state. 
+			comvcLib.Icolloa_workflow session = (comvcLib.Icolloa_workflow)this.Session["workflow"];
+			if (session == null) { 
+				this.Response.Write("invalid session"); 
+				return;
+			}
+			try
+			{
+				string viewState = Request.QueryString["viewState"];
+				if(viewState!=null) {
+					session.submitInput(context, System.Convert.ToInt32(action), Request.QueryString["actionName"], viewState, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
+				} else {
+					viewState = Request.Form["viewState"];
+					if(viewState!=null && Request.QueryString["htmlEncoded"]!=null) {
+						viewState = Global.stringDecode(viewState, 1).Replace("%0A", "\n").Replace("&lt;", "<").Replace("&gt;", ">");
+					}
+					session.submitInput(context, System.Convert.ToInt32(action), Request.QueryString["actionName"], viewState, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
+				}
+				comvcLib.Icolloa_context_wrapper j = session[context];
+				Response.Write(j.onInput(System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value) + ".aspx?context=" + context + "&name=" + Server.UrlEncode(Request.QueryString["name"]));
+				j=null;
+			}
+			catch(Exception ex)
+			{
+				Response.Write(ex.Message);	
+			}
+			session=null;
+		}
+	}
+}
