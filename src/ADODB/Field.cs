@@ -33,7 +33,7 @@ public interface Field : Field20, _ADO
 	}
 
 	[DispId(0)]
-	new object Value
+	new dynamic Value
 	{
 		[DispId(0)]
 		[return: MarshalAs(UnmanagedType.Struct)]

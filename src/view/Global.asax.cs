@@ -23,7 +23,7 @@ namespace view
         {
             try
             {
-                Icolloa_application app = (colloaLib.application)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("CA520DAD-B67C-47DE-8D9A-64ECC244DC8C")));
+                Icolloa_application app = new colloaLib.application();
                 string sClusterService = WebConfigurationManager.AppSettings["clusterService"];
                 string sPath = WebConfigurationManager.AppSettings["serverPath"];
                 if (sPath != null)

@@ -17,7 +17,7 @@ namespace view.addon
             rsp.Expires = -1;
             rsp.ContentType = "text/plain";
 
-            melrovelLib.Icolloa_session session = (melrovelLib.Icolloa_session)context.Session["melrovel"];
+            colloaLib.Icolloa_session session = (colloaLib.Icolloa_session)context.Session["colloa"];
             if (session == null || session.sid <= 0)
             {
                 rsp.Write("error# [SAP Connector] invalid session");

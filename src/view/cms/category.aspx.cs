@@ -1,4 +1,4 @@
-using melrovelLib;
+using colloaLib;
 using comvcLib;
 using codataLib;
 using System;
@@ -22,7 +22,7 @@ namespace view.cms
                 if (sid <= 0)
                     throw new Exception("invalid request");
 
-                Icolloa_application app = (Icolloa_application)Application["melrovelApplication"];
+                Icolloa_application app = (Icolloa_application)Application["colloaApplication"];
                 Icolloa_dbs dbs = (Icolloa_dbs)app.objects["dbs"];
 
                 dynamic pid = dbs.executeScalar("select long0 from postX where modello='postX.bulletin' and long0>0 and sid=" + sid);

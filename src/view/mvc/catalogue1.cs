@@ -26,9 +26,9 @@ namespace view.mvc
                         return;
                     }
 
-                    catalogue = (comvcLib.Icolloa_catalogue)((melrovelLib.Icolloa_session)context.Application["colloacontext.Session"])["catalogue"];
+                    catalogue = (comvcLib.Icolloa_catalogue)((colloaLib.Icolloa_session)context.Application["colloaSession"])["catalogue"];
                 }
-                else if (Global.melrovelLogin(context.Application, context.Session, context.Request, context.Response))
+                else if (Global.colloaLogin(context.Application, context.Session, context.Request, context.Response))
                 {
                     catalogue = (comvcLib.Icolloa_catalogue)context.Session["catalogue"];
                 }

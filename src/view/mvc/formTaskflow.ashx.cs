@@ -74,7 +74,7 @@ namespace view.mvc
                                 }
                             }
                             
-                            melrovelLib.Icolloa_session session = (melrovelLib.Icolloa_session)context.Session["melrovel"];
+                            colloaLib.Icolloa_session session = (colloaLib.Icolloa_session)context.Session["colloa"];
                             comvcLib.Icolloa_script script = (comvcLib.Icolloa_script)session["script"];
                             context.Response.Write(script.evalStringByRs(rs, ((String)value).Replace("<br>", "\r\n").Replace("&quot;", "\""), 1, 0, wrapper.fullRequest).Replace("<br>", "\r\n").Replace("&quot;", "\""));
                             wrapper = null;
@@ -101,7 +101,7 @@ namespace view.mvc
                     }
                 }
                 else
-                    Global.melrovelLogin(context.Application, context.Session, null, context.Response);
+                    Global.colloaLogin(context.Application, context.Session, null, context.Response);
                 workflow = null;
             }
             else

@@ -8,9 +8,6 @@ using colloaLib;
 using codataLib;
 using cosvrLib;
 using comvcLib;
-using comclsLib;
-using comvmLib;
-using coemailLib;
 using Newtonsoft.Json;
 using ADODB;
 
@@ -18,6 +15,11 @@ namespace view.mvc
 {
     public partial class invoke : IHttpHandler, IReadOnlySessionState
     {
+        public void ProcessRequest(HttpContext context)
+        {
+            new global::view.invoke().validate((Icolloa_application)context.Application["colloaApplication"]);
+        }
+
         public bool IsReusable
         {
             get

@@ -23,7 +23,7 @@ namespace view.mvc
                     context.Response.Write("error# invalid context.Session");
                     return;
                 }
-                else if (Global.melrovelLogin(context.Application, context.Session, context.Request, context.Response))
+                else if (Global.colloaLogin(context.Application, context.Session, context.Request, context.Response))
                     catalogue = (comvcLib.Icolloa_catalogue)context.Session["catalogue"];
                 else
                     return;
@@ -41,7 +41,7 @@ namespace view.mvc
                 int sid = Convert.ToInt32(context.Request.QueryString["catalogue"]);
                 if (sid == 0)
                 {
-                    melrovelLib.Icolloa_session melrovelSession = (melrovelLib.Icolloa_session)context.Session["melrovel"];
+                    colloaLib.Icolloa_session melrovelSession = (colloaLib.Icolloa_session)context.Session["colloa"];
                     cosvrLib.Icolloa_utility utility = (cosvrLib.Icolloa_utility)melrovelSession["utility"];
                     context.Response.Write(catalogue.getItem(sid, utility.decrypt(context.Request.QueryString["objects"], 1), context.Request.QueryString.ToString()));
                     utility = null;

@@ -7,7 +7,7 @@ namespace view.mvc
             comvcLib.Icolloa_catalogue catalogue = (comvcLib.Icolloa_catalogue)context.Session["catalogue"];
             if(catalogue == null)
             {
-                if(Global.melrovelLogin(context.Application, context.Session, context.Request, context.Response))
+                if(Global.colloaLogin(context.Application, context.Session, context.Request, context.Response))
                 {
                     catalogue = (comvcLib.Icolloa_catalogue)context.Session["catalogue"];
                 }
@@ -41,7 +41,7 @@ namespace view.mvc
                     int nCatalogueId = System.Convert.ToInt32(context.Request.QueryString["catalogue"]);
                     if(nCatalogueId == 0)
                     {
-                        melrovelLib.Icolloa_session session = (melrovelLib.Icolloa_session)context.Session["melrovel"];
+                        colloaLib.Icolloa_session session = (colloaLib.Icolloa_session)context.Session["colloa"];
                         cosvrLib.Icolloa_utility utility = (cosvrLib.Icolloa_utility)session["utility"];
                         context.Response.Write(catalogue.getItem(nCatalogueId, utility.decrypt(context.Request.QueryString["objects"], 1), context.Request.QueryString + "&_print=1"));
                         utility = null;

@@ -4,11 +4,11 @@ namespace view.mvc
     {
         public void ProcessRequest(System.Web.HttpContext context)
         {
-            melrovelLib.Icolloa_session session = (melrovelLib.Icolloa_session)context.Session["melrovel"];
+            colloaLib.Icolloa_session session = (colloaLib.Icolloa_session)context.Session["colloa"];
             if(session == null || session.sid <= 0)
             {
                 context.Response.Expires = -1;
-                Global.melrovelLogin(context.Application, context.Session, null, context.Response);
+                Global.colloaLogin(context.Application, context.Session, null, context.Response);
                 return;
             }
             try

@@ -16,7 +16,7 @@ namespace view.mvc {
             if (action == null) {
                 Icolloa_workflow workflow = (Icolloa_workflow)context.Session["workflow"];
                 if (workflow == null) {
-                    Global.melrovelLogin(context.Application, context.Session, null, context.Response);
+                    Global.colloaLogin(context.Application, context.Session, null, context.Response);
                 } else {
                     try {
                         context.Response.Write(((string)context.Session["system.form.head"]).Replace("[!name]", context.Server.UrlDecode(context.Request.QueryString["name"])));

@@ -31,7 +31,7 @@ namespace view.mvc
                 comvcLib.Icolloa_workflow workflow = (comvcLib.Icolloa_workflow)context.Session["workflow"];
                 if (workflow == null)
                 {
-                    Global.melrovelLogin(context.Application, context.Session, null, context.Response);
+                    Global.colloaLogin(context.Application, context.Session, null, context.Response);
                     return;
                 }
 

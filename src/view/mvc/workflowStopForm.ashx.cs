@@ -19,7 +19,7 @@ namespace view.mvc {
                 Icolloa_workflow workflow = (Icolloa_workflow)context.Session["workflow"];
 
                 if (workflow == null) {
-                    Global.melrovelLogin(context.Application, context.Session, null, context.Response);
+                    Global.colloaLogin(context.Application, context.Session, null, context.Response);
                 } else {
 
                     context.Response.Write(((string)context.Session["system.form.head"]).Replace("[!name]", context.Server.UrlDecode(context.Request.QueryString["name"])));

@@ -24,11 +24,11 @@ namespace view.view
                         Response.Write("error# invalid session and no right for system.webService on "+Request.UrlReferrer.Host);
                         return;
                     }
-                    catalogue_p = (comvcLib.Icolloa_catalogue)((melrovelLib.Icolloa_session)Application["melrovelSession"])["catalogue"];
+                    catalogue_p = (comvcLib.Icolloa_catalogue)((colloaLib.Icolloa_session)Application["colloaSession"])["catalogue"];
                 }
                 else
                 {
-                    if (Global.melrovelLogin(Application, Session, Request, Response))
+                    if (Global.colloaLogin(Application, Session, Request, Response))
                     {
                         catalogue_p = (comvcLib.Icolloa_catalogue)Session["catalogue"];
                     }

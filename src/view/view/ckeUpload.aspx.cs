@@ -12,7 +12,7 @@ namespace view.view
     {
         protected void Page_Load(object sender, EventArgs e)
         {
-            melrovelLib.Icolloa_session melrovel = (melrovelLib.Icolloa_session)Session["melrovel"];
+            colloaLib.Icolloa_session melrovel = (colloaLib.Icolloa_session)Session["colloa"];
             if (melrovel == null || melrovel.sid <= 0)
             {
                 Response.Write("error# invalid session");

@@ -25,10 +25,10 @@ namespace view.view
 
                 comvcLib.Icolloa_catalogue catalogue = null;
 
-                melrovelLib.Icolloa_session melrovelSession = (melrovelLib.Icolloa_session)context.Session["melrovel"];
+                colloaLib.Icolloa_session melrovelSession = (colloaLib.Icolloa_session)context.Session["colloa"];
                 if (melrovelSession == null || melrovelSession.sid <= 0)
                 {
-                    melrovelSession = (melrovelLib.Icolloa_session)context.Application["melrovelSession"];
+                    melrovelSession = (colloaLib.Icolloa_session)context.Application["colloaSession"];
                     catalogue = melrovelSession["catalogue"];
                     if (sid == -99999)
                     {
@@ -39,9 +39,9 @@ namespace view.view
                     }
                     if (sid < 950000 || sid >= 960000)
                     {
-                        if (Global.melrovelLogin(context.Application, context.Session, context.Request, context.Response))
+                        if (Global.colloaLogin(context.Application, context.Session, context.Request, context.Response))
                         {
-                            melrovelSession = (melrovelLib.Icolloa_session)context.Session["melrovel"];
+                            melrovelSession = (colloaLib.Icolloa_session)context.Session["colloa"];
                             catalogue = melrovelSession["catalogue"];
                         }
                         else

@@ -12,7 +12,7 @@ namespace view.view
             context.Response.Expires = -1;
             context.Response.ContentType = "text/plain";
 
-            melrovelLib.Icolloa_session melrovelSession = (melrovelLib.Icolloa_session)context.Session["melrovel"];
+            colloaLib.Icolloa_session melrovelSession = (colloaLib.Icolloa_session)context.Session["colloa"];
             if (melrovelSession == null || melrovelSession.sid <= 0)
             {
                 if (((string)context.Application["system.webService.rightX"]).IndexOf("," + context.Request.UrlReferrer.Host + ",") < 0)

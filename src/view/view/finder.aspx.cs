@@ -5,6 +5,14 @@ using couserLib;
 
 namespace view.view
 {
+	/// <summary>
+	/// The rights checkRightObject asks for.
+	/// </summary>
+	static class R
+	{
+		public const int Select = 0;
+	}
+
 	public partial class finder : System.Web.UI.Page
 	{
         protected void Page_Load(System.Object sender, System.EventArgs e)

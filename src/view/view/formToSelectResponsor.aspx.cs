@@ -183,5 +183,9 @@ namespace view.view {
 	return;
 			//动作(选择执行下一步并返回前台运行下一步操作界面)
 		}
+
+		void ShowUsers(string source, ADODB.Recordset rs) {
+			Response.Write(mvc.formToSelectResponsor.UserBoxes((codataLib.Icolloa_dbs)Session["dbs"], source));
+		}
 	}
 }

@@ -22,7 +22,7 @@ namespace view.view
                 comvcLib.Icolloa_workflow workflow = (comvcLib.Icolloa_workflow)Session["workflow"];
                 if (workflow == null)
                 {
-                    Global.melrovelLogin(Application, Session, null, Response);
+                    Global.colloaLogin(Application, Session, null, Response);
                     return;
                 }
                 try
@@ -86,7 +86,7 @@ namespace view.view
                     else
                         workflow2.submitInput(nContext, nSelectedOldProcX, Request.QueryString["name"], Type.Missing, Type.Missing, Type.Missing, Type.Missing);
                     rs = null;
-                    melrovelLib.Icolloa_context_wrapper context = workflow2[nContext];
+                    comvcLib.Icolloa_context_wrapper context = workflow2[nContext];
                     object objCtx5 = Type.Missing, objCtx6 = Type.Missing, objCtx7 = Type.Missing, objCtx8 = Type.Missing, objCtx9 = Type.Missing;
                     Response.Write(context.onInput(ref objCtx9, ref objCtx5, ref objCtx6, ref objCtx7, ref objCtx8) + ".aspx?context=" + nContext + "&name=" + Server.UrlEncode(Request.QueryString["name"]));
                     context = null;

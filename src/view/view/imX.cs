@@ -6,7 +6,7 @@ using System.Web.SessionState;
 
 namespace view.view
 {
-    public class imX : IHttpHandler, IReadOnlySessionState, IRequiresSessionState
+    public partial class imX : IHttpHandler, IReadOnlySessionState, IRequiresSessionState
     {
 
         public void ProcessRequest(HttpContext context)

@@ -6,7 +6,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 
-using melrovelLib;
+using colloaLib;
 
 namespace view.view
 {
@@ -14,7 +14,7 @@ namespace view.view
     {
         protected void Page_Load(object sender, EventArgs e)
         {
-            Icolloa_session session = (Icolloa_session)Session["melrovel"];
+            Icolloa_session session = (Icolloa_session)Session["colloa"];
             if (session == null || session.sid <= 0)
             {
                 Response.Expires = -1;
@@ -29,7 +29,7 @@ namespace view.view
                     //save
                     string sJs = "";
                     
-                    string sFilePath = ((Icolloa_application)Application["melrovelApplication"]).path + "data\\files\\";
+                    string sFilePath = ((Icolloa_application)Application["colloaApplication"]).path + "data\\files\\";
                     
                     string sFile = Request.QueryString["file"];
                     if (sFile == null)
@@ -55,7 +55,7 @@ namespace view.view
                 }
                 else if (Request.QueryString["load"] != null)
                 {
-                    string sFilePath = ((Icolloa_application)Application["melrovelApplication"]).path + "data\\files\\";
+                    string sFilePath = ((Icolloa_application)Application["colloaApplication"]).path + "data\\files\\";
                     
                     if (Request.QueryString["file"] != null)
                     {

@@ -1,0 +1,10 @@
+using System.Runtime.InteropServices;
+
+namespace ADODB;
+
+[Guid("0000054C-0000-0010-8000-00AA006D2EA4")]
+[ComImport]
+[TypeIdentifier]
+public interface Field20
+{
+}

@@ -1,0 +1,10 @@
+using System.Runtime.InteropServices;
+
+namespace ADODB;
+
+[Guid("00000535-0000-0010-8000-00AA006D2EA4")]
+[ComImport]
+[CoClass(typeof(stubs.AdoRecordset))]
+public interface Recordset : _Recordset
+{
+}

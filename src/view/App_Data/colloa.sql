@@ -1,0 +1,51 @@
+-- The site's data: the tables the pages and the engine name, and the rows they start with.
+create table settingX (sid integer primary key, name text unique, valueMemo text);
+create table userX (sid integer primary key, name text, nameLogin text unique, password text, roleX text, jobLevel integer, statusX integer);
+create table rightX (objectType text, objectSid integer, userX integer, rightX integer);
+create table catalogueX (sid integer primary key, psid integer default 0, name text, stype integer default 0, viewStandard text, viewPhone text, sourceX text, itemX text, pageRows integer);
+create table postX (sid integer primary key, psid integer default 0, subject text, contentX text, long0 integer, createdTime text);
+create table workflowX (sid integer primary key, name text, flowX text, flowXPhone text);
+create table taskX (sid integer primary key, psid integer default 0, stype integer default 0, modello text default 'taskX', flowSid integer, procX integer, procXSource text, subject text, contentX text, priority integer default 0, statusX integer default 1, sender integer, senderSource text, responsor text, responsorSource text, participants text, participantsSource text, messageX text, createdTime text, updatedTime text, alertTime text);
+create table messageX (sid integer primary key, psid integer default 0, stype integer default 0, modello text, modelloSid integer, flowSid integer, flowProcX text, subject text, subSubject text, contentX text, priority integer, statusX integer, sender integer, senderSource text, ownerX integer, receiverSource text, createdTime text, alertTime text, firstAccessTime text);
+create table imXgroup (sid integer primary key, psid integer, stype integer, name text, description text, userX integer, userXSource text, memberX text, memberXSource text, notifyX integer default 0, statusX integer, createdTime text, updatedTime text);
+create table imXmessage (sid integer primary key, groupSid integer, senderX integer, contentX text, statusX integer default 1, createdTime text);
+
+insert into settingX(name, valueMemo) values
+ ('system.encode.key', ''),
+ ('system.ui.expires', '0'),
+ ('system.ui.default', '<!DOCTYPE html><html><head><meta charset="utf-8"><title>Portal</title></head><body><div id="portal">Welcome [!user]</div><a href="[!view]catalogue.aspx?sid=100&name=News">News</a> <a href="[!mvc]catalogue1?sid=100">News (mvc)</a> <a href="[!view]command.aspx?system.logout">Sign out</a></body></html>'),
+ ('system.ip.trust', '127.0.0.*'),
+ ('system.ui.sso', ''),
+ ('system.workflowBatch.rightX', ','),
+ ('system.cataloguePortal.rightX', ','),
+ ('system.webService.rightX', ','),
+ ('system.files.extensionPrevented', 'exe,bat,cmd,com,js,vbs,aspx,ashx,asp,config'),
+ ('system.files.path', ''),
+ ('taskflow.validate.lastTime', '');
+
+insert into userX(sid, name, nameLogin, password, roleX, jobLevel, statusX) values
+ (1, 'Administrator', 'admin', 'admin123', 'admin,manager', 9, 1),
+ (2, 'Guest', 'guest', 'guest123', 'staff', 1, 1);
+
+-- The administrator reads every catalogue and starts every workflow; the guest has no rights.
+insert into rightX(objectType, objectSid, userX, rightX) values ('catalogueX', 0, 1, 9), ('workflowX', 0, 1, 9);
+
+insert into catalogueX(sid, psid, name, stype, viewStandard, sourceX, itemX, pageRows) values
+ (1, 0, 'system.ui.head', 0, '<!DOCTYPE html><html><head><meta charset="utf-8"><title>[!name]</title></head><body><h1>[!name]</h1>', '', '', 0),
+ (2, 0, 'system.ui.foot', 0, '</body></html>', '', '', 0),
+ (3, 0, 'system.form.head', 0, '<!DOCTYPE html><html><head><meta charset="utf-8"><title>[!name]</title></head><body class="form"><h2>[!name]</h2>', '', '', 0),
+ (4, 0, 'system.form.foot', 0, '</body></html>', '', '', 0),
+ (5, 0, 'system.ui.login', 0, '<form id="login" method="post" action="../view/command.aspx?system.login">Name <input name="nameLogin"> Password <input type="password" name="password"> <input type="submit" value="Sign in"></form>', '', '', 0),
+ (6, 0, 'system.ui.error', 0, '<div class="error">error# [!error]</div>', '', '', 0),
+ (7, 0, 'system.ui.inform', 0, '<div class="inform">[!inform]</div>', '', '', 0),
+ (8, 0, 'system.ui.informWithScript', 0, '<div class="inform">[!inform]</div><script>if (window.opener) window.close();</script>', '', '', 0),
+ (9, 0, 'system.catalogue.head', 0, '<div class="catalogue">', '', '', 0),
+ (10, 0, 'system.catalogue.foot', 0, '</div>', '', '', 0),
+ (11, 0, 'form.fieldSource.userX', 0, '<ul class="users"><!--row--><li id="[!sid]">[!name]</li><!--/row--></ul>', 'select sid, name from userX where statusX>0 order by sid', '', 0),
+ (12, 0, 'taskflow.selectUsers', 0, '<ul class="users"><!--row--><li id="[!sid]">[!name]</li><!--/row--></ul>', 'select sid, name from userX where statusX>0 order by sid', '', 0),
+ (13, 0, 'taskflow.process', 0, '<div class="process">[!objects]</div>', '', '', 0),
+ (100, 0, 'news', 0, '<table class="news"><!--row--><tr><td>[!sid]</td><td>[!subject]</td><td>[!createdTime]</td></tr><!--/row--></table>', 'select sid, subject, contentX, createdTime from postX order by sid', '<div class="item"><h3>[!subject]</h3><p>[!contentX]</p></div>', 20);
+
+insert into postX(sid, psid, subject, contentX, long0, createdTime) values
+ (1, 0, 'Office closed on Friday', 'The office is closed for maintenance.', 100, '2026-12-01 09:00:00'),
+ (2, 0, 'New expense policy', 'Expenses are filed through the workflow.', 100, '2026-12-02 10:30:00');

@@ -1,0 +1,2 @@
+<%@ Page Language="C#" Inherits="view.flow.participants" %>
+<html><body><div id="oUserList" runat="server"></div></body></html>
