@@ -51,3 +51,8 @@ def admin(site):
 def query(sql, *values):
     with sqlite3.connect(DB) as db:
         return db.execute(sql, values).fetchall()
+
+
+def body(page):
+    """The page without the head and foot views."""
+    return page.split("</h1>", 1)[-1].split("</h2>", 1)[-1].replace("</body></html>", "")

@@ -74,9 +74,13 @@ namespace view
                 Application["taskflow.selectUsers"] = catalogue.getSidByName("taskflow.selectUsers", Type.Missing);
                 Application["taskflow.process"] = catalogue.getSidByName("taskflow.process", Type.Missing);
                 Application["system.ui.login"] = catalogue.getSidByName("system.ui.login", Type.Missing);
+                Application["form.fieldScalar"] = catalogue.getSidByName("form.fieldScalar", Type.Missing);
+                Application["form.fieldSource.tree"] = catalogue.getSidByName("form.fieldSource.tree", Type.Missing);
+                Application["form.fieldSource.list"] = catalogue.getSidByName("form.fieldSource.list", Type.Missing);
                 Application["system.ui.error"] = catalogue.getView(catalogue.getSidByName("system.ui.error", Type.Missing), "");
                 Application["system.ui.inform"] = catalogue.getView(catalogue.getSidByName("system.ui.inform", Type.Missing), "");
                 Application["system.ui.informWithScript"] = catalogue.getView(catalogue.getSidByName("system.ui.informWithScript", Type.Missing), "");
+                Application["system.ui.invalidSession"] = catalogue.getView(catalogue.getSidByName("system.ui.invalidSession", Type.Missing), "");
                 catalogue = null;
                 Application["colloaSession"] = session;
                 session = null;

@@ -2,7 +2,9 @@
 // view type (a column such as viewStandard or viewPhone) has its [!key] marks filled from the
 // request's parameters; where the row has a source query (sourceX, whose [!key] marks are bound
 // as values), the part of the template between <!--row--> and <!--/row--> is drawn once for
-// each of its rows with the row's [!field] marks filled. Marks with no value stay for the caller.
+// each of its rows with the row's [!field] (or [!column index]) marks filled; a source of
+// [!parameters] runs the parameters themselves as the query (the form's field sources hand their
+// SQL that way). Marks with no value stay for the caller.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -40,14 +42,18 @@ namespace stubs
             Dictionary<string, string> values = Parameters(parameters);
             AdoRecordset rows = null;
             string source = "" + row.Fields["sourceX"].Value;
-            if (source.Length > 0) rows = Source(source, values, null, null);
+            if (source == "[!parameters]") rows = Db.Query(dbs.Translate(parameters));
+            else if (source.Length > 0) rows = Source(source, values, null, null);
             return Fill(Draw(Template(row, viewType), rows, pageRows > 0 ? pageRows : Convert.ToInt32(row.Fields["pageRows"].Value ?? this.pageRows), values), values);
         }
 
+        /// <summary>
+        /// Catalogue 0 is the one named by the modello parameter.
+        /// </summary>
         public string getItem(int sid, string objects, string parameters)
         {
-            AdoRecordset row = Row(sid);
             Dictionary<string, string> values = Parameters(parameters);
+            AdoRecordset row = Row(sid == 0 && values.ContainsKey("modello") ? getSidByName(values["modello"]) : sid);
             AdoRecordset rows = Source("" + row.Fields["sourceX"].Value, values, "sid=@item", objects);
             if (rows.EOF) throw new Exception("no record " + objects + " in catalogue " + sid);
             return Fill(Draw("<!--row-->" + row.Fields["itemX"].Value + "<!--/row-->", rows, 1, values), values);
@@ -77,7 +83,15 @@ namespace stubs
         public static Dictionary<string, string> Parameters(string parameters)
         {
             Dictionary<string, string> values = new Dictionary<string, string>();
-            foreach (string pair in (parameters ?? "").Split('&'))
+            parameters = parameters ?? "";
+            int post = parameters.IndexOf("&active.post=");
+            if (post >= 0)
+            {
+                // The posted body comes last, whole, with its own & and = left in it.
+                values["active.post"] = parameters.Substring(post + 13);
+                parameters = parameters.Substring(0, post);
+            }
+            foreach (string pair in parameters.Split('&'))
             {
                 int eq = pair.IndexOf('=');
                 if (eq > 0) values[HttpUtility.UrlDecode(pair.Substring(0, eq))] = HttpUtility.UrlDecode(pair.Substring(eq + 1));
@@ -115,7 +129,8 @@ namespace stubs
             for (int r = (page - 1) * pageRows; r < rows.Rows.Count && r < page * pageRows; r++)
             {
                 string line = part;
-                for (int i = 0; i < rows.Names.Count; i++) line = line.Replace("[!" + rows.Names[i] + "]", HttpUtility.HtmlEncode("" + rows.Rows[r][i]));
+                for (int i = 0; i < rows.Names.Count; i++)
+                    line = line.Replace("[!" + rows.Names[i] + "]", HttpUtility.HtmlEncode("" + rows.Rows[r][i])).Replace("[!" + i + "]", HttpUtility.HtmlEncode("" + rows.Rows[r][i]));
                 sb.Append(line);
             }
             return template.Substring(0, start) + sb + template.Substring(end + 11);

@@ -3,7 +3,7 @@ create table settingX (sid integer primary key, name text unique, valueMemo text
 create table userX (sid integer primary key, name text, nameLogin text unique, password text, roleX text, jobLevel integer, statusX integer);
 create table rightX (objectType text, objectSid integer, userX integer, rightX integer);
 create table catalogueX (sid integer primary key, psid integer default 0, name text, stype integer default 0, viewStandard text, viewPhone text, sourceX text, itemX text, pageRows integer);
-create table postX (sid integer primary key, psid integer default 0, subject text, contentX text, long0 integer, createdTime text);
+create table postX (sid integer primary key, psid integer default 0, modello text default 'postX', subject text, contentX text, long0 integer, createdTime text);
 create table workflowX (sid integer primary key, name text, flowX text, flowXPhone text);
 create table taskX (sid integer primary key, psid integer default 0, stype integer default 0, modello text default 'taskX', flowSid integer, procX integer, procXSource text, subject text, contentX text, priority integer default 0, statusX integer default 1, sender integer, senderSource text, responsor text, responsorSource text, participants text, participantsSource text, messageX text, createdTime text, updatedTime text, alertTime text);
 create table messageX (sid integer primary key, psid integer default 0, stype integer default 0, modello text, modelloSid integer, flowSid integer, flowProcX text, subject text, subSubject text, contentX text, priority integer, statusX integer, sender integer, senderSource text, ownerX integer, receiverSource text, createdTime text, alertTime text, firstAccessTime text);
@@ -44,8 +44,22 @@ insert into catalogueX(sid, psid, name, stype, viewStandard, sourceX, itemX, pag
  (11, 0, 'form.fieldSource.userX', 0, '<ul class="users"><!--row--><li id="[!sid]">[!name]</li><!--/row--></ul>', 'select sid, name from userX where statusX>0 order by sid', '', 0),
  (12, 0, 'taskflow.selectUsers', 0, '<ul class="users"><!--row--><li id="[!sid]">[!name]</li><!--/row--></ul>', 'select sid, name from userX where statusX>0 order by sid', '', 0),
  (13, 0, 'taskflow.process', 0, '<div class="process">[!objects]</div>', '', '', 0),
- (100, 0, 'news', 0, '<table class="news"><!--row--><tr><td>[!sid]</td><td>[!subject]</td><td>[!createdTime]</td></tr><!--/row--></table>', 'select sid, subject, contentX, createdTime from postX order by sid', '<div class="item"><h3>[!subject]</h3><p>[!contentX]</p></div>', 20);
+ (14, 0, 'form.fieldScalar', 0, '<!--row-->[!0]<!--/row-->', '[!parameters]', '', 1),
+ (15, 0, 'form.fieldSource.list', 0, '<ul class="list"><!--row--><li value="[!0]">[!1]</li><!--/row--></ul>', '[!parameters]', '', 0),
+ (16, 0, 'form.fieldSource.tree', 0, '<ul class="tree"><!--row--><li value="[!0]" psid="[!2]">[!1]</li><!--/row--></ul>', '[!parameters]', '', 0),
+ (17, 0, 'system.ui.invalidSession', 0, '<div class="error">error# invalid session</div>', '', '', 0),
+ (18, 0, 'client.imX.form', 0, '<div id="imXform">Message to [!to]</div>', '', '', 0),
+ (20, 0, 'priority', 0, '<select class="priority"><option value="0">Normal</option><option value="1">Urgent</option></select>', '', '', 0),
+ (100, 0, 'news', 0, '<table class="news"><!--row--><tr><td>[!sid]</td><td>[!subject]</td><td>[!createdTime]</td></tr><!--/row--></table>', 'select sid, subject, contentX, createdTime from postX where modello=''postX'' order by sid', '<div class="item"><h3>[!subject]</h3><p>[!contentX]</p></div>', 20),
+ (101, 0, 'notice', 10, '<div class="notice">Notice for everyone [!comment]</div>', '', '', 0),
+ (110, 0, 'documents', 0, '<div class="frame"><iframe src="catalogue.aspx?sid=[!ex.sid]&name=[!ex.name]"></iframe></div>', '', '', 0),
+ (111, 110, 'documents.policies', 0, '<ul class="policies"><li>Travel</li></ul>', '', '', 0),
+ (120, 0, 'postX', 0, '', 'select * from postX', '<div class="post"><h3>[!subject]</h3><p>[!contentX]</p></div>', 0),
+ (950001, 0, 'cms', 0, '<div class="cms">[!active.post]<!--row--><h3>[!subject]</h3><!--/row--></div>', 'select subject from postX where modello=''postX.bulletin'' order by sid', '', 0),
+ (950002, 0, 'developer', 0, '<pre class="developer">[!active.post]</pre>', '', '', 0);
 
 insert into postX(sid, psid, subject, contentX, long0, createdTime) values
  (1, 0, 'Office closed on Friday', 'The office is closed for maintenance.', 100, '2026-12-01 09:00:00'),
  (2, 0, 'New expense policy', 'Expenses are filed through the workflow.', 100, '2026-12-02 10:30:00');
+insert into postX(sid, psid, modello, subject, contentX, long0, createdTime) values
+ (3, 0, 'postX.bulletin', 'Holiday schedule', 'The office closes on the 24th.', 950001, '2026-12-03 08:00:00');

@@ -29,7 +29,7 @@ namespace view.cms
                 if(pid==null)
                     throw new Exception("invalid request");
 
-                Icolloa_catalogue catalogue = (Icolloa_catalogue)Application["catalogue"];
+                Icolloa_catalogue catalogue = ((Icolloa_session)Application["colloaSession"])["catalogue"];
                 Response.Write(catalogue.getView((int)pid, Request.QueryString.ToString()));
             }
             catch(Exception ex)
