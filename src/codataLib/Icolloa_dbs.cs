@@ -10,6 +10,16 @@ namespace codataLib {
             [return: MarshalAs(UnmanagedType.Struct)]
             dynamic executeScalar([In, MarshalAs(UnmanagedType.BStr)] string sql, [In, Out, Optional, MarshalAs(UnmanagedType.Struct)] ref object reserved);
 
+        /// <summary>
+        /// The same call without its optional argument, for callers bound at run time.
+        /// </summary>
+        [DispId(1)]
+            [return: MarshalAs(UnmanagedType.Struct)]
+            dynamic executeScalar([In, MarshalAs(UnmanagedType.BStr)] string sql);
+
+        [DispId(2)]
+            int executeNonQuery([In, MarshalAs(UnmanagedType.BStr)] string sql);
+
         [DispId(2)]
             int executeNonQuery([In, MarshalAs(UnmanagedType.BStr)] string sql, [In, Out, Optional, MarshalAs(UnmanagedType.Struct)] ref object reserved);
 

@@ -58,6 +58,7 @@ namespace stubs
     {
         public readonly application App;
         public user User;
+        public readonly script Script = new script();
         readonly Dictionary<string, object> variables = new Dictionary<string, object>();
         readonly Dictionary<string, object> objects = new Dictionary<string, object>();
         int id;
@@ -106,6 +107,7 @@ namespace stubs
                     case "utility": value = App.Utility; break;
                     case "form": value = App.Form; break;
                     case "workflow": value = new workflow(this); break;
+                    case "script": return Script;
                     default: return get_variable(name);
                 }
                 objects[name] = value;

@@ -110,11 +110,11 @@ namespace stubs
             return rs.Rows.Count == 0 ? null : rs.Rows[0][0];
         }
 
-        public dynamic executeScalar(string sql, object reserved = null) { return Scalar(Translate(sql)); }
-        public int executeNonQuery(string sql, object reserved = null) { return Execute(Translate(sql)); }
-        public global::ADODB.Recordset executeReader(string sql, object reserved = null) { return Query(Translate(sql)); }
-        public global::ADODB.Recordset executeReadQuery(string sql, object reserved = null) { return Query(Translate(sql)); }
-        public global::ADODB.Recordset executeQuery(string sql, object reserved = null) { return Query(Translate(sql)); }
+        public dynamic executeScalar(string sql) { return Scalar(Translate(sql)); }
+        public int executeNonQuery(string sql) { return Execute(Translate(sql)); }
+        public global::ADODB.Recordset executeReader(string sql) { return Query(Translate(sql)); }
+        public global::ADODB.Recordset executeReadQuery(string sql) { return Query(Translate(sql)); }
+        public global::ADODB.Recordset executeQuery(string sql) { return Query(Translate(sql)); }
 
         public string getList(string sql, string prefix, string separator)
         {

@@ -4,8 +4,8 @@ create table userX (sid integer primary key, name text, nameLogin text unique, p
 create table rightX (objectType text, objectSid integer, userX integer, rightX integer);
 create table catalogueX (sid integer primary key, psid integer default 0, name text, stype integer default 0, viewStandard text, viewPhone text, sourceX text, itemX text, pageRows integer);
 create table postX (sid integer primary key, psid integer default 0, modello text default 'postX', subject text, contentX text, long0 integer, createdTime text);
-create table workflowX (sid integer primary key, name text, flowX text, flowXPhone text);
-create table taskX (sid integer primary key, psid integer default 0, stype integer default 0, modello text default 'taskX', flowSid integer, procX integer, procXSource text, subject text, contentX text, priority integer default 0, statusX integer default 1, sender integer, senderSource text, responsor text, responsorSource text, participants text, participantsSource text, messageX text, createdTime text, updatedTime text, alertTime text);
+create table workflowX (sid integer primary key, name text, flowX text, stepsX text);
+create table taskX (sid integer primary key, psid integer default 0, stype integer default 0, modello text default 'taskX', flowSid integer, procX integer, procXSource text, subject text, subSubject text, contentX text, priority integer default 0, statusX integer default 1, sender integer, senderSource text, responsor text, responsorSource text, participants text, participantsSource text, messageX text, flowX text, createdTime text, updatedTime text, alertTime text);
 create table messageX (sid integer primary key, psid integer default 0, stype integer default 0, modello text, modelloSid integer, flowSid integer, flowProcX text, subject text, subSubject text, contentX text, priority integer, statusX integer, sender integer, senderSource text, ownerX integer, receiverSource text, createdTime text, alertTime text, firstAccessTime text);
 create table imXgroup (sid integer primary key, psid integer, stype integer, name text, description text, userX integer, userXSource text, memberX text, memberXSource text, notifyX integer default 0, statusX integer, createdTime text, updatedTime text);
 create table imXmessage (sid integer primary key, groupSid integer, senderX integer, contentX text, statusX integer default 1, createdTime text);
@@ -16,12 +16,13 @@ insert into settingX(name, valueMemo) values
  ('system.ui.default', '<!DOCTYPE html><html><head><meta charset="utf-8"><title>Portal</title></head><body><div id="portal">Welcome [!user]</div><a href="[!view]catalogue.aspx?sid=100&name=News">News</a> <a href="[!mvc]catalogue1?sid=100">News (mvc)</a> <a href="[!view]command.aspx?system.logout">Sign out</a></body></html>'),
  ('system.ip.trust', '127.0.0.*'),
  ('system.ui.sso', ''),
- ('system.workflowBatch.rightX', ','),
+ ('system.workflowBatch.rightX', ',3,'),
  ('system.cataloguePortal.rightX', ','),
  ('system.webService.rightX', ','),
  ('system.files.extensionPrevented', 'exe,bat,cmd,com,js,vbs,aspx,ashx,asp,config'),
  ('system.files.path', ''),
- ('taskflow.validate.lastTime', '');
+ ('taskflow.validate.lastTime', '2000-01-01 00:00:00'),
+ ('flow.expense', '<flow><step id="apply"/><step id="check"/></flow>');
 
 insert into userX(sid, name, nameLogin, password, roleX, jobLevel, statusX) values
  (1, 'Administrator', 'admin', 'admin123', 'admin,manager', 9, 1),
@@ -37,7 +38,7 @@ insert into catalogueX(sid, psid, name, stype, viewStandard, sourceX, itemX, pag
  (4, 0, 'system.form.foot', 0, '</body></html>', '', '', 0),
  (5, 0, 'system.ui.login', 0, '<form id="login" method="post" action="../view/command.aspx?system.login">Name <input name="nameLogin"> Password <input type="password" name="password"> <input type="submit" value="Sign in"></form>', '', '', 0),
  (6, 0, 'system.ui.error', 0, '<div class="error">error# [!error]</div>', '', '', 0),
- (7, 0, 'system.ui.inform', 0, '<div class="inform">[!inform]</div>', '', '', 0),
+ (7, 0, 'system.ui.inform', 0, '<div class="inform">[!inform]</div><input type="button" value="OK" onclick="windowClose()">', '', '', 0),
  (8, 0, 'system.ui.informWithScript', 0, '<div class="inform">[!inform]</div><script>if (window.opener) window.close();</script>', '', '', 0),
  (9, 0, 'system.catalogue.head', 0, '<div class="catalogue">', '', '', 0),
  (10, 0, 'system.catalogue.foot', 0, '</div>', '', '', 0),
@@ -49,6 +50,7 @@ insert into catalogueX(sid, psid, name, stype, viewStandard, sourceX, itemX, pag
  (16, 0, 'form.fieldSource.tree', 0, '<ul class="tree"><!--row--><li value="[!0]" psid="[!2]">[!1]</li><!--/row--></ul>', '[!parameters]', '', 0),
  (17, 0, 'system.ui.invalidSession', 0, '<div class="error">error# invalid session</div>', '', '', 0),
  (18, 0, 'client.imX.form', 0, '<div id="imXform">Message to [!to]</div>', '', '', 0),
+ (19, 0, 'form.opener.source', 0, '<div id="opener">[!subject]</div>', '', '', 0),
  (20, 0, 'priority', 0, '<select class="priority"><option value="0">Normal</option><option value="1">Urgent</option></select>', '', '', 0),
  (100, 0, 'news', 0, '<table class="news"><!--row--><tr><td>[!sid]</td><td>[!subject]</td><td>[!createdTime]</td></tr><!--/row--></table>', 'select sid, subject, contentX, createdTime from postX where modello=''postX'' order by sid', '<div class="item"><h3>[!subject]</h3><p>[!contentX]</p></div>', 20),
  (101, 0, 'notice', 10, '<div class="notice">Notice for everyone [!comment]</div>', '', '', 0),
@@ -57,6 +59,14 @@ insert into catalogueX(sid, psid, name, stype, viewStandard, sourceX, itemX, pag
  (120, 0, 'postX', 0, '', 'select * from postX', '<div class="post"><h3>[!subject]</h3><p>[!contentX]</p></div>', 0),
  (950001, 0, 'cms', 0, '<div class="cms">[!active.post]<!--row--><h3>[!subject]</h3><!--/row--></div>', 'select subject from postX where modello=''postX.bulletin'' order by sid', '', 0),
  (950002, 0, 'developer', 0, '<pre class="developer">[!active.post]</pre>', '', '', 0);
+
+-- The steps of each workflow: the screens it passes, in order; the last is its stop.
+insert into workflowX(sid, name, flowX, stepsX) values
+ (1, 'Expense claim', '<flow><step id="apply"/><step id="check"/></flow>', '[{"page": "formTaskflow", "name": "Apply", "form": "<input id=\"subject\" value=\"[!subject]\"><input id=\"priority\" value=\"[!priority]\">", "actions": "okCancel", "codes": "5,150", "script": "var claim=\"[!subject]\";"}, {"page": "formTaskflowCondition", "name": "Check", "form": "<input id=\"priority\"><input id=\"subject\">", "code": "user.level >= 5 && manager<br>/*//*/<br>if([!priority]>3) return 0"}, {"page": "formToSelectResponsor", "name": "Approver", "mode": 0, "responsors": "manager", "participants": "staff", "requester": "Administrator"}, {"page": "formNotify", "name": "Notify", "notice": "Sending the claim", "timeout": 500}, {"page": "workflowStop", "name": "Done", "inform": "claim submitted"}]'),
+ (2, 'Leave request', '', '[{"page": "workflowForm", "name": "Request", "notice": "Ask for leave", "form": "<input id=\"subject\" value=\"[!subject]\">", "actions": "okCancel", "script": "<script>var leave=\"[!subject]\";</script>"}, {"page": "workflowForm1", "name": "Review", "form": "<div id=\"review\">Review [!subject]</div>"}, {"page": "formToSelectOldProc", "name": "Send back"}, {"page": "workflowStopForm", "name": "Summary", "form": "<div id=\"summary\">Leave [!subject]</div>", "actions": "ok"}]'),
+ (3, 'Notice', '', '[{"page": "workflowForm", "name": "Notice", "form": "<input id=\"subject\">", "actions": "ok"}, {"page": "workflowStop", "name": "Done", "inform": "notice filed"}]'),
+ (4, 'Bulk form', '', '[{"page": "workflowFormBatch", "name": "Bulk", "notice": "Fill in every row", "form": "<input id=\"subject\">", "actions": "ok"}]'),
+ (5, 'Countersign', '', '[{"page": "formTaskflowCondition", "name": "Countersign", "form": "<input id=\"subject\">", "code": "151 && return 1"}, {"page": "workflowStop", "name": "Done", "inform": "system.catalogue.refresh"}]');
 
 insert into postX(sid, psid, subject, contentX, long0, createdTime) values
  (1, 0, 'Office closed on Friday', 'The office is closed for maintenance.', 100, '2026-12-01 09:00:00'),

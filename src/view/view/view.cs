@@ -170,7 +170,7 @@ namespace view.view
 
                     workflow.onInput(System.Convert.ToInt32(Request.QueryString["context"]), ref parameter, ref body, ref bodyType, ref execute, ref attribute);
 
-                    Response.Write(body + "<script language=javaScript>var ecPrint=document.getElementsByTagName('INPUT');for(var iPrint=0;iPrint<ec.length;iPrint++) ecPrint[iPrint].disabled=true;</script>");
+                    Response.Write(body + "<script language=javaScript>var ecPrint=document.getElementsByTagName('INPUT');for(var iPrint=0;iPrint<ecPrint.length;iPrint++) ecPrint[iPrint].disabled=true;</script>");
                     workflow = null;
                 }
                 else
