@@ -1,6 +1,7 @@
 // Stand-in for the engine's application, session, utility, form and sessions objects: the COM
 // server is not here, so these keep the site's data in one SQLite database under the server path,
-// created from the schema and seed rows shipped in the site's App_Data/colloa.sql.
+// created from the schema and seed rows shipped in the site's App_Data/colloa.sql, beside the
+// files folder (data/files/).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,7 +28,14 @@ namespace stubs
             string file = path + "colloa.db";
             bool created = !File.Exists(file);
             Dbs = new dbs(file);
-            if (created) Dbs.Execute(File.ReadAllText(Path.Combine(root, "App_Data", "colloa.sql")));
+            if (created)
+            {
+                Dbs.Execute(File.ReadAllText(Path.Combine(root, "App_Data", "colloa.sql")));
+                // The files folder, with the Word editor's new-document template and its folder for
+                // documents saved without a name.
+                Directory.CreateDirectory(path + "data/files/fixed");
+                File.Copy(Path.Combine(root, "App_Data", "template.doc"), path + "data/files/template.doc", true);
+            }
             Utility = new utility(Dbs);
             Form = new form(Dbs);
             serverPath = path;

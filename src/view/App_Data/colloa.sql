@@ -19,7 +19,7 @@ insert into settingX(name, valueMemo) values
  ('system.workflowBatch.rightX', ',3,'),
  ('system.cataloguePortal.rightX', ','),
  ('system.webService.rightX', ','),
- ('system.files.extensionPrevented', 'exe,bat,cmd,com,js,vbs,aspx,ashx,asp,config'),
+ ('system.files.extensionPrevented', '.exe,.bat,.cmd,.com,.js,.vbs,.aspx,.ashx,.asp,.config,'),
  ('system.files.path', ''),
  ('taskflow.validate.lastTime', '2000-01-01 00:00:00'),
  ('flow.expense', '<flow><step id="apply"/><step id="check"/></flow>');
