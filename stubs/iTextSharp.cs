@@ -1,13 +1,15 @@
-// Stand-in for iTextSharp's PDF reader and text extraction.
-using System;
+// Stand-in for iTextSharp's PDF reader and text extraction, handing the work to PdfPig.
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 
 namespace iTextSharp.text.pdf
 {
     public class PdfReader
     {
-        public PdfReader(string file) { throw new NotImplementedException("PDF text"); }
-        public int NumberOfPages { get { return 0; } }
-        public void Close() { }
+        public readonly PdfDocument Document;
+        public PdfReader(string file) { Document = PdfDocument.Open(file); }
+        public int NumberOfPages { get { return Document.NumberOfPages; } }
+        public void Close() { Document.Dispose(); }
     }
 }
 
@@ -18,6 +20,12 @@ namespace iTextSharp.text.pdf.parser
 
     public static class PdfTextExtractor
     {
-        public static string GetTextFromPage(PdfReader reader, int page, ITextExtractionStrategy strategy) { throw new NotImplementedException("PDF text"); }
+        /// <summary>
+        /// The page's text in the order it is drawn, one line a line.
+        /// </summary>
+        public static string GetTextFromPage(PdfReader reader, int page, ITextExtractionStrategy strategy)
+        {
+            return ContentOrderTextExtractor.GetText(reader.Document.GetPage(page));
+        }
     }
 }
