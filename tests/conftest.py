@@ -12,12 +12,13 @@ def site():
     proc = subprocess.Popen([os.path.join(ROOT, "serve"), "--fresh"], stdout=subprocess.PIPE, text=True, start_new_session=True)
     base = proc.stdout.readline().strip()
     assert base.startswith("http://127.0.0.1:"), base
-    for _ in range(120):
+    for _ in range(240):
         try:
             if requests.get(base + "default.aspx", timeout=60).status_code == 200:
                 break
         except requests.ConnectionError:
-            time.sleep(0.5)
+            pass
+        time.sleep(0.5)
     yield base
     os.killpg(proc.pid, signal.SIGTERM)
     proc.wait(timeout=30)

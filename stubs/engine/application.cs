@@ -66,12 +66,16 @@ namespace stubs
     {
         public readonly application App;
         public user User;
-        public readonly script Script = new script();
+        public readonly script Script;
         readonly Dictionary<string, object> variables = new Dictionary<string, object>();
         readonly Dictionary<string, object> objects = new Dictionary<string, object>();
         int id;
 
-        public session(application app) { App = app; }
+        public session(application app)
+        {
+            App = app;
+            Script = new script(this);
+        }
 
         public void open(string nameLogin, string password, string sql)
         {
@@ -116,6 +120,7 @@ namespace stubs
                     case "form": value = App.Form; break;
                     case "workflow": value = new workflow(this); break;
                     case "script": return Script;
+                    case "service": value = new service(this); break;
                     default: return get_variable(name);
                 }
                 objects[name] = value;

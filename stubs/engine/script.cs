@@ -1,5 +1,5 @@
 // Stand-in for the engine's script: fills a template's [!field] marks from a record, and runs
-// JavaScript through Jint.
+// JavaScript through Jint, where variable(name) reads the session's variables.
 using System;
 using Jint;
 
@@ -8,6 +8,11 @@ namespace stubs
     public class script : comvcLib.Icolloa_script
     {
         readonly Engine engine = new Engine();
+
+        public script(session owner)
+        {
+            engine.SetValue("variable", new Func<string, object>(name => owner.get_variable(name)));
+        }
 
         public string evalStringByRs(global::ADODB.Recordset rs, string script, int reserved1, int reserved2, object request)
         {

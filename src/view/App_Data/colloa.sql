@@ -5,7 +5,7 @@ create table rightX (objectType text, objectSid integer, userX integer, rightX i
 create table catalogueX (sid integer primary key, psid integer default 0, name text, stype integer default 0, viewStandard text, viewPhone text, sourceX text, itemX text, pageRows integer);
 create table postX (sid integer primary key, psid integer default 0, modello text default 'postX', subject text, contentX text, long0 integer, createdTime text);
 create table workflowX (sid integer primary key, name text, flowX text, stepsX text);
-create table taskX (sid integer primary key, psid integer default 0, stype integer default 0, modello text default 'taskX', flowSid integer, procX integer, procXSource text, subject text, subSubject text, contentX text, priority integer default 0, statusX integer default 1, sender integer, senderSource text, responsor text, responsorSource text, participants text, participantsSource text, messageX text, flowX text, createdTime text, updatedTime text, alertTime text);
+create table taskX (sid integer primary key, psid integer default 0, stype integer default 0, modello text default 'taskX', flowSid integer, procX integer, procXSource text, subject text, subSubject text, contentX text, priority integer default 0, statusX integer default 1, sender integer, senderSource text, responsor text, responsorSource text, participants text, participantsSource text, messageX text, flowX text, thumbnails text, author text, viewPortal text, createdTime text, updatedTime text, alertTime text);
 create table messageX (sid integer primary key, psid integer default 0, stype integer default 0, modello text, modelloSid integer, flowSid integer, flowProcX text, subject text, subSubject text, contentX text, priority integer, statusX integer, sender integer, senderSource text, ownerX integer, receiverSource text, createdTime text, alertTime text, firstAccessTime text);
 create table imXgroup (sid integer primary key, psid integer, stype integer, name text, description text, userX integer, userXSource text, memberX text, memberXSource text, notifyX integer default 0, statusX integer, createdTime text, updatedTime text);
 create table imXmessage (sid integer primary key, groupSid integer, senderX integer, contentX text, statusX integer default 1, createdTime text);
@@ -18,11 +18,25 @@ insert into settingX(name, valueMemo) values
  ('system.ui.sso', ''),
  ('system.workflowBatch.rightX', ',3,'),
  ('system.cataloguePortal.rightX', ','),
- ('system.webService.rightX', ','),
+ ('system.webService.rightX', ',localhost:18080,'),
  ('system.files.extensionPrevented', '.exe,.bat,.cmd,.com,.js,.vbs,.aspx,.ashx,.asp,.config,'),
  ('system.files.path', ''),
  ('taskflow.validate.lastTime', '2000-01-01 00:00:00'),
- ('flow.expense', '<flow><step id="apply"/><step id="check"/></flow>');
+ ('flow.expense', '<flow><step id="apply"/><step id="check"/></flow>'),
+ ('service.demo.math', 'var demo_math = { add: function (p) { var n = String(p).split(","); return Number(n[0]) + Number(n[1]); }, echo: function (o) { return o; } };'),
+ ('service.demo.orders', 'var demo_orders = { items: {},
+  GET: function (id) { return id ? (this.items[id] || { code: 0, message: "no order " + id }) : this.items; },
+  POST: function (id, body) { this.items[body.id] = body; return { code: 1, data: body.id }; },
+  PUT: function (id, body) { if (!this.items[id]) return { code: 0, message: "no order " + id }; this.items[id] = body; return { code: 1 }; },
+  DELETE: function (id) { var found = !!this.items[id]; delete this.items[id]; return found ? { code: 1 } : { code: 0, message: "no order " + id }; } };'),
+ ('api.restful.token', 'caller=partner&secret=s3cret'),
+ ('scriptX.oapi.oapi', 'return "form " + variable("active.form") + " query " + request;'),
+ ('sap.connector.parameters', 'name=DEV&host=localhost&client=100&user=demo&password=demo&systemNumber=00&language=EN'),
+ ('weChat.service.appId', ''),
+ ('weChat.service.secret', ''),
+ ('weChat.service.domain', ''),
+ ('weChat.service.api', ''),
+ ('weChat.service.fileApi', '');
 
 insert into userX(sid, name, nameLogin, password, roleX, jobLevel, statusX) values
  (1, 'Administrator', 'admin', 'admin123', 'admin,manager', 9, 1),

@@ -32,9 +32,11 @@ namespace view.addon {
                     if(weChatId==""||weChatKey==""||weChatDomain=="") {
                         throw new Exception("invalid setting on weChat.service");
                     }
+                    String weChatApi=utility["weChat.service.api"]; if(weChatApi=="") weChatApi="https://api.weixin.qq.com";
+                    String weChatFileApi=utility["weChat.service.fileApi"]; if(weChatFileApi=="") weChatFileApi="http://file.api.weixin.qq.com";
 
                     WebClient requestWeb=new WebClient();
-                    Byte[] requestData=requestWeb.DownloadData("https://api.weixin.qq.com/cgi-bin/token?grant_type=client_credential&appid="+weChatId+"&secret="+weChatKey);
+                    Byte[] requestData=requestWeb.DownloadData(weChatApi+"/cgi-bin/token?grant_type=client_credential&appid="+weChatId+"&secret="+weChatKey);
                     String token=System.Text.Encoding.UTF8.GetString(requestData);
                     int s=token.IndexOf("\"access_token\":\"");
                     if(s<0) {
@@ -47,7 +49,7 @@ namespace view.addon {
                     file=file.Substring(s+5,file.IndexOf('"',s)-s-5);
                     file=(String)Application["system.files.path"]+file.Replace("%5C","\\").Replace("%5C","\\");
 
-                    requestData=requestWeb.UploadFile("http://file.api.weixin.qq.com/cgi-bin/media/upload?access_token="+token+"&type=thumb","POST",file);
+                    requestData=requestWeb.UploadFile(weChatFileApi+"/cgi-bin/media/upload?access_token="+token+"&type=thumb","POST",file);
                     String thumb=System.Text.Encoding.UTF8.GetString(requestData);
                     s=thumb.IndexOf("\"thumb_media_id\":\"");
                     if(s<0) {
@@ -75,7 +77,7 @@ namespace view.addon {
                                "}]"+
                                "}";
                     requestWeb.Headers.Add("Content-Type","application/x-www-form-urlencoded");
-                    requestData=requestWeb.UploadData("https://api.weixin.qq.com/cgi-bin/media/uploadnews?access_token="+token,"POST",System.Text.Encoding.UTF8.GetBytes(post));
+                    requestData=requestWeb.UploadData(weChatApi+"/cgi-bin/media/uploadnews?access_token="+token,"POST",System.Text.Encoding.UTF8.GetBytes(post));
                     String media=System.Text.Encoding.UTF8.GetString(requestData);
                     s=media.IndexOf("\"media_id\":\"");
                     if(s<0) {
@@ -86,7 +88,7 @@ namespace view.addon {
                                "\"mpnews\":{\"media_id\":\""+media+"\"},"+
                                 "\"msgtype\":\"mpnews\""+
                          "}";
-                    requestData=requestWeb.UploadData("https://api.weixin.qq.com/cgi-bin/message/mass/sendall?access_token="+token,"POST",System.Text.Encoding.UTF8.GetBytes(post));
+                    requestData=requestWeb.UploadData(weChatApi+"/cgi-bin/message/mass/sendall?access_token="+token,"POST",System.Text.Encoding.UTF8.GetBytes(post));
                     media=System.Text.Encoding.UTF8.GetString(requestData);
                     s=media.IndexOf("\"errcode\":0");
                     if(s<0) {
