@@ -20,6 +20,10 @@ namespace codataLib {
         [DispId(2)]
             int executeNonQuery([In, MarshalAs(UnmanagedType.BStr)] string sql);
 
+        [DispId(4)]
+            [return: MarshalAs(UnmanagedType.Interface)]
+            ADODB.Recordset executeReadQuery([In, MarshalAs(UnmanagedType.BStr)] string sql);
+
         [DispId(2)]
             int executeNonQuery([In, MarshalAs(UnmanagedType.BStr)] string sql, [In, Out, Optional, MarshalAs(UnmanagedType.Struct)] ref object reserved);
 

@@ -518,6 +518,7 @@ namespace view
                             ssNet["workflow"] = session["workflow"];
                             ssNet["user"] = session["user"];
                             ssNet["dbs"] = session["dbs"];
+                            ssNet["im"] = session["im"];
 
                             res.Cookies["profile.sidLogin"].Path = "/";
                             res.Cookies["profile.sidLogin"].Expires = new DateTime(2050, 12, 31);

@@ -121,6 +121,7 @@ namespace stubs
                     case "workflow": value = new workflow(this); break;
                     case "script": return Script;
                     case "service": value = new service(this); break;
+                    case "im": value = new im(App.Dbs); break;
                     default: return get_variable(name);
                 }
                 objects[name] = value;

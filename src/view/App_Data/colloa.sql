@@ -7,8 +7,8 @@ create table postX (sid integer primary key, psid integer default 0, modello tex
 create table workflowX (sid integer primary key, name text, flowX text, stepsX text);
 create table taskX (sid integer primary key, psid integer default 0, stype integer default 0, modello text default 'taskX', flowSid integer, procX integer, procXSource text, subject text, subSubject text, contentX text, priority integer default 0, statusX integer default 1, sender integer, senderSource text, responsor text, responsorSource text, participants text, participantsSource text, messageX text, flowX text, thumbnails text, author text, viewPortal text, createdTime text, updatedTime text, alertTime text);
 create table messageX (sid integer primary key, psid integer default 0, stype integer default 0, modello text, modelloSid integer, flowSid integer, flowProcX text, subject text, subSubject text, contentX text, priority integer, statusX integer, sender integer, senderSource text, ownerX integer, receiverSource text, createdTime text, alertTime text, firstAccessTime text);
-create table imXgroup (sid integer primary key, psid integer, stype integer, name text, description text, userX integer, userXSource text, memberX text, memberXSource text, notifyX integer default 0, statusX integer, createdTime text, updatedTime text);
-create table imXmessage (sid integer primary key, groupSid integer, senderX integer, contentX text, statusX integer default 1, createdTime text);
+create table imXgroup (sid integer primary key, psid integer, stype integer, name text, description text, userX integer, userXSource text, memberX text, memberXSource text, messageX text, notifyX integer default 0, statusX integer, createdTime text, updatedTime text);
+create table imXmessage (sid integer primary key, groupSid integer, senderX integer, senderXSource text, contentX text, statusX integer default 1, createdTime text);
 
 insert into settingX(name, valueMemo) values
  ('system.encode.key', ''),
@@ -65,6 +65,7 @@ insert into catalogueX(sid, psid, name, stype, viewStandard, sourceX, itemX, pag
  (17, 0, 'system.ui.invalidSession', 0, '<div class="error">error# invalid session</div>', '', '', 0),
  (18, 0, 'client.imX.form', 0, '<div id="imXform">Message to [!to]</div>', '', '', 0),
  (19, 0, 'form.opener.source', 0, '<div id="opener">[!subject]</div>', '', '', 0),
+ (21, 0, 'client.imX', 0, '<div id="imX">Instant messages</div>', '', '', 0),
  (20, 0, 'priority', 0, '<select class="priority"><option value="0">Normal</option><option value="1">Urgent</option></select>', '', '', 0),
  (100, 0, 'news', 0, '<table class="news"><!--row--><tr><td>[!sid]</td><td>[!subject]</td><td>[!createdTime]</td></tr><!--/row--></table>', 'select sid, subject, contentX, createdTime from postX where modello=''postX'' order by sid', '<div class="item"><h3>[!subject]</h3><p>[!contentX]</p></div>', 20),
  (101, 0, 'notice', 10, '<div class="notice">Notice for everyone [!comment]</div>', '', '', 0),

@@ -150,6 +150,7 @@ namespace view.view
                     Session["workflow"]=session["workflow"];
                     Session["user"] = session["user"];
                     Session["dbs"] = session["dbs"];
+                    Session["im"] = session["im"];
 
                     Response.Cookies["profile.sidLogin"].Path="/";
                     Response.Cookies["profile.sidLogin"].Expires = new DateTime(2050,12,31);

@@ -21,7 +21,7 @@ namespace view.view
                 return;
             }
             
-            Response.Write(((string)Session["system.form.head"]).Replace("melrovel", Request.QueryString["name"]));
+            Response.Write(((string)Session["system.form.head"]).Replace("[!name]", Request.QueryString["name"]));
             try
             {
                 int nPages = 1;
