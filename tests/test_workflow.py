@@ -163,3 +163,14 @@ def test_task_flow_check_writes_one_message_a_person(admin):
     query("update taskX set statusX=0, updatedTime='2999-01-01 00:00:00' where sid=?", sid)
     admin.get("mvc/invoke")
     assert query("select statusX from messageX where modelloSid=?", sid) == [(-1,), (-1,)]
+
+
+def test_stop_screens_error_and_plain_close(admin):
+    page, cx = start(admin, "view/workflow.aspx?sid=7")
+    assert page == "workflowStop" and '<div class="error">error# this workflow is retired</div>' in admin.get(f"view/workflowStop.aspx?context={cx}").text
+    page, cx = start(admin, "mvc/workflow?sid=6")
+    assert admin.get(f"mvc/workflowForm?context={cx}&action=-1").text.startswith("workflowStop?")
+    assert "windowClose(-1,false);</script>" in admin.get(f"view/workflowStop.aspx?context={cx}").text
+    page, cx = start(admin, "view/workflow.aspx?sid=6")
+    admin.get(f"view/workflowForm.aspx?context={cx}&action=1")
+    assert '<div class="inform">operation finished</div>' in admin.get(f"mvc/workflowStop?context={cx}").text

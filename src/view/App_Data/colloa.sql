@@ -81,7 +81,9 @@ insert into workflowX(sid, name, flowX, stepsX) values
  (2, 'Leave request', '', '[{"page": "workflowForm", "name": "Request", "notice": "Ask for leave", "form": "<input id=\"subject\" value=\"[!subject]\">", "actions": "okCancel", "script": "<script>var leave=\"[!subject]\";</script>"}, {"page": "workflowForm1", "name": "Review", "form": "<div id=\"review\">Review [!subject]</div>"}, {"page": "formToSelectOldProc", "name": "Send back"}, {"page": "workflowStopForm", "name": "Summary", "form": "<div id=\"summary\">Leave [!subject]</div>", "actions": "ok"}]'),
  (3, 'Notice', '', '[{"page": "workflowForm", "name": "Notice", "form": "<input id=\"subject\">", "actions": "ok"}, {"page": "workflowStop", "name": "Done", "inform": "notice filed"}]'),
  (4, 'Bulk form', '', '[{"page": "workflowFormBatch", "name": "Bulk", "notice": "Fill in every row", "form": "<input id=\"subject\">", "actions": "ok"}]'),
- (5, 'Countersign', '', '[{"page": "formTaskflowCondition", "name": "Countersign", "form": "<input id=\"subject\">", "code": "151 && return 1"}, {"page": "workflowStop", "name": "Done", "inform": "system.catalogue.refresh"}]');
+ (5, 'Countersign', '', '[{"page": "formTaskflowCondition", "name": "Countersign", "form": "<input id=\"subject\">", "code": "151 && return 1"}, {"page": "workflowStop", "name": "Done", "inform": "system.catalogue.refresh"}]'),
+ (6, 'Withdrawn', '', '[{"page": "workflowForm", "name": "Draft", "form": "<input id=\"subject\">", "actions": "okCancel"}, {"page": "workflowStop", "name": "Closed"}]'),
+ (7, 'Retired', '', '[{"page": "workflowStop", "name": "Retired", "error": "this workflow is retired"}]');
 
 insert into postX(sid, psid, subject, contentX, long0, createdTime) values
  (1, 0, 'Office closed on Friday', 'The office is closed for maintenance.', 100, '2026-12-01 09:00:00'),
