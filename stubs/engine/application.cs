@@ -144,8 +144,9 @@ namespace stubs
             get { return (db.Scalar("select valueMemo from settingX where name=@p0", name) ?? "").ToString(); }
             set
             {
-                if (db.Execute("update settingX set valueMemo=@p1 where name=@p0", name, value == null ? "" : value.ToString()) == 0)
-                    db.Execute("insert into settingX(sid,name,valueMemo) values((select ifnull(max(sid),0)+1 from settingX),@p0,@p1)", name, value == null ? "" : value.ToString());
+                string text = value == null ? "" : value.ToString();
+                if (db.Execute("update settingX set valueMemo=@p1 where name=@p0", name, text) == 0)
+                    db.Execute("insert into settingX(sid,name,valueMemo) values((select ifnull(max(sid),0)+1 from settingX),@p0,@p1)", name, text);
             }
         }
 
