@@ -27,7 +27,7 @@ def test_expense_claim_runs_every_task_flow_screen(admin):
     assert '<input type=checkbox id=1 name="Administrator">' in select and '<input type=checkbox id=2 name="Guest">' in select
     view_state = "1,<!---seperator-->Administrator,<!---seperator-->2,<!---seperator-->Guest,<!---seperator-->please approve"
     assert admin.get(f"view/formToSelectResponsor.aspx?context={cx}&action=1", params={"viewState": view_state}).text.startswith("formNotify.aspx")
-    assert "Sending the claim" in admin.get(f"view/formNotify.aspx?context={cx}").text
+    assert "Sending the claim Paris" in admin.get(f"view/formNotify.aspx?context={cx}").text
     assert admin.get(f"view/formNotify.aspx?context={cx}&action=1").text.startswith("workflowStop.aspx")
     assert '<div class="inform">claim submitted</div><input type="button" value="OK" onclick="windowClose(-1,true)">' in admin.get(f"view/workflowStop.aspx?context={cx}").text
     assert task("Paris")[1:7] == (4, "Done", "1,", "Administrator,", "Guest,", "[<b>Approver</b>] please approve")
@@ -84,13 +84,51 @@ def test_start_needs_the_right_and_a_workflow(site, admin):
         assert "error# no right" in guest.get(url).text
 
 
-def test_counter_sign_asks_for_comments_until_all_signed(admin):
+def test_counter_sign_asks_for_comments_until_all_signed(site, admin):
     page, cx = start(admin, "view/workflow.aspx?sid=5&subject=Sign&responsor=1,2,&responsorSource=Administrator,Guest,")
     assert page == "formTaskflowCondition"
     assert "textarea id=dbf.messageX" in admin.get(f"view/formTaskflowCondition.aspx?context={cx}").text
-    assert admin.get(f"view/formTaskflowCondition.aspx?context={cx}&action=0", params={"viewState": "agreed"}).text.startswith("workflowStop.aspx")
-    assert task("Sign")[6] == "agreed"
+    assert admin.get(f"view/formTaskflowCondition.aspx?context={cx}&action=1", params={"viewState": "agreed"}).text.startswith("workflowStop.aspx")
+    sid, proc, source, *_, message, flow = task("Sign")
+    assert (proc, source, message) == (0, "Countersign", "agreed")
+    assert query("select ownerX, contentX from messageX where modelloSid=?", sid) == [(1, "[<b>Countersign</b>] agreed")]
     assert "operation finished" in admin.get(f"view/workflowStop.aspx?context={cx}").text
+    guest = Client(site).login("guest", "guest123")
+    for prefix, suffix in (("view/", ".aspx"), ("mvc/", "")):
+        page, cx = start(guest, f"{prefix}workflowTask{suffix}?taskSid={sid}")
+        assert page == "formTaskflowCondition"
+        assert "textarea" not in guest.get(f"{prefix}formTaskflowCondition{suffix}?context={cx}").text
+    assert guest.get(f"mvc/formTaskflowCondition?context={cx}&action=1").text.startswith("workflowStop?")
+    assert task("Sign")[1:3] == (1, "Done")
+
+
+def test_save_draft_stays_on_the_step(admin):
+    page, cx = start(admin, "view/workflow.aspx?sid=1&subject=Draft")
+    assert admin.get(f"view/formTaskflow.aspx?context={cx}&action=150", params={"viewState": "priority=7"}).text.startswith(f"formTaskflow.aspx?context={cx}")
+    assert task("Draft")[1:3] == (0, "Apply") and query("select priority from taskX where subject='Draft'") == [(7,)]
+    assert admin.get(f"view/formTaskflow.aspx?context={cx}&action=1").text.startswith("formTaskflowCondition.aspx")
+    assert task("Draft")[1] == 1
+
+
+def test_two_workflows_started_at_once_are_both_saved(site, admin):
+    guest = Client(site).login("guest", "guest123")
+    query("insert into rightX values ('workflowX', 3, 2, 1)")
+    contexts = [(who, start(who, f"view/workflow.aspx?sid=3&subject=At once {n}")[1]) for n, who in enumerate((admin, guest))]
+    for who, cx in contexts:
+        assert who.get(f"view/workflowForm.aspx?context={cx}&action=1", params={"viewState": ""}).text.startswith("workflowStop.aspx")
+    assert len({task(f"At once {n}")[0] for n in (0, 1)}) == 2
+
+
+def test_workflow_form_step_reads_alike_on_every_page(admin):
+    pages = []
+    for prefix, suffix in (("view/", ".aspx"), ("mvc/", "")):
+        page, cx = start(admin, f"{prefix}workflow{suffix}?sid=2&subject=Same")
+        pages.append(admin.get(f"{prefix}workflowForm{suffix}?context={cx}").text)
+        pages.append(admin.get(f"{prefix}workflowBatch{suffix}?sid=2&subject=Same").text)
+    for page in pages:
+        assert '<script>var leave="Same";</script><script language=javaScript>workflowActionsShow("okCancel","Send,Withdraw");formOnLoad();</script>' in page
+    claim = admin.get("mvc/workflowBatch?sid=1&subject=Batch claim").text
+    assert 'workflowActionsShow("okCancel");workflowActionShow(translate[\'saveDraft\'],150,1,1);workflowActionShow(translate[\'printForm\'],5,1,1);' in claim
 
 
 def test_condition_rules_check_level_and_role(site):

@@ -124,7 +124,8 @@ namespace stubs
         }
 
         /// <summary>
-        /// Writes the current row back: an added row is inserted, a changed one updated by its sid.
+        /// Writes the current row back: an added row is inserted (with the table's next sid when
+        /// its sid is 0 or empty), a changed one updated by its sid.
         /// </summary>
         public int updateRecordset(global::ADODB.Recordset recordset, int reserved = 0)
         {
@@ -132,8 +133,11 @@ namespace stubs
             object[] row = rs.Rows[rs.Position], original = rs.Originals[rs.Position];
             List<string> names = new List<string>();
             List<object> values = new List<object>();
+            int sid = rs.Names.FindIndex(x => x.Equals("sid", StringComparison.OrdinalIgnoreCase));
+            bool newSid = original == null && sid >= 0 && (row[sid] == null || Equals(row[sid], 0));
             for (int i = 0; i < rs.Names.Count; i++)
             {
+                if (newSid && i == sid) continue;
                 if (original == null ? row[i] != null : !Equals(row[i], original[i]))
                 {
                     names.Add(rs.Names[i]);
@@ -145,13 +149,17 @@ namespace stubs
             {
                 string[] marks = new string[names.Count];
                 for (int i = 0; i < marks.Length; i++) marks[i] = "@p" + i;
-                n = Execute("insert into " + rs.Table + "(" + string.Join(",", names) + ") values(" + string.Join(",", marks) + ")", values.ToArray());
+                lock (connection)
+                {
+                    n = Execute("insert into " + rs.Table + "(" + string.Join(",", names) + ") values(" + string.Join(",", marks) + ")", values.ToArray());
+                    if (newSid) row[sid] = AdoRecordset.FromDb(Scalar("select last_insert_rowid()"));
+                }
             }
             else if (names.Count > 0)
             {
                 string[] sets = new string[names.Count];
                 for (int i = 0; i < sets.Length; i++) sets[i] = names[i] + "=@p" + i;
-                values.Add(original[rs.Names.FindIndex(x => x.Equals("sid", StringComparison.OrdinalIgnoreCase))]);
+                values.Add(original[sid]);
                 n = Execute("update " + rs.Table + " set " + string.Join(",", sets) + " where sid=@p" + names.Count, values.ToArray());
             }
             rs.Originals[rs.Position] = (object[])row.Clone();

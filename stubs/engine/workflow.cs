@@ -24,7 +24,7 @@ namespace stubs
         {
             AdoRecordset rs = owner.App.Dbs.Query("select * from taskX where 0");
             rs.AddNew();
-            rs.Fields["sid"].Value = owner.App.Form.getUniqueId("taskX", "sid");
+            rs.Fields["sid"].Value = 0;
             foreach (string name in new[] { "subject", "contentX", "responsor", "responsorSource", "participants", "participantsSource", "messageX", "procXSource", "flowX" }) rs.Fields[name].Value = "";
             rs.Fields["modello"].Value = "taskX";
             rs.Fields["psid"].Value = 0;
@@ -116,7 +116,8 @@ namespace stubs
 
             JObject Step { get { return (JObject)Steps[index]; } }
             string Text(string name) { JToken t = Step[name]; return t == null ? null : (string)t; }
-            object Value(string name) { string t = Text(name); return t == null ? Missing.Value : (object)t; }
+            string Filled(string name) { string t = Text(name); return t == null ? null : owner.owner.Script.evalStringByRs(record, t, 1, 0, request); }
+            object Value(string name) { string t = Filled(name); return t == null ? Missing.Value : (object)t; }
 
             /// <summary>
             /// Takes name=value pairs into the record's fields of those names.
@@ -138,21 +139,22 @@ namespace stubs
             }
 
             /// <summary>
-            /// The current step's page, and its values in the order that page reads them.
+            /// The current step's page, and its values in the order that page reads them, the
+            /// record's [!field] marks filled in each text.
             /// </summary>
             public string onInput(ref object p1, ref object p2, ref object p3, ref object p4, ref object p5)
             {
                 string page = Text("page");
-                string form = Text("form") == null ? null : owner.owner.Script.evalStringByRs(record, Text("form"), 1, 0, request);
+                string form = Filled("form");
                 switch (page)
                 {
-                    case "workflowForm": p1 = Value("notice"); p2 = (object)form ?? Missing.Value; p3 = Value("actionNames"); p4 = Value("script"); p5 = Value("actions"); break;
+                    case "workflowForm": p1 = Value("notice"); p2 = (object)form ?? Missing.Value; p3 = Value("actions"); p4 = Value("actionNames"); p5 = Value("script"); break;
                     case "workflowForm1": p1 = form ?? ""; break;
-                    case "formNotify": p1 = Text("notice") ?? ""; if (Step["timeout"] != null) p2 = (int)Step["timeout"]; break;
-                    case "formTaskflow": p1 = record; p2 = form ?? ""; p3 = Text("actions") ?? ""; p4 = Text("codes") ?? ""; p5 = Value("script"); break;
-                    case "formTaskflowCondition": p1 = record; p2 = Text("name") ?? ""; p3 = form ?? ""; p4 = Text("code") ?? ""; p5 = Step["rule"] != null && (bool)Step["rule"]; break;
-                    case "formToSelectResponsor": p1 = record; p2 = Text("name") ?? ""; p3 = Step["mode"] != null ? (int)Step["mode"] : 0; p4 = Text("requester") ?? ""; p5 = Value("title"); break;
-                    case "formToSelectOldProc": p1 = record; p2 = Text("name") ?? ""; p3 = History(); break;
+                    case "formNotify": p1 = Filled("notice") ?? ""; if (Step["timeout"] != null) p2 = (int)Step["timeout"]; break;
+                    case "formTaskflow": p1 = record; p2 = form ?? ""; p3 = Filled("actions") ?? ""; p4 = Filled("codes") ?? ""; p5 = Value("script"); break;
+                    case "formTaskflowCondition": p1 = record; p2 = Filled("name") ?? ""; p3 = form ?? ""; p4 = Filled("code") ?? ""; p5 = Step["rule"] != null && (bool)Step["rule"]; break;
+                    case "formToSelectResponsor": p1 = record; p2 = Filled("name") ?? ""; p3 = Step["mode"] != null ? (int)Step["mode"] : 0; p4 = Filled("requester") ?? ""; p5 = Value("title"); break;
+                    case "formToSelectOldProc": p1 = record; p2 = Filled("name") ?? ""; p3 = History(); break;
                     case "workflowStop": p1 = Value("error"); p2 = Value("inform"); p3 = Actions.Count > 0 ? Actions[Actions.Count - 1] : 0; break;
                     case "workflowStopForm": p1 = (object)form ?? Missing.Value; p2 = Value("actions"); break;
                     case "workflowFormBatch": p1 = Value("notice"); p2 = (object)form ?? Missing.Value; p3 = Value("actions"); p5 = request; break;
@@ -179,7 +181,9 @@ namespace stubs
             /// A positive action takes the view state (name=value pairs) into the record, saves it
             /// and moves on: to the next step, or back to the step the record's procX names on
             /// formToSelectOldProc. A save (10, "save") keeps the posted flow in the record's flowX
-            /// and stays on the step.
+            /// and stays on the step, as a draft (150) does. A counter-sign (151) saves the record
+            /// and the signer's message on the step, leaves the task there for the other signers,
+            /// and ends this context at the stop.
             /// Any other action goes to the stop, the last step.
             /// </summary>
             public void Submit(int action, object actionName, object viewState)
@@ -199,8 +203,30 @@ namespace stubs
                 else if (Text("page") == "formToSelectOldProc") next = Convert.ToInt32(record.Fields["procX"].Value);
                 else if (viewState is string) Take((string)viewState);
                 record.Fields["updatedTime"].Value = owner.owner.App.Utility.now();
+                if (action == 150 || action == 151)
+                {
+                    owner.owner.App.Dbs.updateRecordset(record);
+                    if (action == 151)
+                    {
+                        Sign();
+                        Enter(Steps.Count - 1);
+                    }
+                    return;
+                }
                 Enter(Math.Min(next, Steps.Count - 1));
                 owner.owner.App.Dbs.updateRecordset(record);
+            }
+
+            /// <summary>
+            /// The signer's message for this step of the task holds the record's messageX under
+            /// the step's name, the way the counter-sign pages count who has signed.
+            /// </summary>
+            void Sign()
+            {
+                dbs db = owner.owner.App.Dbs;
+                object[] values = { record.Fields["sid"].Value, owner.owner.User.uid, Text("name") ?? "", "[<b>" + Text("name") + "</b>] " + record.Fields["messageX"].Value, record.Fields["flowSid"].Value, record.Fields["subject"].Value, owner.owner.User.name, owner.owner.App.Utility.now() };
+                if (db.Execute("update messageX set contentX=@p3, statusX=1 where modello='taskX' and modelloSid=@p0 and ownerX=@p1 and subSubject=@p2", values) == 0)
+                    db.Execute("insert into messageX(modello, modelloSid, ownerX, subSubject, contentX, flowSid, subject, receiverSource, createdTime, statusX) values('taskX', @p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, 1)", values);
             }
 
             public int totalInputs { get { return history.Count; } }

@@ -55,7 +55,7 @@ namespace view.mvc
 				object formTool = Type.Missing;
 				object formButton = Type.Missing;
 				object formScript = Type.Missing;
-				string ret = workflow.onInput(wid, ref processForm, ref formData, ref formTool, ref formButton, ref formScript).ToLower();
+				string ret = workflow.onInput(wid, ref processForm, ref formData, ref formButton, ref formScript, ref formTool).ToLower();
 
 				if (ret.IndexOf("workflowstop") < 0 && action != null)
 				{
@@ -72,7 +72,7 @@ namespace view.mvc
 
 					object useless1 = Type.Missing;
 					object useless2 = Type.Missing;
-					ret = workflow.onInput(wid, ref processForm, ref formData, ref formTool, ref useless1, ref useless2).ToLower();
+					ret = workflow.onInput(wid, ref processForm, ref formData, ref formButton, ref useless1, ref useless2).ToLower();
 				}
 
 				if (ret.IndexOf("workflowstop") == 0)

@@ -30,7 +30,7 @@ namespace view.view
 					Response.Write(((string)this.Session["system.form.head"]).Replace("[!name]",Server.HtmlEncode(Server.UrlDecode(Request.QueryString["name"]))));
 					object html, actions, saveData, loadData, context_instance;
 					html = actions = saveData = loadData = context_instance = System.Type.Missing;
-					workflow.onInput(context, ref html, ref actions, ref saveData, ref loadData, ref context_instance);
+					workflow.onInput(context, ref html, ref actions, ref context_instance, ref saveData, ref loadData);
 					if(html.GetType()==typeof(string)) {	//Show notice
 						Response.Write("<p><img src='../images/information.gif'> "+(string)html+"</p>");
 					}
