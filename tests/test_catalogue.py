@@ -61,6 +61,7 @@ def test_cms_pages_open_without_signing_in(client):
 
 def test_field_sources(admin):
     assert admin.get("view/fieldScalar.aspx?source=select%20count(*)%20from%20userX").text == "2"
+    assert admin.get("view/fieldScalar.aspx?source=select%20name%20from%20userX%20order%20by%20sid").text == "Administrator"
     assert admin.get("view/fieldSource.aspx", params={"source": 'select sid,name from userX where name="Guest"'}).text == '<ul class="list"><li value="2">Guest</li></ul>'
     assert admin.get("view/fieldSource.aspx", params={"source": "select sid,name,psid,stype from catalogueX where sid=111"}).text == '<ul class="tree"><li value="111" psid="110">documents.policies</li></ul>'
     assert 'class="priority"' in admin.get("view/fieldSource.aspx?source=priority:x").text

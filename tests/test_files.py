@@ -1,5 +1,6 @@
 # Uploads, the Word editor and QR codes.
 import os, re
+from urllib.parse import urljoin
 from conftest import Client, ROOT
 
 FILES = os.path.join(ROOT, "src", "view", "App_Data", "data", "files")
@@ -15,6 +16,9 @@ def test_ckeditor_upload_stores_the_file(admin):
         address = re.fullmatch(r"<script language=javaScript>parent\.CKEDITOR\.tools\.callFunction\(\"7\",'(.+)',''\);</script>", answer).group(1)
         assert address.startswith(link + "?name=a.txt&contentType=text%2fplain&file=")
         assert stored(address.split("file=")[1]) == b"hello"
+        sent = admin.get(urljoin(url, address))
+        assert sent.content == b"hello" and sent.headers["Content-Type"].startswith("text/plain")
+        assert admin.get(urljoin(url, address.split("file=")[0]) + "file=..%5c..%5ccolloa.sql").text == "error# invalid file"
         answer = admin.post(url + "?CKEditorFuncNum=7&type=image", files={"upload": ("a.txt", b"hello", "text/plain")}).text
         assert "alert('invalid type')" in answer
 
@@ -50,6 +54,8 @@ def test_word_editor_saves_and_loads(admin):
         answer = admin.post(url + "?save=1&field=dbf.doc&name=Report", files={"file1": ("r.doc", b"DOC", "application/msword")}).text
         name = re.match(r"sFile='(fixed%5c[\w-]+\.doc)';opener\.document\.getElementById\('dbf\.doc'\)\.innerHTML=", answer).group(1)
         assert stored(name) == b"DOC"
+        document = admin.get(urljoin(url, re.search(r"href='([^']+)'", answer).group(1)))
+        assert document.content == b"DOC" and document.headers["Content-Disposition"] == 'attachment; filename="Report.doc"'
         admin.post(url + "?save=1&file=mine.doc", files={"file1": ("r.doc", b"MINE")})
         assert admin.get(url + "?load=1&file=mine.doc").content == b"MINE"
         assert admin.get(url + "?load=1&file=none.doc&template=mine.doc").content == b"MINE"
@@ -66,6 +72,10 @@ def test_qr_code_written_and_read_back(admin):
     address = admin.get("addon/qrCode.aspx?code=Hello%20QR").text
     match = re.fullmatch(r"\.\./view/file\.aspx\?name=qrCode\.jpg&amp;contentType=image%2Fjpeg&amp;file=(\d+\\\d+\\[\w-]+\.jpg)", address)
     assert admin.get("addon/qrCode.aspx", params={"file": match.group(1)}).text == "Hello QR"
+    image = admin.get(urljoin("addon/qrCode.aspx", address.replace("&amp;", "&"))).content
+    assert stored(match.group(1)) == image
+    answer = admin.post("view/ckeUpload.aspx?CKEditorFuncNum=1", files={"upload": ("qr.jpg", image, "image/jpeg")}).text
+    assert admin.get("addon/qrCode.aspx", params={"file": re.search(r"file=([^']+)'", answer).group(1).replace("%5c", "\\")}).text == "Hello QR"
     assert admin.get("addon/qrCode.aspx?code=Second&file=qr.jpg").text.endswith("&amp;file=qr.jpg")
     assert admin.get("addon/qrCode.aspx?file=qr.jpg").text == "Second"
     assert admin.get("addon/qrCode.aspx?code=x&file=../../x.jpg").text == "error# invalid file"

@@ -1,14 +1,17 @@
 # Start, sign in, sign out and the catalogue view.
 import re
+from urllib.parse import urljoin
 from conftest import Client
 
 
 def test_portal_is_served_with_its_placeholders_filled(client):
     page = client.get("default.aspx").text
     assert "error#" not in page
-    assert 'href="view/catalogue.aspx?sid=100' in page and 'href="mvc/catalogue1?sid=100' in page
+    assert 'href="view/catalogue.aspx?sid=100' in page
     assert "[!view]" not in page and "[!user]" not in page
-    assert "catalogue.aspx?sid=100" in client.get("view/default.aspx").text
+    for portal in ("default.aspx", "view/default.aspx"):
+        links = re.findall(r'href="([^"]+)"', client.get(portal).text)
+        assert {urljoin(client.base + portal, link) for link in links[:2]} == {client.base + "view/catalogue.aspx?sid=100&name=News", client.base + "mvc/catalogue1?sid=100"}
 
 
 def test_portal_keeps_app_name_and_view_type_and_redirects(client):
@@ -51,10 +54,12 @@ def test_saved_cookies_sign_in(site):
 
 
 def test_sign_out_closes_the_session(admin):
+    assert "tagCaption" in admin.get("view/imHistory.aspx?sid=1").text
     answer = admin.get("view/command.aspx?system.logout", allow_redirects=False)
     assert answer.status_code == 302
     assert "profile.password=;" in answer.headers["Set-Cookie"]
     assert 'id="login"' in admin.get("view/catalogue.aspx?sid=100").text
+    assert admin.get("view/imHistory.aspx?sid=1").text == '<div class="error">error# invalid session</div>'
 
 
 def test_catalogue_view_draws_its_rows(admin):

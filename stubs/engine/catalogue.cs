@@ -20,7 +20,10 @@ namespace stubs
 
         dbs Db { get { return owner.App.Dbs; } }
         public string viewType { get; set; } = "viewStandard";
-        public int pageRows { get; set; } = 20;
+        /// <summary>
+        /// 0 until a page sets it: each catalogue's own pageRows, else 20.
+        /// </summary>
+        public int pageRows { get; set; }
 
         public int getSidByName(string name, ref object stype)
         {
@@ -44,7 +47,7 @@ namespace stubs
             string source = "" + row.Fields["sourceX"].Value;
             if (source == "[!parameters]") rows = Db.Query(dbs.Translate(parameters));
             else if (source.Length > 0) rows = Source(source, values, null, null);
-            return Fill(Draw(Template(row, viewType), rows, pageRows > 0 ? pageRows : Convert.ToInt32(row.Fields["pageRows"].Value ?? this.pageRows), values), values);
+            return Fill(Draw(Template(row, viewType), rows, Rows(row, pageRows), values), values);
         }
 
         /// <summary>
@@ -64,7 +67,7 @@ namespace stubs
             AdoRecordset row = Row(sid);
             Dictionary<string, string> values = Parameters(parameters);
             AdoRecordset rows = Source("" + row.Fields["sourceX"].Value, values, criteria == null ? null : dbs.Translate(criteria), null);
-            return Fill(Draw(Template(row, viewType), rows, pageRows > 0 ? pageRows : this.pageRows, values), values);
+            return Fill(Draw(Template(row, viewType), rows, Rows(row, pageRows), values), values);
         }
 
         AdoRecordset Row(int sid)
@@ -72,6 +75,12 @@ namespace stubs
             AdoRecordset row = Db.Query("select * from catalogueX where sid=@p0", sid);
             if (row.EOF) throw new Exception("invalid catalogue " + sid);
             return row;
+        }
+
+        static int Rows(AdoRecordset row, int pageRows)
+        {
+            int own = Convert.ToInt32(row.Fields["pageRows"].Value ?? 0);
+            return pageRows > 0 ? pageRows : own > 0 ? own : 20;
         }
 
         static string Template(AdoRecordset row, string viewType)

@@ -13,7 +13,7 @@ create table imXmessage (sid integer primary key, groupSid integer, senderX inte
 insert into settingX(name, valueMemo) values
  ('system.encode.key', ''),
  ('system.ui.expires', '0'),
- ('system.ui.default', '<!DOCTYPE html><html><head><meta charset="utf-8"><title>Portal</title></head><body><div id="portal">Welcome [!user]</div><a href="[!view]catalogue.aspx?sid=100&name=News">News</a> <a href="[!mvc]catalogue1?sid=100">News (mvc)</a> <a href="[!view]command.aspx?system.logout">Sign out</a></body></html>'),
+ ('system.ui.default', '<!DOCTYPE html><html><head><meta charset="utf-8"><title>Portal</title></head><body><div id="portal">Welcome [!user]</div><a href="[!view]catalogue.aspx?sid=100&name=News">News</a> <a href="[!view]../mvc/catalogue1?sid=100">News (mvc)</a> <a href="[!view]command.aspx?system.logout">Sign out</a></body></html>'),
  ('system.ip.trust', '127.0.0.*'),
  ('system.ui.sso', ''),
  ('system.workflowBatch.rightX', ',3,'),

@@ -49,7 +49,7 @@ namespace view.addon {
 					Bitmap image = qrEncoder.Encode(qrCode, Encoding.UTF8);
 					qrEncoder = null;
 					
-					image.Save((string)Application["system.files.path"] + file, ImageFormat.Jpeg);
+					using (System.IO.Stream stream = System.IO.File.Create((string)Application["system.files.path"] + file)) image.Save(stream, ImageFormat.Jpeg);
 					image.Dispose();
 					image = null;
 					
@@ -64,7 +64,7 @@ namespace view.addon {
 						throw new Exception("invalid file");
 					string file = (string)Application["system.files.path"] + Request.QueryString["file"];
 					
-					string text = qrDecoder.decode(new QRCodeBitmapImage(new Bitmap(file)), Encoding.UTF8);
+					string text; using (System.IO.Stream stream = System.IO.File.OpenRead(file)) text = qrDecoder.decode(new QRCodeBitmapImage(new Bitmap(stream)), Encoding.UTF8);
 					Response.Write(text);
 				
 					qrDecoder = null;

@@ -74,7 +74,7 @@ namespace view.mvc
             }
         }
 
-        private static string resolvePath(string sBase, string sName)
+        internal static string resolvePath(string sBase, string sName)
         {
             string sRoot = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(sBase + "_"));
             if(!sRoot.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString())) sRoot += System.IO.Path.DirectorySeparatorChar;

@@ -58,6 +58,7 @@ namespace view.view
                     Session["workflow"]=null;
                     Session["user"]=null;
                     Session["dbs"]=null;
+                    Session["im"]=null;
 
                     Response.Cookies["profile.password"].Path="/";
                     Response.Cookies["profile.password"].Value="";
