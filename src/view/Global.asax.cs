@@ -556,7 +556,7 @@ namespace view
             }
             else
             {
-                res.Write("<html><body><br><p align=center>&otimes; invalid session</p><script language=javaScript>setTimeout('windowClose();',3000);</script></body></html>");
+                res.Write("<html><head><script src='../common/view.js'></script></head><body><br><p align=center>&otimes; invalid session</p><script language=javaScript>setTimeout('windowClose();',3000);</script></body></html>");
                 return false;
             }
         }

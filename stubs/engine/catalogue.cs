@@ -4,7 +4,8 @@
 // as values), the part of the template between <!--row--> and <!--/row--> is drawn once for
 // each of its rows with the row's [!field] (or [!column index]) marks filled; a source of
 // [!parameters] runs the parameters themselves as the query (the form's field sources hand their
-// SQL that way). Marks with no value stay for the caller.
+// SQL that way). Marks with no value stay for the caller. A finder draws the row's viewFinder
+// where it has one.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -67,7 +68,8 @@ namespace stubs
             AdoRecordset row = Row(sid);
             Dictionary<string, string> values = Parameters(parameters);
             AdoRecordset rows = Source("" + row.Fields["sourceX"].Value, values, criteria == null ? null : dbs.Translate(criteria), null);
-            return Fill(Draw(Template(row, viewType), rows, Rows(row, pageRows), values), values);
+            string finder = "" + row.Fields["viewFinder"].Value;
+            return Fill(Draw(finder.Length > 0 ? finder : Template(row, viewType), rows, Rows(row, pageRows), values), values);
         }
 
         AdoRecordset Row(int sid)

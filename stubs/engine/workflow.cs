@@ -1,7 +1,8 @@
 // Stand-in for the engine's workflow: runs the steps of a workflowX row over a taskX record. The
 // steps are the row's stepsX, a JSON array of objects whose "page" names the step's screen and
 // whose other members (name, form, actions, codes, script, notice, timeout, code, rule, mode,
-// responsors, participants, requester, title, inform, error) are what that screen shows. Each session
+// responsors, participants, requester, title, inform, error) are what that screen shows; a batch
+// form's request is the start its rows are posted to (else the workflow's own). Each session
 // keeps its running contexts; a positive action saves the record and moves to the next step, a
 // cancel goes to the last step (the stop).
 using System;
@@ -157,7 +158,7 @@ namespace stubs
                     case "formToSelectOldProc": p1 = record; p2 = Filled("name") ?? ""; p3 = History(); break;
                     case "workflowStop": p1 = Value("error"); p2 = Value("inform"); p3 = Actions.Count > 0 ? Actions[Actions.Count - 1] : 0; break;
                     case "workflowStopForm": p1 = (object)form ?? Missing.Value; p2 = Value("actions"); break;
-                    case "workflowFormBatch": p1 = Value("notice"); p2 = (object)form ?? Missing.Value; p3 = Value("actions"); p5 = request; break;
+                    case "workflowFormBatch": p1 = Value("notice"); p2 = (object)form ?? Missing.Value; p3 = Value("actions"); p5 = Filled("request") ?? request; break;
                 }
                 return page;
             }

@@ -2,7 +2,7 @@
 create table settingX (sid integer primary key, name text unique, valueMemo text);
 create table userX (sid integer primary key, name text, nameLogin text unique, password text, roleX text, jobLevel integer, statusX integer);
 create table rightX (objectType text, objectSid integer, userX integer, rightX integer);
-create table catalogueX (sid integer primary key, psid integer default 0, name text, stype integer default 0, viewStandard text, viewPhone text, sourceX text, itemX text, pageRows integer);
+create table catalogueX (sid integer primary key, psid integer default 0, name text, stype integer default 0, viewStandard text, viewPhone text, viewFinder text, sourceX text, itemX text, pageRows integer);
 create table postX (sid integer primary key, psid integer default 0, modello text default 'postX', subject text, contentX text, long0 integer, createdTime text);
 create table workflowX (sid integer primary key, name text, flowX text, stepsX text);
 create table taskX (sid integer primary key, psid integer default 0, stype integer default 0, modello text default 'taskX', flowSid integer, procX integer, procXSource text, subject text, subSubject text, contentX text, priority integer default 0, statusX integer default 1, sender integer, senderSource text, responsor text, responsorSource text, participants text, participantsSource text, messageX text, flowX text, thumbnails text, author text, viewPortal text, createdTime text, updatedTime text, alertTime text);
@@ -46,11 +46,11 @@ insert into userX(sid, name, nameLogin, password, roleX, jobLevel, statusX) valu
 insert into rightX(objectType, objectSid, userX, rightX) values ('catalogueX', 0, 1, 9), ('workflowX', 0, 1, 9);
 
 insert into catalogueX(sid, psid, name, stype, viewStandard, sourceX, itemX, pageRows) values
- (1, 0, 'system.ui.head', 0, '<!DOCTYPE html><html><head><meta charset="utf-8"><title>[!name]</title></head><body><h1>[!name]</h1>', '', '', 0),
+ (1, 0, 'system.ui.head', 0, '<!DOCTYPE html><html><head><meta charset="utf-8"><title>[!name]</title><script src="../common/view.js"></script></head><body><h1>[!name]</h1>', '', '', 0),
  (2, 0, 'system.ui.foot', 0, '</body></html>', '', '', 0),
- (3, 0, 'system.form.head', 0, '<!DOCTYPE html><html><head><meta charset="utf-8"><title>[!name]</title></head><body class="form"><h2>[!name]</h2>', '', '', 0),
+ (3, 0, 'system.form.head', 0, '<!DOCTYPE html><html><head><meta charset="utf-8"><title>[!name]</title><script src="../common/view.js"></script><style>i.fa{display:inline-block;width:1em;height:1em;border:1px solid gray;cursor:pointer}</style></head><body class="form"><h2>[!name]</h2>', '', '', 0),
  (4, 0, 'system.form.foot', 0, '</body></html>', '', '', 0),
- (5, 0, 'system.ui.login', 0, '<form id="login" method="post" action="../view/command.aspx?system.login">Name <input name="nameLogin"> Password <input type="password" name="password"> <input type="submit" value="Sign in"></form>', '', '', 0),
+ (5, 0, 'system.ui.login', 0, '<form id="login" method="post" action="../view/command.aspx?system.login" onsubmit="var m=ajax(this.action, ''nameLogin=''+encodeURIComponent(this.nameLogin.value)+''&password=''+encodeURIComponent(this.password.value)); if (m.length==0) location.reload(); else document.getElementById(''loginMessage'').textContent=m; return false;">Name <input name="nameLogin"> Password <input type="password" name="password"> <input type="submit" value="Sign in"> <span id="loginMessage"></span></form>', '', '', 0),
  (6, 0, 'system.ui.error', 0, '<div class="error">error# [!error]</div>', '', '', 0),
  (7, 0, 'system.ui.inform', 0, '<div class="inform">[!inform]</div><input type="button" value="OK" onclick="windowClose()">', '', '', 0),
  (8, 0, 'system.ui.informWithScript', 0, '<div class="inform">[!inform]</div><script>if (window.opener) window.close();</script>', '', '', 0),
@@ -63,6 +63,7 @@ insert into catalogueX(sid, psid, name, stype, viewStandard, sourceX, itemX, pag
  (15, 0, 'form.fieldSource.list', 0, '<ul class="list"><!--row--><li value="[!0]">[!1]</li><!--/row--></ul>', '[!parameters]', '', 0),
  (16, 0, 'form.fieldSource.tree', 0, '<ul class="tree"><!--row--><li value="[!0]" psid="[!2]">[!1]</li><!--/row--></ul>', '[!parameters]', '', 0),
  (17, 0, 'system.ui.invalidSession', 0, '<div class="error">error# invalid session</div>', '', '', 0),
+ (22, 0, 'form.fieldSource.userX0', 0, '<ul class="users"><!--row--><li id="[!sid]">[!name]</li><!--/row--></ul>', 'select sid, name from userX where statusX>0 order by sid', '', 0),
  (18, 0, 'client.imX.form', 0, '<div id="imXform">Message to [!to]</div>', '', '', 0),
  (19, 0, 'form.opener.source', 0, '<div id="opener">[!subject]</div>', '', '', 0),
  (21, 0, 'client.imX', 0, '<div id="imX">Instant messages</div>', '', '', 0),
@@ -78,9 +79,9 @@ insert into catalogueX(sid, psid, name, stype, viewStandard, sourceX, itemX, pag
 -- The steps of each workflow: the screens it passes, in order; the last is its stop.
 insert into workflowX(sid, name, flowX, stepsX) values
  (1, 'Expense claim', '<flow><step id="apply"/><step id="check"/></flow>', '[{"page": "formTaskflow", "name": "Apply", "form": "<input id=\"subject\" value=\"[!subject]\"><input id=\"priority\" value=\"[!priority]\">", "actions": "okCancel", "codes": "5,150", "script": "var claim=\"[!subject]\";"}, {"page": "formTaskflowCondition", "name": "Check", "form": "<input id=\"priority\"><input id=\"subject\">", "code": "user.level >= 5 && manager<br>/*//*/<br>if([!priority]>3) return 0"}, {"page": "formToSelectResponsor", "name": "Approver", "mode": 0, "responsors": "manager", "participants": "staff", "requester": "Administrator"}, {"page": "formNotify", "name": "Notify", "notice": "Sending the claim [!subject]", "timeout": 500}, {"page": "workflowStop", "name": "Done", "inform": "claim submitted"}]'),
- (2, 'Leave request', '', '[{"page": "workflowForm", "name": "Request", "notice": "Ask for leave", "form": "<input id=\"subject\" value=\"[!subject]\">", "actions": "okCancel", "actionNames": "Send,Withdraw", "script": "<script>var leave=\"[!subject]\";</script>"}, {"page": "workflowForm1", "name": "Review", "form": "<div id=\"review\">Review [!subject]</div>"}, {"page": "formToSelectOldProc", "name": "Send back"}, {"page": "workflowStopForm", "name": "Summary", "form": "<div id=\"summary\">Leave [!subject]</div>", "actions": "ok"}]'),
+ (2, 'Leave request', '', '[{"page": "workflowForm", "name": "Request", "notice": "Ask for leave", "form": "<input id=\"subject\" value=\"[!subject]\">", "actions": "okCancel", "actionNames": "Send,Withdraw", "script": "<script>var leave=\"[!subject]\";</script>"}, {"page": "workflowForm1", "name": "Review", "form": "<script src=\"../common/view.js\"></script><div id=\"review\">Review [!subject]</div><script>workflowActionsShow(\"ok\")</script>"}, {"page": "formToSelectOldProc", "name": "Send back"}, {"page": "workflowStopForm", "name": "Summary", "form": "<div id=\"summary\">Leave [!subject]</div>", "actions": "ok"}]'),
  (3, 'Notice', '', '[{"page": "workflowForm", "name": "Notice", "form": "<input id=\"subject\">", "actions": "ok"}, {"page": "workflowStop", "name": "Done", "inform": "notice filed"}]'),
- (4, 'Bulk form', '', '[{"page": "workflowFormBatch", "name": "Bulk", "notice": "Fill in every row", "form": "<input id=\"subject\">", "actions": "ok"}]'),
+ (4, 'Bulk form', '', '[{"page": "workflowFormBatch", "name": "Bulk", "notice": "Fill in every row", "form": "<input id=\"subject\">", "actions": "ok", "request": "sid=3"}]'),
  (5, 'Countersign', '', '[{"page": "formTaskflowCondition", "name": "Countersign", "form": "<input id=\"subject\">", "code": "151 && return 1"}, {"page": "workflowStop", "name": "Done", "inform": "system.catalogue.refresh"}]'),
  (6, 'Withdrawn', '', '[{"page": "workflowForm", "name": "Draft", "form": "<input id=\"subject\">", "actions": "okCancel"}, {"page": "workflowStop", "name": "Closed"}]'),
  (7, 'Retired', '', '[{"page": "workflowStop", "name": "Retired", "error": "this workflow is retired"}]');
@@ -90,3 +91,6 @@ insert into postX(sid, psid, subject, contentX, long0, createdTime) values
  (2, 0, 'New expense policy', 'Expenses are filed through the workflow.', 100, '2026-12-02 10:30:00');
 insert into postX(sid, psid, modello, subject, contentX, long0, createdTime) values
  (3, 0, 'postX.bulletin', 'Holiday schedule', 'The office closes on the 24th.', 950001, '2026-12-03 08:00:00');
+
+-- A catalogue's finder: its search fields above the rows that match.
+update catalogueX set viewFinder='<div class="finder"><input id="words" fullWidth="300px"> <span id="to">to</span> <input id="words2"> <label><input type="radio" name="field" value="subject">Subject</label> <label><input type="radio" name="field" value="createdTime" dbf.type="date">Date</label></div><table class="news"><!--row--><tr><td>[!sid]</td><td>[!subject]</td><td>[!createdTime]</td></tr><!--/row--></table>' where sid=100;
