@@ -204,17 +204,14 @@ namespace stubs
                 else if (Text("page") == "formToSelectOldProc") next = Convert.ToInt32(record.Fields["procX"].Value);
                 else if (viewState is string) Take((string)viewState);
                 record.Fields["updatedTime"].Value = owner.owner.App.Utility.now();
-                if (action == 150 || action == 151)
+                if (action == 151)
                 {
                     owner.owner.App.Dbs.updateRecordset(record);
-                    if (action == 151)
-                    {
-                        Sign();
-                        Enter(Steps.Count - 1);
-                    }
+                    Sign();
+                    Enter(Steps.Count - 1);
                     return;
                 }
-                Enter(Math.Min(next, Steps.Count - 1));
+                if (action != 150) Enter(Math.Min(next, Steps.Count - 1));
                 owner.owner.App.Dbs.updateRecordset(record);
             }
 
