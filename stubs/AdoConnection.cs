@@ -21,7 +21,7 @@ namespace stubs
 
         public void Open(string ConnectionString = "", string UserID = "", string Password = "", int Options = -1)
         {
-            string file = Regex.Match(ConnectionString.Length > 0 ? ConnectionString : this.ConnectionString, @"Data Source=([^;]+)").Groups[1].Value;
+            string file = Regex.Match(ConnectionString.Length > 0 ? ConnectionString : this.ConnectionString, @"Data Source=(""[^""]*""|[^;]+)").Groups[1].Value.Trim('"');
             using (FileStream stream = File.OpenRead(file))
             using (IExcelDataReader reader = ExcelReaderFactory.CreateReader(stream))
                 do

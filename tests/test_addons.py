@@ -91,10 +91,13 @@ def test_sap_connector_keeps_and_draws_table_rows(admin):
     assert admin.get(url).text == "<table border=0 cellSpacing=0></table>"
     body = '{"HEADER":{"CUSTOMER":"7"},"ITEMS":[{"CUSTOMER":"7","MATERIAL":"TEA","QTY":"2"},{"CUSTOMER":"8","MATERIAL":"MILK","QTY":"1"}]}'
     json = {"Content-Type": "application/json"}
-    assert admin.post(url, data=body, headers=json).text == '[ { CUSTOMER : "7", MATERIAL : "TEA", QTY : "2" }, { CUSTOMER : "8", MATERIAL : "MILK", QTY : "1" } ]'
+    assert admin.post(url, data=body, headers=json).text == '[ { "CUSTOMER" : "7", "MATERIAL" : "TEA", "QTY" : "2" }, { "CUSTOMER" : "8", "MATERIAL" : "MILK", "QTY" : "1" } ]'
     assert admin.get(url + "&CUSTOMER=7&templateResult=html").text.endswith("<td>7</td><td>TEA</td><td>2</td></tr></table>")
     assert admin.get(url + "&templateResult=array:1,2").text == '[ [ "TEA", "2" ], [ "MILK", "1" ] ]'
-    assert admin.get(url + "&templateResult=json:1").text == '[ { MATERIAL : "TEA" }, { MATERIAL : "MILK" } ]'
+    assert admin.get(url + "&templateResult=json:1").text == '[ { "MATERIAL" : "TEA" }, { "MATERIAL" : "MILK" } ]'
+    assert admin.post(url, data='{"ITEMS":[{"CUSTOMER":"9","MATERIAL":"SALT & PEPPER","QTY":"1\\\\2"}]}', headers=json).json()[-1] == {"CUSTOMER": "9", "MATERIAL": "SALT & PEPPER", "QTY": "1\\2"}
+    assert admin.get(url + "&CUSTOMER=9").text.endswith("<td>9</td><td>SALT &amp; PEPPER</td><td>1\\2</td></tr></table>")
+    assert admin.get("addon/sapConnector.ashx?function=Z_OTHER&table=ITEMS").text == "error# [SAP Connector] no right for system.sapConnector on Z_OTHER"
     assert admin.get("addon/sapConnector.ashx?function=Z_ORDERS").text == "error# [SAP Connector] invalid request"
     assert admin.post(url, data="not json", headers=json).text.startswith("error# [SAP Connector] ")
     assert admin.post(url, data=body).text == "error# [SAP Connector] invalid type of application/json posted"

@@ -1,5 +1,5 @@
 # File to text: PDF, Word, Excel and images, from files made here.
-import io, os, zipfile
+import io, json, os, zipfile
 from PIL import Image, ImageDraw, ImageFont
 from test_files import FILES
 
@@ -72,11 +72,12 @@ def test_docx_text(admin):
 
 
 def test_xlsx_sheet_as_array(admin):
-    rows = [("Name", "Amount", "Note"), ("Tea", "3", 'say "hi"'), ("", "", ""), ("Milk", "2", ""), ("Bread", "1", "x")]
-    name = put("sheet.xlsx", xlsx(rows))
+    rows = [("Name", "Amount", "Note"), ("Tea", "3", 'say "hi"'), ("", "", ""), ("Milk", "2", "a\\b\nc"), ("Bread", "1", "x")]
+    name = put("sheet;1.xlsx", xlsx(rows))
     for page in PAGES:
-        assert admin.get(f"addon/{page}?file={name}&template=array").text == '[["Tea","3","say \\"hi\\""],["Milk","2",""],["Bread","1","x"]]'
-        assert admin.get(f"addon/{page}?file={name}&template=array&rowStart=3&rowEnd=4&colMax=2").text == '[,["Milk","2"]]'
+        assert admin.get(f"addon/{page}?file={name}&template=array").text == '[["Tea","3","say \\"hi\\""],["Milk","2","a\\\\b\\nc"],["Bread","1","x"]]'
+        assert json.loads(admin.get(f"addon/{page}?file={name}&template=array&rowStart=1").text)[1] == ["Milk", "2", "a\\b\nc"]
+        assert admin.get(f"addon/{page}?file={name}&template=array&rowStart=3&rowEnd=4&colMax=2").text == '[["Milk","2"]]'
 
 
 def test_image_read_by_ocr(admin):

@@ -62,6 +62,8 @@ def test_word_editor_saves_and_loads(admin):
         assert admin.get(url + "?load=1").content.startswith(b"{\\rtf1")
         assert "error# invalid file" in admin.get(url + "?load=1&file=../../colloa.sql").text
         assert "<title>dbf.doc - wordEditor</title>" in admin.get(url + "?field=dbf.doc").text
+        page = admin.get(url, params={"field": "o'k", "name": "Q&A"}).text
+        assert "<title>Q&amp;A - wordEditor</title>" in page and "getElementById('o\\u0027k')" in page
 
 
 def test_word_editor_needs_a_session(client):

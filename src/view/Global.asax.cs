@@ -49,6 +49,7 @@ namespace view
                 Application["system.workflowBatch.rightX"] = utility["system.workflowBatch.rightX"];
                 Application["system.cataloguePortal.rightX"] = utility["system.cataloguePortal.rightX"];
                 Application["system.webService.rightX"] = utility["system.webService.rightX"];
+                Application["system.sapConnector.rightX"] = utility["system.sapConnector.rightX"];
                 Application["system.files.extensionPrevented"] = utility["system.files.extensionPrevented"];
                 string sFilesPath = utility["system.files.path"];
                 if (sFilesPath.Length > 0)

@@ -36,7 +36,8 @@ insert into settingX(name, valueMemo) values
  ('weChat.service.secret', ''),
  ('weChat.service.domain', ''),
  ('weChat.service.api', ''),
- ('weChat.service.fileApi', '');
+ ('weChat.service.fileApi', ''),
+ ('system.sapConnector.rightX', ',Z_ORDERS,');
 
 insert into userX(sid, name, nameLogin, password, roleX, jobLevel, statusX) values
  (1, 'Administrator', 'admin', 'admin123', 'admin,manager', 9, 1),

@@ -6,6 +6,7 @@ namespace view.addon {
 	using colloaLib;
 	using cosvrLib;
 	using comsLib;
+	using Newtonsoft.Json;
 
 	public class restful : IHttpHandler {
 		public void ProcessRequest(HttpContext context)  {
@@ -38,7 +39,7 @@ namespace view.addon {
 							throw new Exception("not allowed of empty data");
 						byte[] aPostData = new byte[iPostDataLength];
 						context.Request.InputStream.Read(aPostData, 0, iPostDataLength);
-						paramters += ", " + context.Server.UrlDecode(Encoding.Default.GetString(aPostData));
+						paramters += ", JSON.parse(" + JsonConvert.ToString(context.Server.UrlDecode(Encoding.Default.GetString(aPostData))) + ")";
 						break;
 					case "PUT" : //更新
 						if (paramters == "\"\"")
@@ -52,7 +53,7 @@ namespace view.addon {
 							throw new Exception("not allowed of empty data");
 						byte[] aPutData = new byte[iPutDataLength];
 						context.Request.InputStream.Read(aPutData, 0, iPutDataLength);
-						paramters += ", " + context.Server.UrlDecode(Encoding.Default.GetString(aPutData));
+						paramters += ", JSON.parse(" + JsonConvert.ToString(context.Server.UrlDecode(Encoding.Default.GetString(aPutData))) + ")";
 						break;
 					case "DELETE" : //删除
 						if (paramters == "\"\"")

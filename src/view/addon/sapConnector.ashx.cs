@@ -91,6 +91,12 @@ namespace view.addon
                 rfcDest = null;
                 return;
             }
+            if (((string)context.Application["system.sapConnector.rightX"]).IndexOf("," + qs[0] + ",") < 0)
+            {
+                rsp.Write("error# [SAP Connector] no right for system.sapConnector on " + qs[0]);
+                rfcDest = null;
+                return;
+            }
 
             if (context.Request.HttpMethod == "GET")
             {
@@ -206,7 +212,6 @@ namespace view.addon
                     funcCommit.Invoke(rfcDest);
 
                     IRfcTable tbl0 = function[qs[1]].GetTable();
-                    RfcSessionManager.EndContext(rfcDest);
                     string sTemplateResult = qs["templateResult"];
                     rsp.Write(getResultOfTable(sTemplateResult != null ? sTemplateResult : "json", tbl0));
                     tbl0 = null;
@@ -216,6 +221,10 @@ namespace view.addon
                 catch (Exception exzz)
                 {
                     rsp.Write("error# [SAP Connector] " + exzz.Message);
+                }
+                finally
+                {
+                    RfcSessionManager.EndContext(rfcDest);
                 }
             }
             rfcDest = null;
@@ -276,7 +285,7 @@ namespace view.addon
                         sHtml += "<tr onmouseover=\"this.className='fieldEditable';\" onmouseout=\"this.className='';\">";
                         for (int i = 0; i < sRefs.Length; ++i)
                         {
-                            sHtml += "<td>" + line.GetString(rfcTable.GetElementMetadata(Convert.ToInt32(sRefs[i])).Name) + "</td>";
+                            sHtml += "<td>" + HttpUtility.HtmlEncode(line.GetString(rfcTable.GetElementMetadata(Convert.ToInt32(sRefs[i])).Name)) + "</td>";
                         }
                         sHtml += "</tr>";
                     }
@@ -290,9 +299,9 @@ namespace view.addon
                     { 
                         sArray += " [";
                         for(int i = 0; i < sRefs.Length - 1; ++i) {
-                            sArray += " \"" + line.GetString(rfcTable.GetElementMetadata(Convert.ToInt32(sRefs[i])).Name).Replace("\"", "\\\"") + "\", ";
+                            sArray += " \"" + line.GetString(rfcTable.GetElementMetadata(Convert.ToInt32(sRefs[i])).Name).Replace("\\", "\\\\").Replace("\"", "\\\"") + "\", ";
                         }
-                        sArray += "\"" + line.GetString(rfcTable.GetElementMetadata(Convert.ToInt32(sRefs[sRefs.Length - 1])).Name).Replace("\"", "\\\"") + "\" ],";
+                        sArray += "\"" + line.GetString(rfcTable.GetElementMetadata(Convert.ToInt32(sRefs[sRefs.Length - 1])).Name).Replace("\\", "\\\\").Replace("\"", "\\\"") + "\" ],";
                     }
                     if (sArray.Length > 1)
                     {
@@ -308,9 +317,9 @@ namespace view.addon
                         sJson += " { ";
                         for (int i = 0; i < sRefs.Length - 1; ++i)
                         {
-                            sJson = sJson + rfcTable.GetElementMetadata(Convert.ToInt32(sRefs[i])).Name + " : \"" + line.GetString(rfcTable.GetElementMetadata(Convert.ToInt32(sRefs[i])).Name).Replace("\"", "\\\"") + "\", ";
+                            sJson = sJson + "\"" + rfcTable.GetElementMetadata(Convert.ToInt32(sRefs[i])).Name + "\" : \"" + line.GetString(rfcTable.GetElementMetadata(Convert.ToInt32(sRefs[i])).Name).Replace("\\", "\\\\").Replace("\"", "\\\"") + "\", ";
                         }
-                        sJson = sJson + rfcTable.GetElementMetadata(Convert.ToInt32(sRefs[sRefs.Length - 1])).Name + " : \"" + line.GetString(rfcTable.GetElementMetadata(Convert.ToInt32(sRefs[sRefs.Length - 1])).Name).Replace("\"", "\\\"") + "\" },";
+                        sJson = sJson + "\"" + rfcTable.GetElementMetadata(Convert.ToInt32(sRefs[sRefs.Length - 1])).Name + "\" : \"" + line.GetString(rfcTable.GetElementMetadata(Convert.ToInt32(sRefs[sRefs.Length - 1])).Name).Replace("\\", "\\\\").Replace("\"", "\\\"") + "\" },";
                     }
                     if (sJson.Length > 1)
                     {
@@ -333,7 +342,7 @@ namespace view.addon
                         sHtml += "<tr onmouseover=\"this.className='fieldEditable';\" onmouseout=\"this.className='';\">";
                         for (int i = 0; i < rfcTable.ElementCount; ++i)
                         {
-                            sHtml += "<td>" + line.GetString(rfcTable.GetElementMetadata(i).Name) + "</td>";
+                            sHtml += "<td>" + HttpUtility.HtmlEncode(line.GetString(rfcTable.GetElementMetadata(i).Name)) + "</td>";
                         }
                         sHtml += "</tr>";
                     }
@@ -348,9 +357,9 @@ namespace view.addon
                         sArray += " [";
                         for (int i = 0; i < rfcTable.ElementCount - 1; ++i)
                         {
-                            sArray += " \"" + line.GetString(rfcTable.GetElementMetadata(i).Name).Replace("\"", "\\\"") + "\", ";
+                            sArray += " \"" + line.GetString(rfcTable.GetElementMetadata(i).Name).Replace("\\", "\\\\").Replace("\"", "\\\"") + "\", ";
                         }
-                        sArray += "\"" + line.GetString(rfcTable.GetElementMetadata(rfcTable.ElementCount - 1).Name).Replace("\"", "\\\"") + "\" ],";
+                        sArray += "\"" + line.GetString(rfcTable.GetElementMetadata(rfcTable.ElementCount - 1).Name).Replace("\\", "\\\\").Replace("\"", "\\\"") + "\" ],";
                     }
                     if (sArray.Length > 1)
                     {
@@ -367,9 +376,9 @@ namespace view.addon
                         sJson += " { ";
                         for (int i = 0; i < rfcTable.ElementCount - 1; ++i)
                         {
-                            sJson = sJson + rfcTable.GetElementMetadata(i).Name + " : \"" + line.GetString(rfcTable.GetElementMetadata(i).Name).Replace("\"", "\\\"") + "\", ";
+                            sJson = sJson + "\"" + rfcTable.GetElementMetadata(i).Name + "\" : \"" + line.GetString(rfcTable.GetElementMetadata(i).Name).Replace("\\", "\\\\").Replace("\"", "\\\"") + "\", ";
                         }
-                        sJson = sJson + rfcTable.GetElementMetadata(rfcTable.ElementCount - 1).Name + " : \"" + line.GetString((rfcTable.GetElementMetadata(rfcTable.ElementCount - 1).Name)).Replace("\"", "\\\"") + "\" },";
+                        sJson = sJson + "\"" + rfcTable.GetElementMetadata(rfcTable.ElementCount - 1).Name + "\" : \"" + line.GetString((rfcTable.GetElementMetadata(rfcTable.ElementCount - 1).Name)).Replace("\\", "\\\\").Replace("\"", "\\\"") + "\" },";
                     }
                     if (sJson.Length > 1)
                     {

@@ -157,7 +157,7 @@ namespace view.addon
                                 jsonObj = postData.Substring(from + 1, to - from - 1).Replace("\\\"", "\"");
                             }
 
-                            context.Response.Write(colloasrv.eval(package, package.Replace(".", "_").Replace("/", "_").Replace("-", "_") + "." + method + "(" + jsonObj + ")"));
+                            context.Response.Write(colloasrv.eval(package, package.Replace(".", "_").Replace("/", "_").Replace("-", "_") + "." + method + "(JSON.parse(" + Newtonsoft.Json.JsonConvert.ToString(jsonObj) + "))"));
                         }
                         else
                         {

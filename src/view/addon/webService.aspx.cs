@@ -10,7 +10,7 @@ namespace view.addon
             string host = urlRequest.Replace("https://", "").Replace("http://", "");
             int nPos = host.IndexOf("/");
             host = nPos <= 0 ? host : host.Substring(0, nPos);
-            if(((string)Application["system.webService.rightX"]).IndexOf("," + host + ",") < 0) { Response.Write("error# no right for system.webService on " + host); return; }
+            if(((string)Application["system.webService.rightX"]).IndexOf("," + host + ",") < 0) { Response.Write("error# no right for system.webService on " + Server.HtmlEncode(host)); return; }
 
             string contentType;
             if (Request.QueryString["contentType"] != null) contentType = Request.QueryString["contentType"];
@@ -38,7 +38,7 @@ namespace view.addon
                 Response.Write(System.Text.Encoding.UTF8.GetString(result));
                 client = null;
             }
-            catch (System.Exception error) { Response.Write("error# " + urlRequest + " : " + error.Message); }
+            catch (System.Exception error) { Response.Write("error# " + Server.HtmlEncode(urlRequest + " : " + error.Message)); }
         }
     }
 }

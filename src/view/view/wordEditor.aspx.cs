@@ -47,8 +47,8 @@ namespace view.view
                         if (Request.QueryString["name"] != null)
                             sName = Request.QueryString["name"] + ".doc";
                         
-                        sJs += "opener.document.getElementById('" + Request.QueryString["field"] + "').innerHTML=\"" + "<a href='../view/file.aspx?attachment=1&name=" + HttpUtility.UrlEncode(sName) + "&contentType="
-                            + HttpUtility.UrlEncode(myfile.ContentType) + "&file=" + HttpUtility.UrlEncode(sFile) + "' target=_blank><img src='../images/fileExt/doc.gif' border=0> " + sName + "</a> (" + (myfile.ContentLength / 1024 + 1) + "k) \";";
+                        sJs += "opener.document.getElementById('" + HttpUtility.JavaScriptStringEncode(Request.QueryString["field"]) + "').innerHTML=\"" + "<a href='../view/file.aspx?attachment=1&name=" + HttpUtility.UrlEncode(sName) + "&contentType="
+                            + HttpUtility.UrlEncode(myfile.ContentType) + "&file=" + HttpUtility.UrlEncode(sFile) + "' target=_blank><img src='../images/fileExt/doc.gif' border=0> " + HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(sName)) + "</a> (" + (myfile.ContentLength / 1024 + 1) + "k) \";";
                     }
                     
                     Response.Write(sJs);
@@ -75,9 +75,9 @@ namespace view.view
                 	string sInit = "var sFile;";
 					
 					if(Request.QueryString["file"] == null && Request.QueryString["field"] != null)	//edit
-					        	sInit += "var sFieldValue=opener.document.getElementById('"+Request.QueryString["field"] +"').innerHTML;var nPos=sFieldValue.indexOf('file=');if(nPos>0){var nPos2=sFieldValue.indexOf('\\'',nPos);if(nPos2<0) nPos2=sFieldValue.indexOf('\"',nPos);if(nPos2>0) sFile=sFieldValue.substring(nPos+5, nPos2);}";
+					        	sInit += "var sFieldValue=opener.document.getElementById('"+HttpUtility.JavaScriptStringEncode(Request.QueryString["field"]) +"').innerHTML;var nPos=sFieldValue.indexOf('file=');if(nPos>0){var nPos2=sFieldValue.indexOf('\\'',nPos);if(nPos2<0) nPos2=sFieldValue.indexOf('\"',nPos);if(nPos2>0) sFile=sFieldValue.substring(nPos+5, nPos2);}";
 					
-                    Response.Write("<html><head><title>"+(Request.QueryString["name"]!=null ? Request.QueryString["name"] : Request.QueryString["field"])+" - wordEditor</title><script language=javaScript>document.write(\"<script type='text/javascript' src='../common/view\"+opener._sLang+\".js'><\\/script>\");</script></head><body leftMargin=0 topMargin=0 scroll=no oncontextmenu='return false;'><table border=0 cellPadding=0 cellSpacing=0 style='width:100%;height:100%;table-layout:fixed;'><col><col width=100px><tr valign=top><td><object classid='clsid:00460182-9E5E-11D5-B7C8-B8269041DD57' codebase='../bin/dsoframer.ocx' width='100%' height='100%' id='webOffice1' style='top: 0px; left: 0px'><param name='BorderStyle' value='0' /><param name='Titlebar' value='0' /><param name='Toolbars' value='1' /><param name='Menubar' value='0' /></object><script language=javascript for=webOffice1 event=NotifyCtrlReady>webOffice1.Open(location.href+'&load=1'"
+                    Response.Write("<html><head><title>"+HttpUtility.HtmlEncode(Request.QueryString["name"]!=null ? Request.QueryString["name"] : Request.QueryString["field"])+" - wordEditor</title><script language=javaScript>document.write(\"<script type='text/javascript' src='../common/view\"+opener._sLang+\".js'><\\/script>\");</script></head><body leftMargin=0 topMargin=0 scroll=no oncontextmenu='return false;'><table border=0 cellPadding=0 cellSpacing=0 style='width:100%;height:100%;table-layout:fixed;'><col><col width=100px><tr valign=top><td><object classid='clsid:00460182-9E5E-11D5-B7C8-B8269041DD57' codebase='../bin/dsoframer.ocx' width='100%' height='100%' id='webOffice1' style='top: 0px; left: 0px'><param name='BorderStyle' value='0' /><param name='Titlebar' value='0' /><param name='Toolbars' value='1' /><param name='Menubar' value='0' /></object><script language=javascript for=webOffice1 event=NotifyCtrlReady>webOffice1.Open(location.href+'&load=1'"
                         + "+(sFile?'&file='+sFile:''),false,'Word.Document');webOffice1.SetTrackRevisions(0)"
                         + ";</script>"
                         + "</td><td>"
