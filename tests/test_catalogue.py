@@ -39,8 +39,10 @@ def test_item_needs_the_right(client):
 
 
 def test_finders_return_only_matching_rows(admin):
-    page = admin.get("view/finder.aspx?catalogue=100&field=subject&words=policy").text
-    assert "New expense policy" in page and "Office closed" not in page
+    page = admin.get("view/finder.aspx?catalogue=100&field=subject&words=policy&name=R%26D").text
+    assert "New expense policy" in page and "Office closed" not in page and "<title>R&amp;D</title>" in page and 'eWords.value="policy";' in page
+    page = admin.get("view/finder.aspx", params={"catalogue": 100, "field": "subject", "words": 'say "hi"'}).text
+    assert 'eWords.value="say \\"hi\\"";' in page and 'var _sCriteria="subject like \\u0027%say \\"hi\\"%\\u0027";' in page
     page = admin.get("view/finder.aspx?catalogue=100&field=createdTime&fieldType=date&words2=2026-12-01").text
     assert "Office closed" in page and "New expense policy" not in page
     page = admin.get("mvc/finderEx?catalogue=100&criteria=sid%3E0&orderBy=sid%20desc").text

@@ -34,6 +34,10 @@ def test_field_files_are_stored_and_reported(admin):
         assert [c[:3] + (c[4],) for c in calls] == [("text/plain", "a.txt", "txt", "3"), ("application/msword", "b.doc", "doc", "3")]
         assert [stored(c[3]) for c in calls] == [b"one", b"two"]
     assert admin.post("view/fieldFileX.ashx", files={"f": ("x.exe", b"x")}).text == "error# not allowed of .exe file"
+    assert admin.post("view/fieldFileX.ashx", files={"f": ("X.EXE", b"x")}).text == "error# not allowed of .EXE file"
+    assert admin.post("view/fieldFile.aspx?_ajax=1", files={"f": ("X.Bat", b"x")}).text == 'alert("not allowed of .Bat file");'
+    for url in ("view/fieldFileX.ashx?prefix=a/", "view/fieldFile.aspx?_ajax=1&prefix=a/"):
+        assert "invalid prefix" in admin.post(url, files={"f": ("a.txt", b"x")}).text
 
 
 def test_field_file_page_posts_back(admin):
@@ -47,6 +51,7 @@ def test_field_file_page_posts_back(admin):
 def test_field_file_without_session_needs_a_listed_referrer(client):
     answer = client.post("view/fieldFileX.ashx", files={"f": ("a.txt", b"x")}, headers={"Referer": "http://elsewhere.test/"}).text
     assert answer == "error# invalid session and no right on elsewhere.test"
+    assert client.post("view/fieldFileX.ashx", files={"f": ("a.txt", b"x")}).text == "error# invalid session and no right on "
 
 
 def test_word_editor_saves_and_loads(admin):

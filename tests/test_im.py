@@ -32,6 +32,10 @@ def test_message_history_pages(admin):
     page = admin.get(f"view/imHistory.aspx?sid={group}&name=Chat&page=2").text
     assert "<title>Chat</title>" in page and "m10;" in page and "m09;" not in page and "cataloguePages2(2,1)" in page
     assert "<p class=imXmessage><b>Administrator</b> " in admin.get(f"view/imHistory.aspx?sid={group}&name=Chat").text
+    guest = Client(admin.base).login("guest", "guest123")
+    assert guest.get(url + "&firstMessageSid=-1&countOnPage=0").text == "error# no right"
+    assert guest.post("view/imX.ashx?key=setGroup", data={"groupSid": "-" + group}).text == "error# no right"
+    assert query("select distinct statusX from imXgroup where sid=? or psid=?", group, group) == [(1,)]
 
 
 def test_history_needs_a_session(client):
@@ -55,8 +59,10 @@ def test_initialize_draws_the_client(admin):
 def test_notifications(site, admin):
     guest = Client(site).login("guest", "guest123")
     admin.get("view/command.aspx?cluster.sessions.notifyX&uidList=2,&message=hi&count=3")
-    assert admin.get("view/command.aspx?notify.count&uid=2").text == "3"
-    assert admin.get("view/command.aspx?notify.todo&uid=2").text == "3"
+    assert guest.get("view/command.aspx?notify.count&uid=2").text == "3"
+    assert guest.get("view/command.aspx?notify.todo&uid=2").text == "3"
+    assert admin.get("view/command.aspx?notify.count&uid=2").text == "error# no right"
+    assert admin.get("view/command.aspx?notify.reset&uid=2").text == "error# no right"
     assert guest.get("view/imX.ashx?key=getMessage&groupActive=0&groupExcluded=9,").text.startswith('-10000"0"3"::"::')
-    admin.get("view/command.aspx?notify.reset&uid=2")
-    assert admin.get("view/command.aspx?notify.count&uid=2").text == "0"
+    guest.get("view/command.aspx?notify.reset&uid=2")
+    assert guest.get("view/command.aspx?notify.count&uid=2").text == "0"

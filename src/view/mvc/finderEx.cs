@@ -24,7 +24,7 @@ namespace view.mvc
 			context.Response.Expires = (int)context.Application["system.ui.expires"];
 			context.Response.Buffer = true;
 
-			context.Response.Write(((string)context.Session["system.form.head"]).Replace("[!name]", context.Server.UrlDecode(context.Request.QueryString["name"])));
+			context.Response.Write(((string)context.Session["system.form.head"]).Replace("[!name]", context.Server.HtmlEncode(context.Server.UrlDecode(context.Request.QueryString["name"]))));
 			context.Response.Flush();
 			couserLib.Icolloa_user user = (couserLib.Icolloa_user)context.Session["user"];
 			int catalogueID = Convert.ToInt32(context.Request.QueryString["catalogue"]);
@@ -33,10 +33,13 @@ namespace view.mvc
 			{
 				string criteria = context.Request.QueryString["criteria"];
 				string orderBy = context.Request.QueryString["orderBy"];
+				string condition = @"[\w\.\[\]]+\s*(=|<>|<=|>=|<|>|\s+like\s+)\s*('([^']|'')*'|-?[\d\.]+|#[\d\-/: ]+#)";
+				bool criteriaValid = criteria == null || Regex.IsMatch(criteria, "^" + condition + @"(\s+(and|or)\s+" + condition + ")*$", RegexOptions.IgnoreCase);
 				if (criteria != null && orderBy != null && Regex.IsMatch(orderBy, @"^[\w\.\[\], ]+$"))
 					criteria = criteria + " order by " + orderBy;
 				try
 				{
+					if (!criteriaValid) throw new Exception("invalid criteria");
 					context.Response.Write(catalogue.getFinder(catalogueID, sessionID, criteria, context.Request.QueryString.ToString(), context.Request.QueryString["pageRows"] != null ? Convert.ToInt32(context.Request.QueryString["pageRows"]) : catalogue.pageRows));
 				}
 				catch (Exception e)

@@ -24,7 +24,7 @@ namespace view.mvc
                 }
 
                 try {
-                    context.Response.Write(((String)context.Session["system.form.head"]).Replace("[!name]",context.Server.UrlDecode(context.Request.QueryString["name"])));
+                    context.Response.Write(((String)context.Session["system.form.head"]).Replace("[!name]",context.Server.HtmlEncode(context.Server.UrlDecode(context.Request.QueryString["name"]))));
 
                     Object oMessage=System.Type.Missing,oTimeout=System.Type.Missing,oScript=System.Reflection.Missing.Value,oScriptSeq=System.Reflection.Missing.Value,oParameter=System.Reflection.Missing.Value;
                     workflow.onInput(webContextSid,ref oMessage,ref oTimeout,ref oScript,ref oScriptSeq,ref oParameter);

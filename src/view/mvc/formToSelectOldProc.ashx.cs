@@ -28,7 +28,7 @@ namespace view.mvc
                     workflow.onInput(webContextSid,ref oMessage,ref oTitle,ref oProcX,ref oScript,ref oParameter);
                     Recordset recordsetProc = (Recordset)oMessage;
 
-                    context.Response.Write(((String)context.Session["system.form.head"]).Replace("[!name]",context.Server.UrlDecode(context.Request.QueryString["name"])));
+                    context.Response.Write(((String)context.Session["system.form.head"]).Replace("[!name]",context.Server.HtmlEncode(context.Server.UrlDecode(context.Request.QueryString["name"]))));
                     context.Response.Write("<form onsubmit='return false;'>:::::: "+oTitle+" ::::::<fieldset id=_div.dbf.procX style='height:220px;overflow:auto'></fieldset><fieldset><legend><script language=javaScript>document.write(translate['inputComments']);</script></legend><textarea id=dbf.messageX class=fieldEditable style='height:120px'></textarea></fieldset></form>");
 
                     context.Response.Write("<form method='post'><input type=hidden id=viewState name=viewState></form><script language=javaScript>");

@@ -17,9 +17,9 @@ namespace view.mvc
             context.Response.Buffer = true;
             if(catalogue.viewType.IndexOf("viewPhone") >= 0)
             {
-                context.Response.Write(((string)context.Session["system.form.head"]).Replace("<meta name=\"viewport\" ", "<meta name='viewport-disable' ").Replace("<meta name='viewport' ", "<meta name='viewport-disable' ").Replace("[!name]", context.Server.UrlDecode(context.Request.QueryString["name"])));
+                context.Response.Write(((string)context.Session["system.form.head"]).Replace("<meta name=\"viewport\" ", "<meta name='viewport-disable' ").Replace("<meta name='viewport' ", "<meta name='viewport-disable' ").Replace("[!name]", context.Server.HtmlEncode(context.Server.UrlDecode(context.Request.QueryString["name"]))));
             }
-            else context.Response.Write(((string)context.Session["system.form.head"]).Replace("[!name]", context.Server.UrlDecode(context.Request.QueryString["name"])));
+            else context.Response.Write(((string)context.Session["system.form.head"]).Replace("[!name]", context.Server.HtmlEncode(context.Server.UrlDecode(context.Request.QueryString["name"]))));
             context.Response.Write(@"<link href='../pad/print.css' type='text/css' rel='stylesheet'>");
             try
             {

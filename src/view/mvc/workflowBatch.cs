@@ -84,7 +84,7 @@ namespace view.mvc
 				{
 					Global.colloaLogin(context.Application, context.Session, context.Request, null);
 
-					context.Response.Write(((string)context.Session["system.form.head"]).Replace("[!name]", context.Request.QueryString["name"]));
+					context.Response.Write(((string)context.Session["system.form.head"]).Replace("[!name]", context.Server.HtmlEncode(context.Request.QueryString["name"])));
 
 					if (formData.GetType() == typeof(string))
 					{
@@ -111,7 +111,7 @@ namespace view.mvc
 				{
 					Global.colloaLogin(context.Application, context.Session, context.Request, null);
 
-					context.Response.Write(((string)context.Session["system.form.head"]).Replace("[!name]", context.Request.QueryString["name"]));
+					context.Response.Write(((string)context.Session["system.form.head"]).Replace("[!name]", context.Server.HtmlEncode(context.Request.QueryString["name"])));
 					context.Response.Write("<div class=formTaskflowContainer><form class=formTaskflow onsubmit='return false;'>" + formData + "</form></div>");
 					context.Response.Write("<form method='post'><input type=hidden id=viewState name=viewState></form>");
 

@@ -19,7 +19,7 @@ namespace view.mvc {
                     Global.colloaLogin(context.Application, context.Session, null, context.Response);
                 } else {
                     try {
-                        context.Response.Write(((string)context.Session["system.form.head"]).Replace("[!name]", context.Server.UrlDecode(context.Request.QueryString["name"])));
+                        context.Response.Write(((string)context.Session["system.form.head"]).Replace("[!name]", context.Server.HtmlEncode(context.Server.UrlDecode(context.Request.QueryString["name"]))));
                         object statusMessage = Type.Missing;
                         object bodyContent = Type.Missing;
                         object bottomActions = Type.Missing;

@@ -22,7 +22,7 @@ namespace view.mvc {
                     Global.colloaLogin(context.Application, context.Session, null, context.Response);
                 } else {
 
-                    context.Response.Write(((string)context.Session["system.form.head"]).Replace("[!name]", context.Server.UrlDecode(context.Request.QueryString["name"])));
+                    context.Response.Write(((string)context.Session["system.form.head"]).Replace("[!name]", context.Server.HtmlEncode(context.Server.UrlDecode(context.Request.QueryString["name"]))));
 
                     try {
                         int context_id = Convert.ToInt32(context.Request.QueryString["context"]);

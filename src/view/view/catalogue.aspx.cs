@@ -14,7 +14,7 @@ namespace view.view
             if (nSid < 100100) Response.Expires = -1; else Response.Expires = (int)Application["system.ui.expires"];
             Response.Buffer = true;
 
-            Response.Write(((string)Session["system.ui.head"]).Replace("[!name]", Server.UrlDecode(Request.QueryString["name"])));
+            Response.Write(((string)Session["system.ui.head"]).Replace("[!name]", Server.HtmlEncode(Server.UrlDecode(Request.QueryString["name"]))));
             Icolloa_user loggedInUser = (Icolloa_user)Session["user"];
             if (loggedInUser.checkRightObject("catalogueX", nSid, 0) > 0)
             {

@@ -23,6 +23,11 @@ namespace view.view
             Response.Buffer = true;
 
             String sQueryString = Request.QueryString.ToString();
+            if((sQueryString.IndexOf("cluster.sessions.notifyX")>=0&&String.IsNullOrEmpty((String)Session["client.ipTrust"]))
+                ||(sQueryString.IndexOf("notify.")==0&&(Session["user"]==null||((Icolloa_user)Session["user"]).uid!=Convert.ToInt32(Request.QueryString["uid"])))) {
+                Response.Write("error# no right");
+                return;
+            }
             if(sQueryString.IndexOf("cluster.sessions.notifyX")>=0)
             {
                 Icolloa_sessions sessions = (Icolloa_sessions)Application["colloaSessions"];
@@ -73,7 +78,9 @@ namespace view.view
             else if(sQueryString.IndexOf("system.login")==0) {
                 try {
                     if(Session["validationCode"]!=null) {
-                        if(Request.Form["validationCode"]!=(String)Session["validationCode"]) {
+                        String sValidationCode = (String)Session["validationCode"];
+                        Session["validationCode"] = Guid.NewGuid().ToString();
+                        if(Request.Form["validationCode"]!=sValidationCode) {
                             throw new Exception("invalid validation code");
                         }
                     }

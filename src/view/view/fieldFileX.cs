@@ -15,9 +15,10 @@ namespace view.view
             colloaLib.Icolloa_session melrovelSession = (colloaLib.Icolloa_session)context.Session["colloa"];
             if (melrovelSession == null || melrovelSession.sid <= 0)
             {
-                if (((string)context.Application["system.webService.rightX"]).IndexOf("," + context.Request.UrlReferrer.Host + ",") < 0)
+                string host = context.Request.UrlReferrer != null ? context.Request.UrlReferrer.Host : "";
+                if (((string)context.Application["system.webService.rightX"]).IndexOf("," + host + ",") < 0)
                 {
-                    context.Response.Write("error# invalid session and no right on " + context.Request.UrlReferrer.Host);
+                    context.Response.Write("error# invalid session and no right on " + host);
                     return;
                 }
             }
@@ -43,6 +44,8 @@ namespace view.view
             System.Web.HttpFileCollection files = System.Web.HttpContext.Current.Request.Files;
             try
             {
+                if (prefix.IndexOfAny(new char[] { '/', '\\', ':' }) >= 0)
+                    throw new Exception("invalid prefix");
                 for (int i = 0; i < files.Count; i++)
                 {
                     System.Web.HttpPostedFile file = files[i];
@@ -50,13 +53,13 @@ namespace view.view
                     if (fileName != "")
                     {
                         String ext = Path.GetExtension(fileName);
-                        if (ext.Length > 0 && extensionPrevented.Length > 0 && extensionPrevented.IndexOf(ext + ",") >= 0)
+                        if (ext.Length > 0 && extensionPrevented.Length > 0 && extensionPrevented.IndexOf(ext.ToLower() + ",") >= 0)
                             throw new Exception("not allowed of " + ext + " file");
 
                         String toName = prefix + System.Guid.NewGuid() + ext;
                         file.SaveAs(path + subPath + toName);
 
-                        scriptOut += ("parent.onFieldFileUploaded(\"" + HttpUtility.JavaScriptStringEncode(context.Request.QueryString["field"]) + "\", \"" + HttpUtility.JavaScriptStringEncode(file.ContentType) + "\", \"" + HttpUtility.JavaScriptStringEncode(fileName) + "\", \"" + HttpUtility.JavaScriptStringEncode(ext.Length > 0 ? ext.Substring(1) : ext) + "\", \"" + (subPath + toName).Replace("\\", "\\\\") + "\", " + file.ContentLength + ");");
+                        scriptOut += ("parent.onFieldFileUploaded(\"" + HttpUtility.JavaScriptStringEncode(context.Request.QueryString["field"]) + "\", \"" + HttpUtility.JavaScriptStringEncode(file.ContentType) + "\", \"" + HttpUtility.JavaScriptStringEncode(fileName) + "\", \"" + HttpUtility.JavaScriptStringEncode(ext.Length > 0 ? ext.Substring(1) : ext) + "\", \"" + HttpUtility.JavaScriptStringEncode(subPath + toName) + "\", " + file.ContentLength + ");");
                     }
                     file = null;
                 }

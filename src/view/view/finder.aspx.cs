@@ -26,7 +26,7 @@ namespace view.view
 			
 			Response.Expires=(int)Application["system.ui.expires"];
 			Response.Buffer=true;
-			Response.Write(((string)Session["system.form.head"]).Replace("[!name]",Server.UrlDecode(Request.QueryString["name"])));
+			Response.Write(((string)Session["system.form.head"]).Replace("[!name]",Server.HtmlEncode(Server.UrlDecode(Request.QueryString["name"]))));
 			Response.Flush();
 
 			Icolloa_user m_user=(Icolloa_user)Session["user"];
@@ -42,14 +42,17 @@ namespace view.view
 				string sWords2=Request.QueryString["words2"];
 				if(sField!=null)
 				{
+					if(!System.Text.RegularExpressions.Regex.IsMatch(sField,@"^[@*]?[\w\.\[\]]+$")) throw new Exception("invalid field");
 					switch(Request.QueryString["fieldType"])
 					{
 						case "date":
 						case "datetime":
 						if(sWords!=null)
 						{
+							Convert.ToDateTime(sWords);
 							if(sWords2!=null)
 							{
+								Convert.ToDateTime(sWords2);
 								if(sWords2.IndexOf(":")<0) sCriteria=sField+">=#"+sWords+"# and "+sField+"<=#"+sWords2+" 23:59:59#";
 								else sCriteria=sField+">=#"+sWords+"# and "+sField+"<=#"+sWords2+"#";
 							}
@@ -57,6 +60,7 @@ namespace view.view
 						}
 						else if(sWords2!=null)
 						{
+							Convert.ToDateTime(sWords2);
 							if(sWords2.IndexOf(":")<0) sCriteria=sField+"<=#"+sWords2+" 23:59:59#";
 							else sCriteria=sField+"<=#"+sWords2+"#";
 						}
@@ -66,10 +70,10 @@ namespace view.view
                         case "amount":
 						if(sWords!=null)
 						{
-							if(sWords2!=null) sCriteria=sField+">="+sWords.Replace(",","")+" and "+sField+"<="+sWords2.Replace(",","");
-							else sCriteria=sField+">="+sWords.Replace(",","");
+							if(sWords2!=null) sCriteria=sField+">="+Convert.ToDecimal(sWords.Replace(",",""))+" and "+sField+"<="+Convert.ToDecimal(sWords2.Replace(",",""));
+							else sCriteria=sField+">="+Convert.ToDecimal(sWords.Replace(",",""));
 						}
-						else if(sWords2!=null) sCriteria=sField+"<="+sWords2.Replace(",","");
+						else if(sWords2!=null) sCriteria=sField+"<="+Convert.ToDecimal(sWords2.Replace(",",""));
 						break;
                             
                         default:
@@ -83,13 +87,13 @@ namespace view.view
 						break;
 					}
 				}
-				if(sCriteria!=null&&Request.QueryString["orderBy"]!=null) sCriteria+=" order by "+Request.QueryString["orderBy"];
+				if(sCriteria!=null&&Request.QueryString["orderBy"]!=null&&System.Text.RegularExpressions.Regex.IsMatch(Request.QueryString["orderBy"],@"^[\w\.\[\], ]+$")) sCriteria+=" order by "+Request.QueryString["orderBy"];
 				
 				try
 				{
 					Response.Write(m_catalogue.getFinder(n_oid_cata,vSid,sCriteria,Request.QueryString.ToString(),Request.QueryString["pageRows"]!=null?Convert.ToInt32(Request.QueryString["pageRows"]):m_catalogue.pageRows));
 
-					Response.Write("<script language=javaScript>var _sCriteria=\""+sCriteria+"\";");
+					Response.Write("<script language=javaScript>var _sCriteria=\""+System.Web.HttpUtility.JavaScriptStringEncode(sCriteria)+"\";");
 					Response.Write("\n");
 
 					Response.Write("function checkKey(){var vKey=event.keyCode; if(vKey==34||vKey==37||vKey==38||vKey==39||vKey==40||vKey==41||vKey==91||vKey==93) event.returnValue=false;}");
@@ -106,7 +110,7 @@ namespace view.view
 					+"eWords.attachEvent('onkeyup', checkEnter);}");
 					
 					Response.Write("var eWords2=document.getElementById('words2');");
-					Response.Write("if(eWords2) {eWords2.value=\""+sWords2+"\"; "
+					Response.Write("if(eWords2) {eWords2.value=\""+System.Web.HttpUtility.JavaScriptStringEncode(sWords2)+"\"; "
 					+"if(eWords2.addEventListener) {eWords2.addEventListener('keypress', checkKeyListener, false);"
 					+"eWords2.addEventListener('keyup', checkEnterListener, false);} "
 					+"else {eWords2.attachEvent('onkeypress', checkKey);"
@@ -116,10 +120,10 @@ namespace view.view
 					Response.Write("var sWordsWidth=eWords.style.width; var sWordsFullWidth=eWords.getAttribute('fullWidth');");
 					Response.Write("function showWords2(){ if(ecType.indexOf('date')==0&&eWords.onfocus==null) formOnLoad(); eWords.style.width=sWordsWidth; eWords2.style.display='inline'; if(document.getElementById('to')) document.getElementById('to').style.display='inline'; }");
 					Response.Write("function hideWords2(){ eWords.style.width=sWordsFullWidth?sWordsFullWidth:'550px'; eWords2.style.display='none'; if(document.getElementById('to')) document.getElementById('to').style.display='none'; }");
-					Response.Write("var ecType='', ec=document.getElementsByName('field');if(eWords2) { for(var i=0;i<ec.length;i++) { ec[i].onclick=function(){ if(ecType=this.getAttribute('dbf.type')) showWords2(); else hideWords2(); };"+(sField!=null?" if(ec[i].value==\""+sField+"\"){ ec[i].checked=true; if(ecType=ec[i].getAttribute('dbf.type')) showWords2(); else hideWords2(); }":"")+"}"+(sField==null?"ec[0].checked=true; if(ecType=ec[0].getAttribute('dbf.type')) showWords2(); else hideWords2();":"")+"}else { for(var i=0;i<ec.length;i++) { if(ec[i].value==\""+sField+"\"){ ec[i].checked=true; break; }}}");
+					Response.Write("var ecType='', ec=document.getElementsByName('field');if(eWords2) { for(var i=0;i<ec.length;i++) { ec[i].onclick=function(){ if(ecType=this.getAttribute('dbf.type')) showWords2(); else hideWords2(); };"+(sField!=null?" if(ec[i].value==\""+System.Web.HttpUtility.JavaScriptStringEncode(sField)+"\"){ ec[i].checked=true; if(ecType=ec[i].getAttribute('dbf.type')) showWords2(); else hideWords2(); }":"")+"}"+(sField==null?"ec[0].checked=true; if(ecType=ec[0].getAttribute('dbf.type')) showWords2(); else hideWords2();":"")+"}else { for(var i=0;i<ec.length;i++) { if(ec[i].value==\""+System.Web.HttpUtility.JavaScriptStringEncode(sField)+"\"){ ec[i].checked=true; break; }}}");
 					Response.Write("\n");
 
-					Response.Write("eWords.value=\""+sWords+"\"; if(ecType==null||ecType.indexOf('date')<0) eWords.focus();");
+					Response.Write("eWords.value=\""+System.Web.HttpUtility.JavaScriptStringEncode(sWords)+"\"; if(ecType==null||ecType.indexOf('date')<0) eWords.focus();");
 					Response.Write("\n");
 					Response.Write("function formOnFind(){"
 					+"var sWords = eWords.value.replace(/(^\\s*)|(\\s*$)/g,'');"

@@ -13,7 +13,7 @@ namespace view.view
                 Icolloa_workflow workflow = (Icolloa_workflow)Session["workflow"]; if (workflow == null) { Global.colloaLogin(Application, Session, null, Response); return; }
                 try
                 {
-                    Response.Write(((string)Session["system.form.head"]).Replace("[!name]", Server.UrlDecode(Request.QueryString["name"])));
+                    Response.Write(((string)Session["system.form.head"]).Replace("[!name]", Server.HtmlEncode(Server.UrlDecode(Request.QueryString["name"]))));
                     object errorPropmt = System.Type.Missing, redirect = System.Type.Missing, outputKeepResponseProcess = System.Reflection.Missing.Value, keepSubContext = System.Reflection.Missing.Value, outputReset = System.Reflection.Missing.Value;
                     workflow.onInput(nContext, ref errorPropmt, ref redirect, ref outputKeepResponseProcess, ref keepSubContext, ref outputReset);
                     Response.Write("<br><br><p align=center><img src='../images/loading.gif' style='vertical-align:middle'> " + errorPropmt + "</p>");

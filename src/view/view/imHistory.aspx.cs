@@ -21,12 +21,12 @@ namespace view.view
                 return;
             }
             
-            Response.Write(((string)Session["system.form.head"]).Replace("[!name]", Request.QueryString["name"]));
+            Response.Write(((string)Session["system.form.head"]).Replace("[!name]", Server.HtmlEncode(Request.QueryString["name"])));
             try
             {
                 int nPages = 1;
                 
-                Response.Write("<div class=tagCaption>" + Request.QueryString["name"] + "</div><hr size=1>");
+                Response.Write("<div class=tagCaption>" + Server.HtmlEncode(Request.QueryString["name"]) + "</div><hr size=1>");
                 
                 if (Request.QueryString["page"] == null)
                     Response.Write(im.getHistory(0, 0, Convert.ToInt32(Request.QueryString["sid"]), 0, ref nPages));

@@ -179,6 +179,11 @@ namespace view.view
             if (action == "getMessageHistory")
             {
                 codataLib.Icolloa_dbs dbs = (codataLib.Icolloa_dbs)context.Application["colloaDbs"];
+                if (Convert.ToInt32(dbs.executeScalar("select count(*) from imXgroup where psid=" + SqlIds(context.Request.QueryString["groupActive"]) + " and userX=" + ((couserLib.Icolloa_user)context.Session["user"]).uid, ref missing)) == 0)
+                {
+                    context.Response.Write("error# no right");
+                    return;
+                }
                 string firstMessageSid = SqlIds(context.Request.QueryString["firstMessageSid"]);
                 if (firstMessageSid == "-1")
                 {
@@ -227,7 +232,7 @@ namespace view.view
             {
                 context.Response.Expires = 10;
                 comvcLib.Icolloa_catalogue catalogue = (comvcLib.Icolloa_catalogue)context.Session["catalogue"];
-                context.Response.Write(((string)context.Session["system.ui.head"]).Replace("[!name]", context.Request.QueryString["name"]));
+                context.Response.Write(((string)context.Session["system.ui.head"]).Replace("[!name]", context.Server.HtmlEncode(context.Request.QueryString["name"])));
                 context.Response.Write(catalogue.getView(catalogue.getSidByName("client.imX", ref missing), ""));
                 context.Response.Write(context.Session["system.ui.foot"]);
                 catalogue = null;
@@ -236,6 +241,11 @@ namespace view.view
             {
                 codataLib.Icolloa_dbs dbs = (codataLib.Icolloa_dbs)context.Application["colloaDbs"];
                 str = SqlIds(context.Request.Form["groupSid"]);
+                if (str != "0" && Convert.ToInt32(dbs.executeScalar("select count(*) from imXgroup where psid=" + str.TrimStart('-') + " and userX=" + ((couserLib.Icolloa_user)context.Session["user"]).uid, ref missing)) == 0)
+                {
+                    context.Response.Write("error# no right");
+                    return;
+                }
                 if (str.Substring(0, 1) == "-")
                 {
                     str = str.Substring(1);

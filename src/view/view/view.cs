@@ -308,6 +308,8 @@ namespace view.view
             HttpFileCollection files = HttpContext.Current.Request.Files;
             try
             {
+                if (prefix.IndexOfAny(new char[] { '/', '\\', ':' }) >= 0)
+                    throw new System.Exception("invalid prefix");
                 int i;
                 for (i = 0; i < files.Count; i++)
                 {
@@ -316,7 +318,7 @@ namespace view.view
                     if (filename != "")
                     {
                         String ext = Path.GetExtension(filename);
-                        if (ext.Length > 0 && extensionPreventeds.Length > 0 && extensionPreventeds.IndexOf(ext + ",") >= 0)
+                        if (ext.Length > 0 && extensionPreventeds.Length > 0 && extensionPreventeds.IndexOf(ext.ToLower() + ",") >= 0)
                         {
                             throw new System.Exception("not allowed of " + ext + " file");
                         }

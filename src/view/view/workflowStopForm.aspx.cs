@@ -15,7 +15,7 @@ namespace view.view
                 object sErrPropmt = Type.Missing, sOutput = Type.Missing;
                 Icolloa_workflow workflow = (Icolloa_workflow)Session["workflow"]; if (workflow == null) { Global.colloaLogin(Application, Session, null, Response); return; }
 
-                Response.Write(((string)Session["system.form.head"]).Replace("[!name]", Server.UrlDecode(Request.QueryString["name"])));
+                Response.Write(((string)Session["system.form.head"]).Replace("[!name]", Server.HtmlEncode(Server.UrlDecode(Request.QueryString["name"]))));
 
                 try
                 {
