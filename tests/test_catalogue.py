@@ -45,6 +45,7 @@ def test_finders_return_only_matching_rows(admin):
     assert 'eWords.value="say \\"hi\\"";' in page and 'var _sCriteria="subject like \\u0027%say \\"hi\\"%\\u0027";' in page
     page = admin.get("view/finder.aspx?catalogue=100&field=createdTime&fieldType=date&words2=2026-12-01").text
     assert "Office closed" in page and "New expense policy" not in page
+    assert "Input string was not in a correct format." in admin.get("view/finder.aspx?catalogue=100&field=sid&fieldType=number&words=ten").text
     page = admin.get("mvc/finderEx?catalogue=100&criteria=sid%3E0&orderBy=sid%20desc").text
     assert page.index("New expense policy") < page.index("Office closed")
 

@@ -20,6 +20,8 @@ def test_portal_keeps_app_name_and_view_type_and_redirects(client):
     assert client.cookies["colloaV8.viewType"] == "viewPhone"
     answer = client.get("default.aspx?urlRequest=view%2Fdefault.aspx", allow_redirects=False)
     assert answer.status_code == 302 and answer.headers["Location"].endswith("view/default.aspx")
+    assert client.get("default.aspx?urlRequest=http%3A%2F%2Fexample.org%2F", allow_redirects=False).text == "error# invalid urlRequest"
+    assert "Welcome R&amp;D" in client.get("default.aspx?net.ssid=x&net.user=R%26D").text
 
 
 def test_sign_in_opens_the_session(client):

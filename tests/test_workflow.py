@@ -201,6 +201,11 @@ def test_task_flow_check_writes_one_message_a_person(admin):
     query("update taskX set statusX=0, updatedTime='2999-01-01 00:00:00' where sid=?", sid)
     admin.get("mvc/invoke")
     assert query("select statusX from messageX where modelloSid=?", sid) == [(-1,), (-1,)]
+    query("insert into messageX(modello, modelloSid, subSubject, ownerX, statusX, contentX) values ('taskX', ?, 'Apply', 1, 1, 'kept')", sid)
+    query("update taskX set statusX=1, responsor='2,12,', participants='', responsorSource='Guest,Twelve,', updatedTime='2999-02-01 00:00:00' where sid=?", sid)
+    admin.get("mvc/invoke")
+    assert query("select ownerX, receiverSource, sender from messageX where modelloSid=? and statusX=1", sid) == [(12, "Twelve", 1)]
+    assert query("select statusX, contentX from messageX where modelloSid=? and subSubject='Apply'", sid) == [(0, "kept")]
 
 
 def test_stop_screens_error_and_plain_close(admin):

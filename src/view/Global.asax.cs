@@ -134,7 +134,7 @@ namespace view
             string[] sTrusts = ((string)Application["system.ip.trust"]).Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; sRemoteAddr != null && i < sTrusts.Length; i++)
             {
-                string sIP = "^" + sTrusts[i].Replace(".", @"\.").Replace("*", @"\d{1,3}");
+                string sIP = "^" + sTrusts[i].Replace(".", @"\.").Replace("*", @"\d{1,3}") + "$";
                 if (Regex.IsMatch(sRemoteAddr, sIP, RegexOptions.IgnoreCase))
                 {
                     bTrust = true;
@@ -176,12 +176,12 @@ namespace view
                 if (ex.StackTrace.IndexOf(".cs:line ") > 0)
                 {
                     Response.Write("<!DOCTYPE html>\r\n<html><head><meta http-equiv='Content-Type' content='text/html; charset=utf-8' /><title>Error</title></head>\r\n" +
-                                    "<body>error# [ " + ex.Source + " ] " + ex.Message + "<br>" + ex.StackTrace + "</body></html>");
+                                    "<body>error# [ " + ex.Source + " ] " + HttpUtility.HtmlEncode(ex.Message) + "</body></html>");
                 }
                 else
                 {
                     Response.Write("<!DOCTYPE html>\r\n<html><head><meta http-equiv='Content-Type' content='text/html; charset=utf-8' /><title>Error</title></head>\r\n" +
-                                    "<body>error# [ " + ex.Source + " ] " + ex.Message + "</body></html>");
+                                    "<body>error# [ " + ex.Source + " ] " + HttpUtility.HtmlEncode(ex.Message) + "</body></html>");
                 }
                 Server.ClearError();
             }
@@ -334,7 +334,7 @@ namespace view
         {
             if (req != null)
             {
-                ((Icolloa_session)appNet["colloaSession"]).set_variable("ixtario.SSOUser", ssNet["SSOUser"]);
+                string sSSOUser = "ixtario.SSOUser=" + HttpUtility.UrlEncode(Convert.ToString(ssNet["SSOUser"])) + "&";
 
                 string sHead, sFoot, sFormHead, sFormFoot;
                 string sError = "";
@@ -352,7 +352,7 @@ namespace view
                     ssNet["profile.viewType"] = sViewType;
                     if (res != null)
                     {
-                        sError = ac.getView2((int)appNet["system.ui.login"], (string)ssNet["client.ipTrust"] + req.QueryString.ToString(), sViewType);
+                        sError = ac.getView2((int)appNet["system.ui.login"], (string)ssNet["client.ipTrust"] + sSSOUser + req.QueryString.ToString(), sViewType);
                     }
                 }
                 else if (res != null && req.QueryString["viewType"] != null)
@@ -366,7 +366,7 @@ namespace view
                     sFormHead = ac.getView2((int)appNet["system.form.head"], sParameters, sViewType);
                     sFormFoot = ac.getView2((int)appNet["system.form.foot"], "", sViewType);
                     ssNet["profile.viewType"] = sViewType;
-                    sError = ac.getView2((int)appNet["system.ui.login"], (string)ssNet["client.ipTrust"] + req.QueryString.ToString(), sViewType);
+                    sError = ac.getView2((int)appNet["system.ui.login"], (string)ssNet["client.ipTrust"] + sSSOUser + req.QueryString.ToString(), sViewType);
                 }
                 else
                 {
@@ -376,7 +376,7 @@ namespace view
                     sFormFoot = ac.getView((int)appNet["system.form.foot"], "");
                     if (res != null)
                     {
-                        sError = ac.getView((int)appNet["system.ui.login"], (string)ssNet["client.ipTrust"] + req.QueryString.ToString());
+                        sError = ac.getView((int)appNet["system.ui.login"], (string)ssNet["client.ipTrust"] + sSSOUser + req.QueryString.ToString());
                     }
                 }
                 ac = null;

@@ -30,7 +30,7 @@ namespace view {
 				Response.Cookies["ASP.NET_SessionId"].Path = "/";
 				Response.Cookies["ASP.NET_SessionId"].Expires = new DateTime(2050,12,31);
 				Response.Cookies["ASP.NET_SessionId"].Value = Request.QueryString["net.ssid"];
-				Response.Write(((string)Application["system.ui.default"]).Replace("[!view]", "view/").Replace("[!user]", Request.QueryString["net.user"]));
+				Response.Write(((string)Application["system.ui.default"]).Replace("[!view]", "view/").Replace("[!user]", Server.HtmlEncode(Request.QueryString["net.user"])));
 				return;
 			}
 			
@@ -45,7 +45,12 @@ namespace view {
 					colloa = null;
 				}
 				
-				Response.Redirect(Server.UrlDecode(Request.QueryString["urlRequest"]), false);
+				string urlRequest = Server.UrlDecode(Request.QueryString["urlRequest"]);
+				if (new Uri(Request.Url, urlRequest).Host != Request.Url.Host) {
+					Response.Write("error# invalid urlRequest");
+					return;
+				}
+				Response.Redirect(urlRequest, false);
 				return;
 			}
 			

@@ -28,11 +28,10 @@ namespace view {
 					responsorSource = rst.Fields["responsorSource"].Value + (rst.Fields["participantsSource"].ActualSize > 0 ? rst.Fields["participantsSource"].Value : "");
 					rt = db.executeReader("select ownerX,receiverSource from messageX where modello='taskX' and modelloSid=" + sid + " and subSubject=\"" + rst.Fields["procXSource"].Value.Replace("\"", "\"\"") + "\"");
 					while (!rt.EOF) {
-						// Drops people who already hold a message for this step. A match only
-						// counts with its trailing comma, so "7," never takes a piece out of
-						// "17,".
-						responsor = responsor.Replace(rt.Fields["ownerX"].Value + ",", "");
-						responsorSource = responsorSource.Replace(rt.Fields["receiverSource"].Value + ",", "");
+						// Drops people who already hold a message for this step. A match counts
+						// only between commas, so "7," never takes a piece out of "17,".
+						responsor = ("," + responsor).Replace("," + rt.Fields["ownerX"].Value + ",", ",").Substring(1);
+						responsorSource = ("," + responsorSource).Replace("," + rt.Fields["receiverSource"].Value + ",", ",").Substring(1);
 						rt.MoveNext();
 					}
 					rt = null;
@@ -52,7 +51,7 @@ namespace view {
 							// the new messages.
 							if (rt.Fields["statusX"].Value > 0 || rt.Fields["contentX"].ActualSize == 0) {
 								rt.Fields["statusX"].Value = 0;
-								rt.Fields["contentX"].Value = rst.Fields["messageX"].Value;
+								if (rt.Fields["contentX"].ActualSize == 0) rt.Fields["contentX"].Value = rst.Fields["messageX"].Value;
 								db.updateRecordset(rt, 1);
 							}
 						}
