@@ -1,6 +1,6 @@
 # Catalogue, item, search and field-source screens.
 import base64
-from conftest import Client, body
+from conftest import Client, body, query
 
 
 def test_catalogue1_by_sid_and_name_with_posted_fields(admin):
@@ -23,6 +23,11 @@ def test_catalogue_ex_frames_the_first_child(admin):
     for url in ("view/catalogueEx.aspx?sid=110", "mvc/catalogueEx?sid=110"):
         assert '<iframe src="catalogue.aspx?sid=111&name=documents.policies">' in admin.get(url).text
     assert body(admin.get("view/catalogueEx.aspx?sid=100").text) == '<div class="catalogue"></div>'
+    query("insert into rightX(objectType, objectSid, userX, rightX) values ('catalogueX', 111, 2, 1)")
+    guest = Client(admin.base).login("guest", "guest123")
+    for url in ("view/catalogueEx.aspx?sid=110", "mvc/catalogueEx?sid=110"):
+        assert "error# no right" in guest.get(url).text and "iframe" not in guest.get(url).text
+    query("delete from rightX where objectSid=111")
 
 
 def test_item_and_print_show_one_record(admin):

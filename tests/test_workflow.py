@@ -46,14 +46,23 @@ def test_mvc_screens_run_the_same_claim(admin):
     assert admin.get(f"mvc/formNotify?context={cx}&action=1").text.startswith("workflowStop?")
     assert "claim submitted" in admin.get(f"mvc/workflowStop?context={cx}").text
     assert task("Mvc")[3:5] == ("1,", "Administrator,")
+    sid = query("insert into taskX(flowSid, procX, statusX) values (1, 2, 1) returning sid")[0][0]
+    for prefix, suffix in (("view/", ".aspx"), ("mvc/", "")):
+        page, cx = start(admin, f"{prefix}workflow{suffix}?sid=1&subject=C:\\new")
+        admin.get(f"{prefix}formTaskflow{suffix}?context={cx}&action=1", params={"viewState": "priority=1"})
+        admin.get(f"{prefix}formTaskflowCondition{suffix}?context={cx}&action=1")
+        assert 'taskXsubject_formToselectResponsor="C:\\\\new"' in admin.get(f"{prefix}formToSelectResponsor{suffix}?context={cx}").text
+        page, cx = start(admin, f"{prefix}workflowTask{suffix}?taskSid={sid}")
+        assert 'taskXsubject_formToselectResponsor=""' in admin.get(f"{prefix}formToSelectResponsor{suffix}?context={cx}").text
 
 
 def test_leave_request_goes_back_and_is_cancelled(admin):
+    query("update workflowX set stepsX=replace(stepsX, 'Send,Withdraw', 'Send \\\"now\\\",Withdraw') where sid=2")
     for prefix, suffix in (("view/", ".aspx"), ("mvc/", "")):
         page, cx = start(admin, f"{prefix}workflow{suffix}?sid=2&subject=Leave{suffix}")
         assert page == "workflowForm"
         form = admin.get(f"{prefix}workflowForm{suffix}?context={cx}").text
-        assert "Ask for leave" in form and f'<input id="subject" value="Leave{suffix}">' in form
+        assert "Ask for leave" in form and f'<input id="subject" value="Leave{suffix}">' in form and 'workflowActionsShow("okCancel","Send \\"now\\",Withdraw")' in form
         assert admin.post(f"{prefix}workflowForm{suffix}?context={cx}&action=1", data={"viewState": f"subject=May{suffix}"}).text.startswith("workflowForm1")
         assert f'<div id="review">Review May{suffix}</div>' in admin.get(f"{prefix}workflowForm1{suffix}?context={cx}").text
         assert admin.get(f"{prefix}workflowForm1{suffix}?context={cx}&action=1").text.startswith("formToSelectOldProc")
@@ -65,6 +74,7 @@ def test_leave_request_goes_back_and_is_cancelled(admin):
         summary = admin.get(f"{prefix}workflowStopForm{suffix}?context={cx}").text
         assert f'<div id="summary">Leave May{suffix}</div>' in summary and "workflowActionsShow('ok')" in summary
         assert task(f"May{suffix}")[1] == 0
+    query("update workflowX set stepsX=replace(stepsX, 'Send \\\"now\\\",Withdraw', 'Send,Withdraw') where sid=2")
 
 
 def test_open_task_again(admin):

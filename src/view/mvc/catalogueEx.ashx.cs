@@ -47,7 +47,7 @@ namespace view.mvc
                 if (num2 > 0)
                 {
                     Icolloa_user user = (Icolloa_user) context.Session["user"];
-                    if (user.checkRightObject("catalogueX", num2, 0) > 0)
+                    if (user.checkRightObject("catalogueX", num2, 0) > 0 && user.checkRightObject("catalogueX", key, 0) > 0)
                     {
                         context.Response.Write(context.Session["system.catalogue.head"]);
                         context.Response.Flush();

@@ -70,7 +70,7 @@ namespace view.mvc
                         int p = ((string)rs.Fields["messageX"].Value).IndexOf("<!---seperator--><!---seperator-->");
                         if (p >= 0)
                         {
-                            context.Response.Write("<fieldset><legend><script language=javaScript>document.write(translate['inputComments']);</script></legend><textarea id='dbf.messageX' class=fieldEditable style='height:100px'>" + ((string)rs.Fields["messageX"].Value).Substring(0, p) + "</textarea>");
+                            context.Response.Write("<fieldset><legend><script language=javaScript>document.write(translate['inputComments']);</script></legend><textarea id='dbf.messageX' class=fieldEditable style='height:100px'>" + HttpUtility.HtmlEncode(((string)rs.Fields["messageX"].Value).Substring(0, p)) + "</textarea>");
                             context.Response.Write("<table border=0><tr><td style='width:5px;'></td><td style='width:85px;'><script language=javaScript>document.write(translate['attachments']);</script>:</td><td id='dbf.links' dbf.source='files'><i onclick=\"fieldGetValueBySource('dbf.links',this);\" class='fa fa-lg colloa-file'></i><div id='e.dbf.links'>" + ((string)rs.Fields["messageX"].Value).Substring(p + 34).Replace("&quot;", "'") + "</div></td></tr>");
                             if (rs.EditMode == ADODB.EditModeEnum.adEditAdd) context.Response.Write("</tbody></table></fieldset></form>");
                             else context.Response.Write("<tr><td></td><td><script language=javaScript>document.write(translate['cc']);</script>:</td><td id='dbf.cc' dbf.source='form.fieldSource.userX0'><i onclick=\"fieldGetValueBySource('dbf.cc',this);\" class='fa fa-lg colloa-field'></i><div id='e.dbf.cc'>&nbsp;</div></td></tr></tbody></table></fieldset></form>");
@@ -91,7 +91,7 @@ namespace view.mvc
                         else context.Response.Write("<tr><td></td><td><script language=javaScript>document.write(translate['cc']);</script>:</td><td id='dbf.cc' dbf.source='form.fieldSource.userX0'><i onclick=\"fieldGetValueBySource('dbf.cc',this);\" class='fa fa-lg colloa-field'></i><div id='e.dbf.cc'>&nbsp;</div></td></tr></tbody></table></fieldset></form>");
                     }
                     context.Response.Write("<form method='post'><input type=hidden id=viewState name=viewState></form><script language=javaScript>");
-                    context.Response.Write("\n var taskXsid_formToselectResponsor=" + rs.Fields["sid"].Value + ", taskXsubject_formToselectResponsor=\"" + (rs.Fields["subject"].ActualSize > 0 ? ((string)rs.Fields["subject"].Value).Replace("\"", "&quot;") : "") + "\", taskXsubSubject_formToselectResponsor=\"" + (rs.Fields["subSubject"].ActualSize > 0 ? ((string)rs.Fields["subSubject"].Value).Replace("\"", "&quot;") : "") + "\";");
+                    context.Response.Write("\n var taskXsid_formToselectResponsor=" + rs.Fields["sid"].Value + ", taskXsubject_formToselectResponsor=\"" + (rs.Fields["subject"].ActualSize > 0 ? HttpUtility.JavaScriptStringEncode(((string)rs.Fields["subject"].Value).Replace("\"", "&quot;")) : "") + "\", taskXsubSubject_formToselectResponsor=\"" + (rs.Fields["subSubject"].ActualSize > 0 ? HttpUtility.JavaScriptStringEncode(((string)rs.Fields["subSubject"].Value).Replace("\"", "&quot;")) : "") + "\";");
                     context.Response.Write("\n function onLoad(){"
                     + "var o=document.getElementById('_div.dbf.responsor'); if(o){ var ec=o.getElementsByTagName('INPUT'); if(ec.length==1) ec[0].checked=true; }"
                     + "if(typeof(window.onLoad_formToselectResponsor)=='function') onLoad_formToselectResponsor(" + rs.Fields["flowSid"].Value + ",\"" + rs.Fields["procXSource"].Value + "\",\"" + sFlowName + "\"); }");
@@ -103,7 +103,7 @@ namespace view.mvc
                         if (p > -1)
                         {
                             sEvent = ((string)lngSignificancy).Substring(0, p);
-                            if (sEvent.Substring(0, 2) != "{%" || sEvent.Substring(sEvent.Length - 2) != "%}")
+                            if (!sEvent.StartsWith("{%") || !sEvent.EndsWith("%}"))
                             {
                                 colloaLib.Icolloa_session colloa = (colloaLib.Icolloa_session)context.Session["colloa"];
                                 comvcLib.Icolloa_script o3 = colloa["script"];
@@ -122,7 +122,7 @@ namespace view.mvc
                     + "if(typeof(window.onActionBefore_formToselectResponsor)=='function' && onActionBefore_formToselectResponsor(nActionId,sName,bPostForm,sResponsorSids,sResponsors,sParticipantSids,sParticipants)<1) return 0;"
                     + sEvent
                     + "document.forms[1].viewState.value=escape(sResponsorSids+'<!---seperator-->'+sResponsors+'<!---seperator-->'+sParticipantSids+'<!---seperator-->'+sParticipants+'<!---seperator-->'+document.getElementById('dbf.messageX').value.replace(/\\r\\n/g,'<br>').replace(/\\n/g,'<br>')).replace(/\\+/g,'%2B')+escape(document.getElementById('e.dbf.links').innerHTML.replace(/'/g,'&quot;')); o=document.getElementById('oForwardOnce'); if(o&&o.checked) document.forms[1].viewState.value+='<!---seperator-->forwardOnce'; if(document.forms[1].viewState.value.length>2000) { alert('buffer overflowed then 2000 characters'); return 0; }"
-                    + (rs.EditMode != ADODB.EditModeEnum.adEditAdd ? "var sCC=document.getElementById('e.dbf.cc').innerHTML.replace('<br>','').replace('&nbsp;','');if(sCC.length>0 && $sendMessage(\"" + sFlowName + " : " + ((string)rs.Fields["subject"].Value).Replace("\"", "&quot;") + "\", sCC, '', \"[ <b>" + sFlowName + "</b> ] \"+document.getElementById('dbf.messageX').value+\"<br><p class=textGray>--------------- the relevant form as below -------------------</p>\", '" + rs.Fields["sid"].Value + "') < 1) return 0;" : "")
+                    + (rs.EditMode != ADODB.EditModeEnum.adEditAdd ? "var sCC=document.getElementById('e.dbf.cc').innerHTML.replace('<br>','').replace('&nbsp;','');if(sCC.length>0 && $sendMessage(\"" + sFlowName + " : " + HttpUtility.JavaScriptStringEncode(("" + rs.Fields["subject"].Value).Replace("\"", "&quot;")) + "\", sCC, '', \"[ <b>" + sFlowName + "</b> ] \"+document.getElementById('dbf.messageX').value+\"<br><p class=textGray>--------------- the relevant form as below -------------------</p>\", '" + rs.Fields["sid"].Value + "') < 1) return 0;" : "")
                     + "}"
                     + "if(typeof(window.onActionAfter_formToselectResponsor)=='function' && onActionAfter_formToselectResponsor(nActionId,sName,bPostForm)<1) return 0;"
                     + "return 1; }");
@@ -164,7 +164,7 @@ namespace view.mvc
                         if (oMsg.GetType() == typeof(string) && ((string)oMsg).IndexOf("<div style='display:none'>") > -1)
                         {
                             string sB = ((string)oMsg).Substring(0, ((string)oMsg).IndexOf("<div style='display:none'>"));
-                            if (sB.Substring(0, 2) == "{%" && sB.Substring(sB.Length - 2) == "%}")
+                            if (sB.StartsWith("{%") && sB.EndsWith("%}"))
                             {
                                 colloaLib.Icolloa_session colloa = (colloaLib.Icolloa_session)context.Session["colloa"];
                                 comvcLib.Icolloa_script o = colloa["script"];

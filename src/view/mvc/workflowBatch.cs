@@ -101,7 +101,7 @@ namespace view.mvc
 					if (formScript.GetType() == typeof(string))
 					{
 						context.Response.Write("\",\"");
-						context.Response.Write(((string)formScript).Replace("\"", "&quot;"));//avoid break of formOnLoad()
+						context.Response.Write(System.Web.HttpUtility.JavaScriptStringEncode((string)formScript));//avoid break of formOnLoad()
 					}
 					context.Response.Write("\");formOnLoad();</script>");
 

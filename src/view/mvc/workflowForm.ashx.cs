@@ -42,7 +42,7 @@ namespace view.mvc {
                         }
                         if (bottomPreText.GetType() == typeof(string)) {
                             context.Response.Write("\",\"");
-                            context.Response.Write(((string)bottomPreText).Replace("\"", "&quot;"));
+                            context.Response.Write(System.Web.HttpUtility.JavaScriptStringEncode((string)bottomPreText));
                         }
                         context.Response.Write("\");formOnLoad();</script>");
                         context.Response.Write(context.Session["system.form.foot"]);

@@ -44,7 +44,7 @@ namespace view.view
                 if (num2 > 0)
                 {
                     Icolloa_user user = (Icolloa_user) base.Session["user"];
-                    if (user.checkRightObject("catalogueX", num2, 0) > 0)
+                    if (user.checkRightObject("catalogueX", num2, 0) > 0 && user.checkRightObject("catalogueX", key, 0) > 0)
                     {
                         base.Response.Write(base.Session["system.catalogue.head"]);
                         base.Response.Flush();

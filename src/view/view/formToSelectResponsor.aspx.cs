@@ -48,7 +48,7 @@ namespace view.view {
 		if(!(((ADODB.Recordset)oRst).Fields["messageX"].OriginalValue is System.DBNull) && ((ADODB.Recordset)oRst).Fields["messageX"].Value!=((ADODB.Recordset)oRst).Fields["messageX"].OriginalValue) {
 			int nPos=((string)((ADODB.Recordset)oRst).Fields["messageX"].Value).IndexOf("<!---seperator--><!---seperator-->");
 			if(nPos>=0) {
-				Response.Write("<fieldset><legend><script language=javaScript>document.write(translate['inputComments']);</script></legend><textarea id=dbf.messageX class=fieldEditable style='height:120px'>"+((string)((ADODB.Recordset)oRst).Fields["messageX"].Value).Substring(0,nPos)+"</textarea>");
+				Response.Write("<fieldset><legend><script language=javaScript>document.write(translate['inputComments']);</script></legend><textarea id=dbf.messageX class=fieldEditable style='height:120px'>"+HttpUtility.HtmlEncode(((string)((ADODB.Recordset)oRst).Fields["messageX"].Value).Substring(0,nPos))+"</textarea>");
 				Response.Write("<table border=0><tr><td style='width:5px;'></td><td style='width:85px;'><script language=javaScript>document.write(translate['attachments']);</script>:</td><td id='dbf.links' dbf.source='files'><i onclick=\"fieldGetValueBySource('dbf.links',this);\" class='fa fa-lg colloa-file'></i><div id='e.dbf.links'>"+(((string)((ADODB.Recordset)oRst).Fields["messageX"].Value).Substring(nPos+34).Replace("&quot;","'"))+"</div></td></tr>");
 				if(((ADODB.Recordset)oRst).EditMode==ADODB.EditModeEnum.adEditAdd) {
 					Response.Write("</tbody></table></fieldset></form>");
@@ -76,15 +76,15 @@ namespace view.view {
 
 		Response.Write("<form method='post'><input type=hidden id=viewState name=viewState></form><script language=javaScript>");
 		Response.Write("\n var taskXsid_formToselectResponsor="+((ADODB.Recordset)oRst).Fields["sid"].Value+
-			", taskXsubject_formToselectResponsor=\""+(((ADODB.Recordset)oRst).Fields["subject"].ActualSize>0?((string)((ADODB.Recordset)oRst).Fields["subject"].Value).Replace("\"","&quot;"):"")+"\""+
-			", taskXsubSubject_formToselectResponsor=\""+(((ADODB.Recordset)oRst).Fields["subSubject"].ActualSize>0?((string)((ADODB.Recordset)oRst).Fields["subSubject"].Value).Replace("\"","&quot;"):"")+"\";");
+			", taskXsubject_formToselectResponsor=\""+(((ADODB.Recordset)oRst).Fields["subject"].ActualSize>0?HttpUtility.JavaScriptStringEncode(((string)((ADODB.Recordset)oRst).Fields["subject"].Value).Replace("\"","&quot;")):"")+"\""+
+			", taskXsubSubject_formToselectResponsor=\""+(((ADODB.Recordset)oRst).Fields["subSubject"].ActualSize>0?HttpUtility.JavaScriptStringEncode(((string)((ADODB.Recordset)oRst).Fields["subSubject"].Value).Replace("\"","&quot;")):"")+"\";");
 		Response.Write("\n function onLoad(){var o=document.getElementById('_div.dbf.responsor'); if(o){ var ec=o.getElementsByTagName('INPUT'); if(ec.length==1) ec[0].checked=true; }if(typeof(window.onLoad_formToselectResponsor)=='function') onLoad_formToselectResponsor("+((ADODB.Recordset)oRst).Fields["flowSid"].Value+",\""+((ADODB.Recordset)oRst).Fields["procXSource"].Value+"\",\""+sFlowName+"\"); }");
 		string sScript="",sScriptHideInNew="";
 		if(sTitle.GetType()==typeof(string)) {
 			int nPos=((string)sTitle).IndexOf("<div style='display:none'>");
 			if(nPos>-1) {
 				sScript=((string)sTitle).Substring(0,nPos);
-				if(sScript.Substring(0,2)=="{%" && sScript.Substring(sScript.Length-2)=="%}") { sScript=""; } else {
+				if(sScript.StartsWith("{%") && sScript.EndsWith("%}")) { sScript=""; } else {
 					colloaLib.Icolloa_session oSess=(colloaLib.Icolloa_session)Session["colloa"];
 					comvcLib.Icolloa_script oScript=(comvcLib.Icolloa_script)oSess["script"];
 					sScript=oScript.evalStringByRs((ADODB.Recordset)oRst,sScript.Replace("<br>","\n").Replace("&quot;","\""),1,0,null);
@@ -102,7 +102,7 @@ namespace view.view {
 		}
 		Response.Write("o=document.getElementById('_div.dbf.participants'); if(o){var e, ec=o.getElementsByTagName('INPUT');for(var i=0;i<ec.length;i++) { e=ec[i]; if(e.checked) { sParticipantSids+=e.id+','; sParticipants+=e.name+',';} } }if(typeof(window.onActionBefore_formToselectResponsor)=='function' && onActionBefore_formToselectResponsor(nActionId,sName,bPostForm,sResponsorSids,sResponsors,sParticipantSids,sParticipants)<1) return 0;"+sScript+"document.forms[1].viewState.value=escape(sResponsorSids+'<!---seperator-->'+sResponsors+'<!---seperator-->'+sParticipantSids+'<!---seperator-->'+sParticipants+'<!---seperator-->'+document.getElementById('dbf.messageX').value.replace(/\\r\\n/g,'<br>').replace(/\\n/g,'<br>')).replace(/\\+/g,'%2B')+escape(document.getElementById('e.dbf.links').innerHTML.replace(/'/g,'&quot;')); o=document.getElementById('oForwardOnce'); if(o&&o.checked) document.forms[1].viewState.value+='<!---seperator-->forwardOnce'; if(document.forms[1].viewState.value.length>2000) { alert('buffer overflowed then 2000 characters'); return 0; }");
 		if(((ADODB.Recordset)oRst).EditMode!=ADODB.EditModeEnum.adEditAdd) {
-			Response.Write("var sCC=document.getElementById('e.dbf.cc').innerHTML.replace('<br>','').replace('&nbsp;','');if(sCC.length>0 && $sendMessage(\""+sFlowName+" : "+((string)((ADODB.Recordset)oRst).Fields["subject"].Value).Replace("\"","&quot;")+"\", sCC, '', \"[ <b>"+sFlowName+"</b> ] \"+document.getElementById('dbf.messageX').value+\"<br><p class=textGray>"+"--------------- the relevant form as below -------------------"+"</p>\", '"+((ADODB.Recordset)oRst).Fields["sid"].Value+"') < 1) return 0;");
+			Response.Write("var sCC=document.getElementById('e.dbf.cc').innerHTML.replace('<br>','').replace('&nbsp;','');if(sCC.length>0 && $sendMessage(\""+sFlowName+" : "+HttpUtility.JavaScriptStringEncode((""+((ADODB.Recordset)oRst).Fields["subject"].Value).Replace("\"","&quot;"))+"\", sCC, '', \"[ <b>"+sFlowName+"</b> ] \"+document.getElementById('dbf.messageX').value+\"<br><p class=textGray>"+"--------------- the relevant form as below -------------------"+"</p>\", '"+((ADODB.Recordset)oRst).Fields["sid"].Value+"') < 1) return 0;");
 		}
 		Response.Write("}if(typeof(window.onActionAfter_formToselectResponsor)=='function' && onActionAfter_formToselectResponsor(nActionId,sName,bPostForm)<1) return 0;"+"return 1; }");
 		Response.Write("\n"+" workflowActionsShow('okCancel');formOnLoad();</script><br>"+sScriptHideInNew);
@@ -131,7 +131,7 @@ namespace view.view {
 					int nPos=((string)sTitle).IndexOf("<div style='display:none'>");
 					if(nPos>-1) {
 						string sScript=((string)sTitle).Substring(0,nPos);
-						if(sScript.Substring(0,2)=="{%" && sScript.Substring(sScript.Length-2)=="%}") { 
+						if(sScript.StartsWith("{%") && sScript.EndsWith("%}")) { 
 							colloaLib.Icolloa_session oSess=(colloaLib.Icolloa_session)Session["colloa"];
 							comvcLib.Icolloa_script oScript=(comvcLib.Icolloa_script)oSess["script"];
 							sScript=oScript.evalStringByRs((ADODB.Recordset)oRst,sScript.Replace("<br>","\n").Replace("&quot;","\""),1,0,null);
@@ -146,13 +146,13 @@ namespace view.view {
 				string viewState=Request.QueryString["viewState"];
 				string[] sResponsors=viewState.Split(new string[] {"<!---seperator-->"},StringSplitOptions.None);
 				if((int)nSelMode==11) {
-					((ADODB.Recordset)oRst).Fields["participants"].Value=((string)((ADODB.Recordset)oRst).Fields["participants"].Value)+sResponsors[0];
-					((ADODB.Recordset)oRst).Fields["participantsSource"].Value=((string)((ADODB.Recordset)oRst).Fields["participantsSource"].Value)+sResponsors[1];
+					((ADODB.Recordset)oRst).Fields["participants"].Value=(""+((ADODB.Recordset)oRst).Fields["participants"].Value)+sResponsors[0];
+					((ADODB.Recordset)oRst).Fields["participantsSource"].Value=(""+((ADODB.Recordset)oRst).Fields["participantsSource"].Value)+sResponsors[1];
 					((ADODB.Recordset)oRst).Fields["messageX"].Value="["+"<b>"+sFlowName+" "+sResponsors[1]+"</b>] "+sResponsors[4];
 					if(sResponsors.Length>5) { nActionId=10; }
 				} else if((int)nSelMode==10) {
-					((ADODB.Recordset)oRst).Fields["responsor"].Value=((string)((ADODB.Recordset)oRst).Fields["responsor"].Value)+sResponsors[0];
-					((ADODB.Recordset)oRst).Fields["responsorSource"].Value=((string)((ADODB.Recordset)oRst).Fields["responsorSource"].Value)+sResponsors[1];
+					((ADODB.Recordset)oRst).Fields["responsor"].Value=(""+((ADODB.Recordset)oRst).Fields["responsor"].Value)+sResponsors[0];
+					((ADODB.Recordset)oRst).Fields["responsorSource"].Value=(""+((ADODB.Recordset)oRst).Fields["responsorSource"].Value)+sResponsors[1];
 					((ADODB.Recordset)oRst).Fields["messageX"].Value="["+"<b>"+sFlowName+" "+sResponsors[1]+"</b>] "+sResponsors[4];
 					if(sResponsors.Length>5) { nActionId=10; }
 				} else if((int)nSelMode>=0) {

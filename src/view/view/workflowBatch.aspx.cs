@@ -76,10 +76,8 @@ namespace view.view
                             , Request.QueryString["actionName"], viewState
                             , Type.Missing, Type.Missing, Type.Missing);
                     }
-                    object ignoredActionName = Type.Missing;
-                    object ignoredOpener = Type.Missing;
                     nextAction = colloa_workflow.onInput(engineID, ref rs, ref formSubmit, ref nextActionKey
-                        , ref ignoredActionName, ref ignoredOpener).ToLower();
+                        , ref nextActionName, ref formOpener).ToLower();
                 }
 
                 if (nextAction.IndexOf("workflowstop") == 0)
@@ -106,7 +104,7 @@ namespace view.view
                     if (nextActionName.GetType() == typeof(string))
                     {
                         Response.Write("\",\"");
-                        Response.Write(((string)nextActionName).Replace("\"", "&quot;"));
+                        Response.Write(System.Web.HttpUtility.JavaScriptStringEncode((string)nextActionName));
                     }
                     Response.Write("\");formOnLoad();</script>");
                     Response.Write(Session["system.form.foot"]);

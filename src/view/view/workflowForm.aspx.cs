@@ -47,7 +47,7 @@ namespace view.view
 					}
 					if(saveData.GetType()==typeof(string)) {
 						Response.Write("\",\"");
-						Response.Write(((string)saveData).Replace("\"", "&quot;"));
+						Response.Write(System.Web.HttpUtility.JavaScriptStringEncode((string)saveData));
 					}
 					Response.Write("\");formOnLoad();</script>");
 					Response.Write(this.Session["system.form.foot"]);
