@@ -29,8 +29,8 @@ def test_message_history_pages(admin):
     assert admin.get(url + "&firstMessageSid=-1&countOnPage=0").text == f'{sids[2]}::"::' + "".join(f"m{i:02d};" for i in range(2, 12))
     assert admin.get(url + f"&firstMessageSid={sids[2]}").text == '0::"::m00;m01;'
     assert admin.get(url + "&firstMessageSid=-1&countOnPage=3").text == '0::"::' + "".join(f"m{i:02d};" for i in range(0, 9))
-    page = admin.get(f"view/imHistory.aspx?sid={group}&name=Chat&page=2").text
-    assert "<title>Chat</title>" in page and "m10;" in page and "m09;" not in page and "cataloguePages2(2,1)" in page
+    page = admin.get(f"view/imHistory.aspx?sid={group}&name=R%26D&page=2").text
+    assert "<title>R&amp;D</title>" in page and "<div class=tagCaption>R&amp;D</div>" in page and "m10;" in page and "m09;" not in page and "cataloguePages2(2,1)" in page
     assert "<p class=imXmessage><b>Administrator</b> " in admin.get(f"view/imHistory.aspx?sid={group}&name=Chat").text
     guest = Client(admin.base).login("guest", "guest123")
     assert guest.get(url + "&firstMessageSid=-1&countOnPage=0").text == "error# no right"
@@ -53,7 +53,8 @@ def test_groups_are_made_renamed_and_closed(admin):
 
 
 def test_initialize_draws_the_client(admin):
-    assert '<div id="imX">Instant messages</div>' in admin.get("view/imX.ashx?key=initialize&name=IM").text
+    page = admin.get("view/imX.ashx?key=initialize&name=IM%26Co").text
+    assert '<div id="imX">Instant messages</div>' in page and "<title>IM&amp;Co</title>" in page
 
 
 def test_notifications(site, admin):

@@ -65,8 +65,8 @@ def test_sign_out_closes_the_session(admin):
 
 
 def test_catalogue_view_draws_its_rows(admin):
-    page = admin.get("view/catalogue.aspx?sid=100&name=News").text
-    assert page.startswith("<!DOCTYPE html>") and "<h1>News</h1>" in page
+    page = admin.get("view/catalogue.aspx?sid=100&name=News%20%26%20notes").text
+    assert page.startswith("<!DOCTYPE html>") and "<h1>News &amp; notes</h1>" in page
     assert '<div class="catalogue"><table class="news"><tr><td>1</td><td>Office closed on Friday</td>' in page
     assert page.endswith("</table></div></body></html>")
     assert admin.get("view/catalogue.aspx?sid=0").text == "error# invalid request"
