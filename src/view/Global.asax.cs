@@ -173,16 +173,8 @@ namespace view
             if (ex != null)
             {
                 Response.Clear();
-                if (ex.StackTrace.IndexOf(".cs:line ") > 0)
-                {
-                    Response.Write("<!DOCTYPE html>\r\n<html><head><meta http-equiv='Content-Type' content='text/html; charset=utf-8' /><title>Error</title></head>\r\n" +
-                                    "<body>error# [ " + ex.Source + " ] " + HttpUtility.HtmlEncode(ex.Message) + "</body></html>");
-                }
-                else
-                {
-                    Response.Write("<!DOCTYPE html>\r\n<html><head><meta http-equiv='Content-Type' content='text/html; charset=utf-8' /><title>Error</title></head>\r\n" +
-                                    "<body>error# [ " + ex.Source + " ] " + HttpUtility.HtmlEncode(ex.Message) + "</body></html>");
-                }
+                Response.Write("<!DOCTYPE html>\r\n<html><head><meta http-equiv='Content-Type' content='text/html; charset=utf-8' /><title>Error</title></head>\r\n" +
+                                "<body>error# [ " + ex.Source + " ] " + HttpUtility.HtmlEncode(ex.Message) + "</body></html>");
                 Server.ClearError();
             }
         }
