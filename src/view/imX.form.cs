@@ -1,6 +1,6 @@
 // Kept out of the build: a form viewer from another version of the program (coa_util, _view,
 // _fasade, cls_form and eForm exist nowhere here). The site's imX is the message handler in
-// view/imX.cs; view.cs keeps the rest of this class.
+// view/imX.cs.
 using System;
 using System.Web;
 using ADODB;

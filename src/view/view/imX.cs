@@ -303,6 +303,17 @@ namespace view.view
             colloa = null;
         }
 
+        /// <summary>
+        /// One instance serves many requests, so all per-request state stays in locals.
+        /// </summary>
+        public bool IsReusable
+        {
+            get
+            {
+                return true;
+            }
+        }
+
         private static string SqlText(string value, char quote)
         {
             if (value == null)

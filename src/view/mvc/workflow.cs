@@ -1,28 +1,6 @@
 using System;
 using System.Web;
 
-namespace view
-{
-    namespace view
-    {
-        public partial class imX : IHttpHandler, System.Web.SessionState.IReadOnlySessionState, System.Web.SessionState.IRequiresSessionState
-        {
-
-            /// <summary>
-            /// One instance serves many requests, so all per-request state stays in locals.
-            /// </summary>
-            public bool IsReusable
-            {
-                get
-                {
-                    return true;
-                }
-            }
-        }
-    }
-
-}
-
 namespace view.mvc
 {
     public class workflow : IHttpHandler, System.Web.SessionState.IReadOnlySessionState, System.Web.SessionState.IRequiresSessionState
