@@ -20,12 +20,12 @@ namespace view.mvc
                     try
                     {
                         context.Response.Write(((String)context.Session["system.form.head"]).Replace("[!name]", context.Server.HtmlEncode(context.Server.UrlDecode(context.Request.QueryString["name"]))));
-                        object recordset, viewBody, shownActions, actionCodes, value;
+                        object recordset, viewBody, shownActions, actionCodes, formScript;
 
                         recordset = System.Type.Missing; viewBody = System.Type.Missing;
-                        shownActions = System.Type.Missing; actionCodes = System.Type.Missing; value = System.Type.Missing;
+                        shownActions = System.Type.Missing; actionCodes = System.Type.Missing; formScript = System.Type.Missing;
 
-                        workflow.onInput(contextId, ref recordset, ref viewBody, ref shownActions, ref actionCodes, ref value);
+                        workflow.onInput(contextId, ref recordset, ref viewBody, ref shownActions, ref actionCodes, ref formScript);
 
                         ADODB.Recordset rs = (ADODB.Recordset)recordset;
 
@@ -56,11 +56,11 @@ namespace view.mvc
                                 else
                                     context.Response.Write("workflowActionShow(translate['save'],151,1,1);");
                         }
-                        if (value.GetType() == typeof(string))
+                        if (formScript.GetType() == typeof(string))
                         {
                             comvcLib.Icolloa_context_wrapper wrapper = workflow[contextId];
 
-                            if (((String)value).IndexOf("opener") >= 0)
+                            if (((String)formScript).IndexOf("opener") >= 0)
                             {
                                 if (wrapper.totalInputs > 1 || rs.EditMode != ADODB.EditModeEnum.adEditAdd)
                                     context.Response.Write("if(opener){try{opener=0;}catch(err){opener=null;}/*prevent to get data from opener again*/}");
@@ -76,7 +76,7 @@ namespace view.mvc
                             
                             colloaLib.Icolloa_session session = (colloaLib.Icolloa_session)context.Session["colloa"];
                             comvcLib.Icolloa_script script = (comvcLib.Icolloa_script)session["script"];
-                            context.Response.Write(script.evalStringByRs(rs, ((String)value).Replace("<br>", "\r\n").Replace("&quot;", "\""), 1, 0, wrapper.fullRequest).Replace("<br>", "\r\n").Replace("&quot;", "\""));
+                            context.Response.Write(script.evalStringByRs(rs, ((String)formScript).Replace("<br>", "\r\n").Replace("&quot;", "\""), 1, 0, wrapper.fullRequest).Replace("<br>", "\r\n").Replace("&quot;", "\""));
                             wrapper = null;
                             script = null;
                             session = null;
@@ -120,12 +120,12 @@ namespace view.mvc
                         }
                         workflow.submitInput(contextId, Convert.ToInt32(action), context.Request.QueryString["actionName"], viewState, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                         comvcLib.Icolloa_context_wrapper wrapper = workflow[contextId];
-                        object recordset, viewBody, shownActions, actionCodes, value;
+                        object recordset, viewBody, shownActions, actionCodes, formScript;
 
                         recordset = System.Reflection.Missing.Value; viewBody = System.Reflection.Missing.Value;
-                        shownActions = System.Reflection.Missing.Value; actionCodes = System.Reflection.Missing.Value; value = System.Reflection.Missing.Value;
+                        shownActions = System.Reflection.Missing.Value; actionCodes = System.Reflection.Missing.Value; formScript = System.Reflection.Missing.Value;
 
-                        context.Response.Write(wrapper.onInput(ref recordset, ref viewBody, ref shownActions, ref actionCodes, ref value) + "?context=" + contextId + "&name=" + context.Server.UrlEncode(context.Request.QueryString["name"]));
+                        context.Response.Write(wrapper.onInput(ref recordset, ref viewBody, ref shownActions, ref actionCodes, ref formScript) + "?context=" + contextId + "&name=" + context.Server.UrlEncode(context.Request.QueryString["name"]));
 
                         wrapper = null;
                     }

@@ -50,13 +50,13 @@ namespace view.mvc
                         if ((Boolean)objOption == false)
                         {
                             Icolloa_dbs dbs = ((Icolloa_dbs)context.Session["dbs"]);
-                            int ns = ((int)dbs.executeScalar("select count(*) from messageX where flowSid>0 and modelloSid=" + rsInput.Fields["sid"].Value + " and statusX>0 and ownerX<>" + ((Icolloa_user)context.Session["user"]).uid + " and contentX like '%<b>" + Convert.ToString(objSubject).Replace("'", "''") + "</b>%'"));
+                            int nSigned = ((int)dbs.executeScalar("select count(*) from messageX where flowSid>0 and modelloSid=" + rsInput.Fields["sid"].Value + " and statusX>0 and ownerX<>" + ((Icolloa_user)context.Session["user"]).uid + " and contentX like '%<b>" + Convert.ToString(objSubject).Replace("'", "''") + "</b>%'"));
 
                             dbs = null;
 
                             int nUsers = 0; String s = rsInput.Fields["responsor"].Value; for (int l = 0; l < s.Length; l++) { if (s[l] == ',') { nUsers++; } }
 
-                            if (ns < (nUsers - 1))
+                            if (nSigned < (nUsers - 1))
                             {
                                 rsInput = null;
 
@@ -216,18 +216,18 @@ namespace view.mvc
 
                         String sResponsor = rsInput.Fields["responsor"].Value; int nUsers = 0; for (int l = 0; l < sResponsor.Length; l++) { if (sResponsor[l] == ',') { nUsers++; } }
                         Icolloa_dbs dbs = ((Icolloa_dbs)context.Session["dbs"]);
-                            int ns = ((int)dbs.executeScalar("select count(*) from messageX where flowSid>0 and modelloSid=" + rsInput.Fields["sid"].Value + " and statusX>0 and ownerX<>" + ((Icolloa_user)context.Session["user"]).uid + " and contentX like '%<b>" + Convert.ToString(objSubject).Replace("'", "''") + "</b>%'"));
+                            int nSigned = ((int)dbs.executeScalar("select count(*) from messageX where flowSid>0 and modelloSid=" + rsInput.Fields["sid"].Value + " and statusX>0 and ownerX<>" + ((Icolloa_user)context.Session["user"]).uid + " and contentX like '%<b>" + Convert.ToString(objSubject).Replace("'", "''") + "</b>%'"));
                         dbs = null; rsInput = null;
 
-                        if (ns < (nUsers - 1)) { nEventId = 151; }
+                        if (nSigned < (nUsers - 1)) { nEventId = 151; }
                     }
-                    workflow.submitInput(nContext, nEventId, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value); Icolloa_context_wrapper context2 = workflow[nContext];
+                    workflow.submitInput(nContext, nEventId, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value); Icolloa_context_wrapper wrapper = workflow[nContext];
                     objInput = System.Reflection.Missing.Value;
                     objSubject = System.Reflection.Missing.Value;
                     objEventId = System.Reflection.Missing.Value;
                     objEvent = System.Reflection.Missing.Value;
                     objOption = System.Reflection.Missing.Value;
-                    context.Response.Write(context2.onInput(ref objInput, ref objSubject, ref objEventId, ref objEvent, ref objOption) + "?context=" + nContext + "&name=" + context.Server.UrlEncode(context.Request.QueryString["name"])); context2 = null;
+                    context.Response.Write(wrapper.onInput(ref objInput, ref objSubject, ref objEventId, ref objEvent, ref objOption) + "?context=" + nContext + "&name=" + context.Server.UrlEncode(context.Request.QueryString["name"])); wrapper = null;
                 }
                 catch (Exception e) { context.Response.Write(e.Message); }
                 workflow = null;

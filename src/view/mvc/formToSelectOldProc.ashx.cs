@@ -24,9 +24,9 @@ namespace view.mvc
                 }
 
                 try {
-                    Object oMessage=System.Type.Missing,oTitle=System.Type.Missing,oProcX=System.Type.Missing,oScript=System.Reflection.Missing.Value,oParameter=System.Reflection.Missing.Value;
-                    workflow.onInput(webContextSid,ref oMessage,ref oTitle,ref oProcX,ref oScript,ref oParameter);
-                    Recordset recordsetProc = (Recordset)oMessage;
+                    Object oRecordset=System.Type.Missing,oTitle=System.Type.Missing,oProcX=System.Type.Missing,oScript=System.Reflection.Missing.Value,oParameter=System.Reflection.Missing.Value;
+                    workflow.onInput(webContextSid,ref oRecordset,ref oTitle,ref oProcX,ref oScript,ref oParameter);
+                    Recordset recordsetProc = (Recordset)oRecordset;
 
                     context.Response.Write(((String)context.Session["system.form.head"]).Replace("[!name]",context.Server.HtmlEncode(context.Server.UrlDecode(context.Request.QueryString["name"]))));
                     context.Response.Write("<form onsubmit='return false;'>:::::: "+oTitle+" ::::::<fieldset id=_div.dbf.procX style='height:220px;overflow:auto'></fieldset><fieldset><legend><script language=javaScript>document.write(translate['inputComments']);</script></legend><textarea id=dbf.messageX class=fieldEditable style='height:120px'></textarea></fieldset></form>");
@@ -72,9 +72,9 @@ namespace view.mvc
             }
 
             try {
-                Object oMessage=System.Type.Missing,oTitle=System.Type.Missing,oScript=System.Reflection.Missing.Value,oScriptSeq=System.Reflection.Missing.Value,oParameter=System.Reflection.Missing.Value;
-                workflowX.onInput(webContextSid,ref oMessage,ref oTitle,ref oScript,ref oScriptSeq,ref oParameter);
-                Recordset recordsetForm = (Recordset)oMessage;
+                Object oRecordset=System.Type.Missing,oTitle=System.Type.Missing,oScript=System.Reflection.Missing.Value,oScriptSeq=System.Reflection.Missing.Value,oParameter=System.Reflection.Missing.Value;
+                workflowX.onInput(webContextSid,ref oRecordset,ref oTitle,ref oScript,ref oScriptSeq,ref oParameter);
+                Recordset recordsetForm = (Recordset)oRecordset;
                 int nAction=Convert.ToInt32(action);
 
                 if(nAction>0) {

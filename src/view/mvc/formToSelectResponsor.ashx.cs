@@ -29,9 +29,9 @@ namespace view.mvc
                     object objRs = Type.Missing;
                     object sFlowName = Type.Missing;
                     object nTaskXType = Type.Missing;
-                    object lngSignificancy = Type.Missing;
+                    object objEvent = Type.Missing;
                     object sProcX = Type.Missing;
-                    workflow.onInput(nContext, ref objRs, ref sFlowName, ref nTaskXType, ref sProcX, ref lngSignificancy);
+                    workflow.onInput(nContext, ref objRs, ref sFlowName, ref nTaskXType, ref sProcX, ref objEvent);
                     ADODB.Recordset rs = (ADODB.Recordset)objRs;
                     context.Response.Write(((string)context.Session["system.form.head"]).Replace("[!name]", context.Server.HtmlEncode(context.Server.UrlDecode(context.Request.QueryString["name"]))));
                     context.Response.Write("<form onsubmit='return false;'>:::::: " + sFlowName + " ::::::");
@@ -55,9 +55,9 @@ namespace view.mvc
                         context.Response.Write("</td>");
                         if (rs.Fields["participantsSource"].ActualSize > 0)
                         {//participant
-                            comvcLib.Icolloa_catalogue c = (comvcLib.Icolloa_catalogue)context.Session["catalogue"];
-                            if (c.viewType.IndexOf("Phone") > 0) context.Response.Write("</tr><tr>");
-                            c = null;
+                            comvcLib.Icolloa_catalogue catalogue = (comvcLib.Icolloa_catalogue)context.Session["catalogue"];
+                            if (catalogue.viewType.IndexOf("Phone") > 0) context.Response.Write("</tr><tr>");
+                            catalogue = null;
                             context.Response.Write("<td><fieldset><legend><script language=javaScript>document.write(translate['selectNextParticipants']);</script>[" + sProcX + "]</legend><div id=_div.dbf.participants style='height:220px;overflow:auto'>");
                             this.ShowUsers(context, rs.Fields["participantsSource"].Value, rs);
                             context.Response.Write("</div></fieldset></td>");
@@ -97,21 +97,21 @@ namespace view.mvc
                     + "if(typeof(window.onLoad_formToselectResponsor)=='function') onLoad_formToselectResponsor(" + rs.Fields["flowSid"].Value + ",\"" + rs.Fields["procXSource"].Value + "\",\"" + sFlowName + "\"); }");
                     /*onActionADD*/
                     string sEvent = "", sScript2Add = "";
-                    if (lngSignificancy.GetType() == typeof(string) && ((string)lngSignificancy).IndexOf("<div style='display:none'>") > -1)
+                    if (objEvent.GetType() == typeof(string) && ((string)objEvent).IndexOf("<div style='display:none'>") > -1)
                     {
-                        int p = ((string)lngSignificancy).IndexOf("<div style='display:none'>");
+                        int p = ((string)objEvent).IndexOf("<div style='display:none'>");
                         if (p > -1)
                         {
-                            sEvent = ((string)lngSignificancy).Substring(0, p);
+                            sEvent = ((string)objEvent).Substring(0, p);
                             if (!sEvent.StartsWith("{%") || !sEvent.EndsWith("%}"))
                             {
                                 colloaLib.Icolloa_session colloa = (colloaLib.Icolloa_session)context.Session["colloa"];
-                                comvcLib.Icolloa_script o3 = colloa["script"];
-                                sEvent = o3.evalStringByRs(rs, sEvent.Replace("<br>", "\n").Replace("&quot;", "\""), 1, 0, null);
+                                comvcLib.Icolloa_script script = colloa["script"];
+                                sEvent = script.evalStringByRs(rs, sEvent.Replace("<br>", "\n").Replace("&quot;", "\""), 1, 0, null);
                                 sEvent = "if(!(function(sResponsorSids,sResponsors,sParticipantSids,sParticipants){try{" + sEvent + ";\r\n return 1;}catch(e){alert('[ '+translate['eventHandle']+' ] '+(typeof(e)=='object'?e.message:e)); return 0;}}(sResponsorSids,sResponsors,sParticipantSids,sParticipants))) return 0;";
-                                sScript2Add = ((string)lngSignificancy).Substring(p);
+                                sScript2Add = ((string)objEvent).Substring(p);
                                 colloa = null;
-                                o3 = null;
+                                script = null;
                             }
                             else sEvent = "";
                         }
@@ -149,66 +149,66 @@ namespace view.mvc
                 }
                 try
                 {
-                    int siXAction = Convert.ToInt32(sAction);
-                    if (siXAction > 0)
+                    int nAction = Convert.ToInt32(sAction);
+                    if (nAction > 0)
                     {
                         object objRs = Type.Missing;
-                        object xState = Type.Missing;
-                        object xForward = Type.Missing;
-                        object xParticipant = Type.Missing;
-                        object oMsg = Type.Missing;
-                        workflow.onInput(nContext, ref objRs, ref xParticipant, ref xState, ref xForward, ref oMsg);
+                        object nTaskXType = Type.Missing;
+                        object sProcX = Type.Missing;
+                        object sFlowName = Type.Missing;
+                        object objEvent = Type.Missing;
+                        workflow.onInput(nContext, ref objRs, ref sFlowName, ref nTaskXType, ref sProcX, ref objEvent);
                         ADODB.Recordset rs = (ADODB.Recordset)objRs;
 
                         //event before
-                        if (oMsg.GetType() == typeof(string) && ((string)oMsg).IndexOf("<div style='display:none'>") > -1)
+                        if (objEvent.GetType() == typeof(string) && ((string)objEvent).IndexOf("<div style='display:none'>") > -1)
                         {
-                            string sB = ((string)oMsg).Substring(0, ((string)oMsg).IndexOf("<div style='display:none'>"));
-                            if (sB.StartsWith("{%") && sB.EndsWith("%}"))
+                            string sEvent = ((string)objEvent).Substring(0, ((string)objEvent).IndexOf("<div style='display:none'>"));
+                            if (sEvent.StartsWith("{%") && sEvent.EndsWith("%}"))
                             {
                                 colloaLib.Icolloa_session colloa = (colloaLib.Icolloa_session)context.Session["colloa"];
-                                comvcLib.Icolloa_script o = colloa["script"];
-                                sB = o.evalStringByRs(rs, sB.Replace("<br>", "\n").Replace("&quot;", "\""), 1, 0, null);
-                                if (sB.Length > 0) throw new Exception(sB);
-                                o = null;
+                                comvcLib.Icolloa_script script = colloa["script"];
+                                sEvent = script.evalStringByRs(rs, sEvent.Replace("<br>", "\n").Replace("&quot;", "\""), 1, 0, null);
+                                if (sEvent.Length > 0) throw new Exception(sEvent);
+                                script = null;
                                 colloa = null;
                             }
                         }
 
                         string viewState = context.Request.QueryString["viewState"];
                         string[] vStates = viewState.Split(new string[] { "<!---seperator-->" }, StringSplitOptions.None);
-                        if ((int)xState == 11)
+                        if ((int)nTaskXType == 11)
                         {
                             rs.Fields["participants"].Value += vStates[0];
                             rs.Fields["participantsSource"].Value += vStates[1];
-                            rs.Fields["messageX"].Value = "[<b>" + xParticipant + " " + vStates[1] + "</b>] " + vStates[4];
-                            if (vStates.Length > 5) siXAction = 10;
+                            rs.Fields["messageX"].Value = "[<b>" + sFlowName + " " + vStates[1] + "</b>] " + vStates[4];
+                            if (vStates.Length > 5) nAction = 10;
                         }
-                        else if ((int)xState == 10)
+                        else if ((int)nTaskXType == 10)
                         {
                             rs.Fields["responsor"].Value += vStates[0];
                             rs.Fields["responsorSource"].Value += vStates[1];
-                            rs.Fields["messageX"].Value = "[<b>" + xParticipant + " " + vStates[1] + "</b>] " + vStates[4];
-                            if (vStates.Length > 5) siXAction = 10;
+                            rs.Fields["messageX"].Value = "[<b>" + sFlowName + " " + vStates[1] + "</b>] " + vStates[4];
+                            if (vStates.Length > 5) nAction = 10;
                         }
-                        else if ((int)xState >= 0)
+                        else if ((int)nTaskXType >= 0)
                         {
                             rs.Fields["responsor"].Value = vStates[0];
                             rs.Fields["responsorSource"].Value = vStates[1];
                             rs.Fields["participants"].Value = vStates[2];
                             rs.Fields["participantsSource"].Value = vStates[3];
-                            rs.Fields["messageX"].Value = "[<b>" + xParticipant + "</b>] " + vStates[4];
+                            rs.Fields["messageX"].Value = "[<b>" + sFlowName + "</b>] " + vStates[4];
                         }
                         else
                         {
-                            rs.Fields["messageX"].Value = "[<b>" + xParticipant + "</b>] " + vStates[4];
+                            rs.Fields["messageX"].Value = "[<b>" + sFlowName + "</b>] " + vStates[4];
                         }
                         rs = null;
-                        workflow.submitInput(nContext, siXAction, context.Request.QueryString["name"], System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
+                        workflow.submitInput(nContext, nAction, context.Request.QueryString["name"], System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                     }
                     else
                     {
-                        workflow.submitInput(nContext, siXAction, context.Request.QueryString["name"], System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value); ;
+                        workflow.submitInput(nContext, nAction, context.Request.QueryString["name"], System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                     }
 
                     comvcLib.Icolloa_context_wrapper contextWrapper = workflow[nContext];

@@ -26,14 +26,14 @@ namespace view.mvc
                 if(context.Request.QueryString["context"] != null)
                 {
                     comvcLib.Icolloa_workflow inputWorkflow = (comvcLib.Icolloa_workflow)context.Session["workflow"];
-                    object oReply = System.Type.Missing;
-                    object window = null;
-                    object left = System.Reflection.Missing.Value;
-                    object top = System.Reflection.Missing.Value;
-                    object height = System.Reflection.Missing.Value;
+                    object form = System.Type.Missing;
+                    object notice = null;
+                    object actions = System.Reflection.Missing.Value;
+                    object actionNames = System.Reflection.Missing.Value;
+                    object script = System.Reflection.Missing.Value;
 
-                    inputWorkflow.onInput(System.Convert.ToInt32(context.Request.QueryString["context"]), ref window, ref oReply, ref left, ref top, ref height);
-                    context.Response.Write(oReply + @"<script language=javaScript>var ecPrint=document.getElementsByTagName('INPUT');for(var iPrint=0;iPrint<ecPrint.length;iPrint++) ecPrint[iPrint].disabled=true;</script>");
+                    inputWorkflow.onInput(System.Convert.ToInt32(context.Request.QueryString["context"]), ref notice, ref form, ref actions, ref actionNames, ref script);
+                    context.Response.Write(form + @"<script language=javaScript>var ecPrint=document.getElementsByTagName('INPUT');for(var iPrint=0;iPrint<ecPrint.length;iPrint++) ecPrint[iPrint].disabled=true;</script>");
                     inputWorkflow = null;
                 }
                 else

@@ -52,10 +52,10 @@ namespace view.mvc
 
 				object processForm = Type.Missing;
 				object formData = null;
-				object formTool = Type.Missing;
-				object formButton = Type.Missing;
 				object formScript = Type.Missing;
-				string ret = workflow.onInput(wid, ref processForm, ref formData, ref formButton, ref formScript, ref formTool).ToLower();
+				object formButton = Type.Missing;
+				object formActionNames = Type.Missing;
+				string ret = workflow.onInput(wid, ref processForm, ref formData, ref formButton, ref formActionNames, ref formScript).ToLower();
 
 				if (ret.IndexOf("workflowstop") < 0 && action != null)
 				{
@@ -92,16 +92,16 @@ namespace view.mvc
 						context.Response.Write("<form method='post'><input type=hidden id=viewState name=viewState></form>");
 					}
 
-					if (formTool.GetType() == typeof(string))
-						context.Response.Write(formTool);
+					if (formScript.GetType() == typeof(string))
+						context.Response.Write(formScript);
 
 					context.Response.Write("<script language=javaScript>workflowActionsShow(\"");
 					if (formButton.GetType() == typeof(string))
 						context.Response.Write(formButton);
-					if (formScript.GetType() == typeof(string))
+					if (formActionNames.GetType() == typeof(string))
 					{
 						context.Response.Write("\",\"");
-						context.Response.Write(System.Web.HttpUtility.JavaScriptStringEncode((string)formScript));//avoid break of formOnLoad()
+						context.Response.Write(System.Web.HttpUtility.JavaScriptStringEncode((string)formActionNames));//avoid break of formOnLoad()
 					}
 					context.Response.Write("\");formOnLoad();</script>");
 
@@ -116,7 +116,7 @@ namespace view.mvc
 					context.Response.Write("<form method='post'><input type=hidden id=viewState name=viewState></form>");
 
 					context.Response.Write("<script language=javaScript>workflowActionsShow(\"" + formButton + "\");");
-					string[] buttons = ((string)formScript).Split(',');
+					string[] buttons = ((string)formActionNames).Split(',');
 					for (int i = buttons.Length - 1; i >= 0; i--)
 					{
 						if (buttons[i] == "5")
@@ -131,10 +131,10 @@ namespace view.mvc
 							context.Response.Write("workflowActionShow(translate['saveDraft'],150,1,1);");
 					}
 
-					if (formTool.GetType() == typeof(string))
+					if (formScript.GetType() == typeof(string))
 					{
 						Icolloa_context_wrapper cw = workflow[wid];
-						if (((string)formTool).IndexOf("opener") >= 0)
+						if (((string)formScript).IndexOf("opener") >= 0)
 						{
 							if (cw.totalInputs > 1 || ((ADODB._Recordset)processForm).EditMode != ADODB.EditModeEnum.adEditAdd)
 								context.Response.Write("if(opener){try{opener=0;}catch(err){opener=null;}/*prevent to get data from opener again*/}");
@@ -153,7 +153,7 @@ namespace view.mvc
 							session = (Icolloa_session)context.Application["colloaSession"];
 						Icolloa_script script = session["script"];
 						session = null;
-						context.Response.Write(script.evalStringByRs((ADODB.Recordset)processForm, (string)formTool, 1, 0, cw.fullRequest).Replace("<br>", "\r\n").Replace("&quot;", "\""));
+						context.Response.Write(script.evalStringByRs((ADODB.Recordset)processForm, (string)formScript, 1, 0, cw.fullRequest).Replace("<br>", "\r\n").Replace("&quot;", "\""));
 						cw = null;
 						script = null;
 					}

@@ -15,9 +15,9 @@ namespace view.mvc
         {
             context.Response.Expires = -1;
             context.Response.Buffer = true;
-            string str = context.Request.QueryString["action"];
-            int key = Convert.ToInt32(context.Request.QueryString["context"]);
-            if (str == null)
+            string action = context.Request.QueryString["action"];
+            int contextId = Convert.ToInt32(context.Request.QueryString["context"]);
+            if (action == null)
             {
                 Icolloa_workflow workflow = (Icolloa_workflow) context.Session["workflow"];
                 if (workflow == null)
@@ -28,17 +28,17 @@ namespace view.mvc
                 {
                     try
                     {
-                        object input = Type.Missing;
+                        object page = Type.Missing;
                         object param1 = Missing.Value;
                         object param2 = Missing.Value;
                         object param3 = Missing.Value;
                         object param4 = Missing.Value;
-                        workflow.onInput(key, ref input, ref param1, ref param2, ref param3, ref param4);
-                        if ((((string) input).IndexOf("../skin") > 0) && ((bool) context.Application["presentWithoutSkinPath"]))
+                        workflow.onInput(contextId, ref page, ref param1, ref param2, ref param3, ref param4);
+                        if ((((string) page).IndexOf("../skin") > 0) && ((bool) context.Application["presentWithoutSkinPath"]))
                         {
-                            input = ((string) input).Replace("../skin", "../pad/skin").Replace("/view.css", ".css");
+                            page = ((string) page).Replace("../skin", "../pad/skin").Replace("/view.css", ".css");
                         }
-                        context.Response.Write(input);
+                        context.Response.Write(page);
                     }
                     catch (Exception exception)
                     {
@@ -64,25 +64,19 @@ namespace view.mvc
                         string viewState = context.Request.QueryString["viewState"];
                         if (viewState != null)
                         {
-                            workflow.submitInput(key, Convert.ToInt32(str), context.Request.QueryString["actionName"], viewState, Missing.Value, Missing.Value, Missing.Value);
+                            workflow.submitInput(contextId, Convert.ToInt32(action), context.Request.QueryString["actionName"], viewState, Missing.Value, Missing.Value, Missing.Value);
                         }
                         else
                         {
-                            workflow.submitInput(key, Convert.ToInt32(str), context.Request.QueryString["actionName"], context.Request.Form["viewState"], Missing.Value, Missing.Value, Missing.Value);
+                            workflow.submitInput(contextId, Convert.ToInt32(action), context.Request.QueryString["actionName"], context.Request.Form["viewState"], Missing.Value, Missing.Value, Missing.Value);
                         }
-                        Icolloa_context_wrapper wrapper = workflow[key];
+                        Icolloa_context_wrapper wrapper = workflow[contextId];
                         object arg1 = Missing.Value;
                         object arg2 = Missing.Value;
                         object arg3 = Missing.Value;
                         object arg4 = Missing.Value;
                         object arg5 = Missing.Value;
-                        object[] parts = new object[5];
-                        parts[0] = wrapper.onInput(ref arg1, ref arg2, ref arg3, ref arg4, ref arg5);
-                        parts[1] = "?context=";
-                        parts[2] = key;
-                        parts[3] = "&name=";
-                        parts[4] = context.Server.UrlEncode(context.Request.QueryString["name"]);
-                        context.Response.Write(string.Concat(parts));
+                        context.Response.Write(wrapper.onInput(ref arg1, ref arg2, ref arg3, ref arg4, ref arg5) + "?context=" + contextId + "&name=" + context.Server.UrlEncode(context.Request.QueryString["name"]));
                         wrapper = null;
                     }
                     catch (Exception exception)

@@ -40,25 +40,25 @@ namespace view.mvc
                 int wfContext = Convert.ToInt32(context.Request.QueryString["context"]);
                 try
                 {
-                    object infor = Type.Missing;
-                    object info = Type.Missing;
-                    object error = Type.Missing;
+                    object errorMsg = Type.Missing;
+                    object answerMsg = Type.Missing;
+                    object msgResult = Type.Missing;
 
-                    object columnX = System.Reflection.Missing.Value;
-	                object columnY = System.Reflection.Missing.Value;
-                    workflow.onInput(wfContext, ref infor, ref info, ref error, ref columnX, ref columnY);
+                    object extra1 = System.Reflection.Missing.Value;
+	                object extra2 = System.Reflection.Missing.Value;
+                    workflow.onInput(wfContext, ref errorMsg, ref answerMsg, ref msgResult, ref extra1, ref extra2);
 
                     String wfActionRefreshed = "false";
-                    if (workflow.lastAction(wfContext, 1) > 0 && error != Type.Missing && (int)error != 10)
+                    if (workflow.lastAction(wfContext, 1) > 0 && msgResult != Type.Missing && (int)msgResult != 10)
                         wfActionRefreshed = "true";
                     String wfActionScript = "windowClose(-1," + wfActionRefreshed + ")";
-                    if (infor != Type.Missing && (infor != Convert.DBNull))
+                    if (errorMsg != Type.Missing && (errorMsg != Convert.DBNull))
                     {
-                        context.Response.Write(((string)context.Application["system.ui.error"]).Replace("[!error]", infor.ToString()).Replace("windowClose()", wfActionScript));
+                        context.Response.Write(((string)context.Application["system.ui.error"]).Replace("[!error]", errorMsg.ToString()).Replace("windowClose()", wfActionScript));
                     }
-                    else if (info != Type.Missing && (info != Convert.DBNull))
+                    else if (answerMsg != Type.Missing && (answerMsg != Convert.DBNull))
                     {
-                        if ((string)info == "system.catalogue.refresh")
+                        if ((string)answerMsg == "system.catalogue.refresh")
                         {
                             couserLib.Icolloa_user user = (couserLib.Icolloa_user)context.Session["user"];
                             user.set_profile("propery.refresh", "1");
@@ -73,10 +73,10 @@ namespace view.mvc
 
                             context.Response.Write(((string)context.Application["system.ui.inform"]).Replace("[!inform]", "operation finished").Replace("windowClose()", wfActionScript));
                         }
-                        else if (((string)info).IndexOf("</script>") > 0)
-                            context.Response.Write(((string)context.Application["system.ui.informWithScript"]).Replace("[!inform]", (string)info).Replace("windowClose()", wfActionScript));
+                        else if (((string)answerMsg).IndexOf("</script>") > 0)
+                            context.Response.Write(((string)context.Application["system.ui.informWithScript"]).Replace("[!inform]", (string)answerMsg).Replace("windowClose()", wfActionScript));
                         else
-                            context.Response.Write(((string)context.Application["system.ui.inform"]).Replace("[!inform]", (string)info).Replace("windowClose()", wfActionScript));
+                            context.Response.Write(((string)context.Application["system.ui.inform"]).Replace("[!inform]", (string)answerMsg).Replace("windowClose()", wfActionScript));
                         context.Response.Write("<script language=javaScript>setTimeout(\"var ecInputs=document.getElementsByTagName('INPUT');if(ecInputs.length>0) ecInputs[0].click();\",3000);</script>");
                     }
                     else if (workflow.lastAction(wfContext, 0) > 0)

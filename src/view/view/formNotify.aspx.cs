@@ -14,10 +14,10 @@ namespace view.view
                 try
                 {
                     Response.Write(((string)Session["system.form.head"]).Replace("[!name]", Server.HtmlEncode(Server.UrlDecode(Request.QueryString["name"]))));
-                    object errorPropmt = System.Type.Missing, redirect = System.Type.Missing, outputKeepResponseProcess = System.Reflection.Missing.Value, keepSubContext = System.Reflection.Missing.Value, outputReset = System.Reflection.Missing.Value;
-                    workflow.onInput(nContext, ref errorPropmt, ref redirect, ref outputKeepResponseProcess, ref keepSubContext, ref outputReset);
-                    Response.Write("<br><br><p align=center><img src='../images/loading.gif' style='vertical-align:middle'> " + errorPropmt + "</p>");
-                    Response.Write("<script language=javaScript>setTimeout(\"workflowAction('',1,0);\", " + (redirect == System.Type.Missing ? "1500" : redirect) + ");formOnLoad();</script>");
+                    object message = System.Type.Missing, timeout = System.Type.Missing, outputKeepResponseProcess = System.Reflection.Missing.Value, keepSubContext = System.Reflection.Missing.Value, outputReset = System.Reflection.Missing.Value;
+                    workflow.onInput(nContext, ref message, ref timeout, ref outputKeepResponseProcess, ref keepSubContext, ref outputReset);
+                    Response.Write("<br><br><p align=center><img src='../images/loading.gif' style='vertical-align:middle'> " + message + "</p>");
+                    Response.Write("<script language=javaScript>setTimeout(\"workflowAction('',1,0);\", " + (timeout == System.Type.Missing ? "1500" : timeout) + ");formOnLoad();</script>");
                     Response.Write(Session["system.form.foot"]);
                 }
                 catch (System.Exception error)
@@ -35,8 +35,8 @@ namespace view.view
                 try
                 {
                     workflow.submitInput(nContext, 1);
-                    object errorPropmt = System.Reflection.Missing.Value, redirect = System.Reflection.Missing.Value, outputKeepResponseProcess = System.Reflection.Missing.Value, keepSubContext = System.Reflection.Missing.Value, outputReset = System.Reflection.Missing.Value;
-                    Response.Write(workflow[nContext].onInput(ref errorPropmt, ref redirect, ref outputKeepResponseProcess, ref keepSubContext, ref outputReset) + ".aspx?context=" + nContext + "&name=" + Server.UrlEncode(Request.QueryString["name"]));
+                    object message = System.Reflection.Missing.Value, timeout = System.Reflection.Missing.Value, outputKeepResponseProcess = System.Reflection.Missing.Value, keepSubContext = System.Reflection.Missing.Value, outputReset = System.Reflection.Missing.Value;
+                    Response.Write(workflow[nContext].onInput(ref message, ref timeout, ref outputKeepResponseProcess, ref keepSubContext, ref outputReset) + ".aspx?context=" + nContext + "&name=" + Server.UrlEncode(Request.QueryString["name"]));
                 }
                 catch (System.Exception error) { Response.Write(error.Message); }
                 workflow = null;

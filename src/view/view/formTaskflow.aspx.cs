@@ -61,8 +61,8 @@ namespace view.view
                     object formHtml = Type.Missing;
                     object actions = Type.Missing;
                     object realActions = Type.Missing;
-                    object viewState = Type.Missing;
-                    workflow.onInput(context, ref recordset, ref formHtml, ref actions, ref realActions, ref viewState);
+                    object formScript = Type.Missing;
+                    workflow.onInput(context, ref recordset, ref formHtml, ref actions, ref realActions, ref formScript);
 
                     Recordset rs = (Recordset)recordset;
                     // The phone container is used only when the form carries neither the
@@ -130,11 +130,11 @@ namespace view.view
 
                     }
 
-                    // The view script runs only when onInput returned a string view state.
-                    if (viewState.GetType() == typeof(string))
+                    // The form script runs only when onInput returned one as a string.
+                    if (formScript.GetType() == typeof(string))
                     {
                         comvcLib.Icolloa_context_wrapper context_wrapper = workflow[context];
-                        if (((string)viewState).IndexOf("opener") >= 0)
+                        if (((string)formScript).IndexOf("opener") >= 0)
                         {
                             // The opener is detached unless this is the first input on a newly
                             // added record.
@@ -159,7 +159,7 @@ namespace view.view
                         comvcLib.Icolloa_script script = (comvcLib.Icolloa_script)colloa["script"];
                         // "<br>" and "&quot;" are turned back into newlines and quotes both before
                         // evaluation and in its output.
-                        Response.Write(script.evalStringByRs(rs, ((string)viewState).Replace("<br>", "\r\n").Replace("&quot;", "\""), 1, 0, context_wrapper.fullRequest).Replace("<br>", "\r\n").Replace("&quot;", "\""));
+                        Response.Write(script.evalStringByRs(rs, ((string)formScript).Replace("<br>", "\r\n").Replace("&quot;", "\""), 1, 0, context_wrapper.fullRequest).Replace("<br>", "\r\n").Replace("&quot;", "\""));
                         context_wrapper = null;
                         script = null;
                         colloa = null;

@@ -215,7 +215,7 @@ namespace view.view
                 {
                     try
                     {
-                        int nextContext = Convert.ToInt32(action);
+                        int nAction = Convert.ToInt32(action);
                         string viewState = Request.QueryString["viewState"];
                         if (viewState != null)
                         {
@@ -225,21 +225,21 @@ namespace view.view
                             object m_code = System.Reflection.Missing.Value;
                             object m_rule = System.Reflection.Missing.Value;
                             workflow.onInput(context, ref m_business, ref m_event, ref m_object, ref m_code, ref m_rule);
-                            ADODB.Recordset ar = (ADODB.Recordset)m_business;
-                            ar.Fields["messageX"].Value = (string)viewState;
+                            ADODB.Recordset conditionRs = (ADODB.Recordset)m_business;
+                            conditionRs.Fields["messageX"].Value = (string)viewState;
 
                             int alreadyUsingN = 0;
-                            String responsor = ar.Fields["responsor"].Value;
+                            String responsor = conditionRs.Fields["responsor"].Value;
                             for (int i = 0; i < responsor.Length; i++) { if (responsor[i] == ',') { alreadyUsingN++; } }
 
                             codataLib.Icolloa_dbs dbs = (codataLib.Icolloa_dbs)Session["dbs"];
-                            int alreadyStarted = (int)dbs.executeScalar("select count(*) from messageX where flowSid>0 and modelloSid=" + ar.Fields["sid"].Value + " and statusX>0 and ownerX<>" + ((couserLib.Icolloa_user)Session["user"]).uid + " and contentX like '%<b>" + Convert.ToString(m_event).Replace("'", "''") + "</b>%'");
+                            int alreadyStarted = (int)dbs.executeScalar("select count(*) from messageX where flowSid>0 and modelloSid=" + conditionRs.Fields["sid"].Value + " and statusX>0 and ownerX<>" + ((couserLib.Icolloa_user)Session["user"]).uid + " and contentX like '%<b>" + Convert.ToString(m_event).Replace("'", "''") + "</b>%'");
                             dbs = null;
-                            ar = null;
+                            conditionRs = null;
 
-                            if (alreadyStarted < alreadyUsingN - 1) { nextContext = 151; }
+                            if (alreadyStarted < alreadyUsingN - 1) { nAction = 151; }
                         }
-                        workflow.submitInput(context, nextContext, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
+                        workflow.submitInput(context, nAction, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                         comvcLib.Icolloa_context_wrapper contextWrapper = workflow[context];
                         this.Response.Write(contextWrapper.onInput(System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value) + ".aspx?context=" + context + "&name=" + Server.UrlEncode(Request.QueryString["name"]));
                         contextWrapper = null;

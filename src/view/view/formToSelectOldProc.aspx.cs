@@ -27,16 +27,15 @@ namespace view.view
                 }
                 try
                 {
-                    object obj1 = Type.Missing;
-                    object obj2 = Type.Missing;
-                    object obj3 = Type.Missing;
-                    object obj4 = Type.Missing;
-                    object obj5 = Type.Missing;
+                    object objRs = Type.Missing;
+                    object sFrmName = Type.Missing;
+                    object wfHistoryString = Type.Missing;
+                    object oMissing1 = Type.Missing;
+                    object oMissing2 = Type.Missing;
 
-                    workflow.onInput(nContext, ref obj1, ref obj2, ref obj3, ref obj4, ref obj5);
+                    workflow.onInput(nContext, ref objRs, ref sFrmName, ref wfHistoryString, ref oMissing1, ref oMissing2);
 
-                    ADODB.Recordset rs = (ADODB.Recordset)obj1;
-                    object sFrmName = obj2, wfHistoryString = obj3;
+                    ADODB.Recordset rs = (ADODB.Recordset)objRs;
                     Response.Write(((string)Session["system.form.head"]).Replace("[!name]", Server.HtmlEncode(Server.UrlDecode(Request.QueryString["name"]))));
                     Response.Write("<form onsubmit='return false;'>:::::: " + sFrmName + " ::::::<fieldset id=_div.dbf.procX style='height:220px;overflow:auto'></fieldset><fieldset><legend><script language=javaScript>document.write(translate['inputComments']);</script></legend><textarea id=dbf.messageX class=fieldEditable style='height:120px'></textarea></fieldset></form>");
                     Response.Write("<form method='post'><input type=hidden id=viewState name=viewState></form><script language=javaScript>");
@@ -49,28 +48,28 @@ namespace view.view
                     Response.Write("workflowActionsShow('okCancel');formOnLoad();</script>");
                     Response.Write(Session["system.form.foot"]);
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
                     Response.Clear();
                     Response.Write(((string)Session["system.form.head"]).Replace("[!name]", "Error"));
-                    Response.Write(((string)Application["system.ui.error"]).Replace("[!error]", ex2.Message));
+                    Response.Write(((string)Application["system.ui.error"]).Replace("[!error]", ex.Message));
                     Response.Write(Session["system.form.foot"]);
                 }
                 workflow = null;
                 return;
             }
-            comvcLib.Icolloa_workflow workflow2 = (comvcLib.Icolloa_workflow)Session["workflow"];
-            if (workflow2 == null)
+            comvcLib.Icolloa_workflow actionWorkflow = (comvcLib.Icolloa_workflow)Session["workflow"];
+            if (actionWorkflow == null)
                 Response.Write("invalid session");
             else
             {
                 try
                 {
-                    object obj7 = Type.Missing, objCtx1 = Type.Missing, objCtx2 = Type.Missing, objCtx3 = Type.Missing, objCtx4 = Type.Missing;
-                    workflow2.onInput(nContext, ref objCtx1, ref objCtx2, ref obj7, ref objCtx3, ref objCtx4);
-                    ADODB.Recordset rs = (ADODB.Recordset)objCtx1;
-                    int nSelectedOldProcX = Convert.ToInt32(action);
-                    if (nSelectedOldProcX > 0)
+                    object wfHistoryString = Type.Missing, objRs = Type.Missing, sFrmName = Type.Missing, oMissing1 = Type.Missing, oMissing2 = Type.Missing;
+                    actionWorkflow.onInput(nContext, ref objRs, ref sFrmName, ref wfHistoryString, ref oMissing1, ref oMissing2);
+                    ADODB.Recordset rs = (ADODB.Recordset)objRs;
+                    int nAction = Convert.ToInt32(action);
+                    if (nAction > 0)
                     {
                         string sViewState = Request.QueryString["viewState"];
                         string[] aViewState = sViewState.Split(new string[] { "<!---seperator-->" }, StringSplitOptions.None);
@@ -80,22 +79,22 @@ namespace view.view
                         rs.Fields["responsorSource"].Value = aViewState[3];
                         rs.Fields["participants"].Value = null;
                         rs.Fields["participantsSource"].Value = null;
-                        rs.Fields["messageX"].Value = "[<b>" + objCtx2 + " " + aViewState[1] + "</b>] " + aViewState[4];
-                        workflow2.submitInput(nContext, nSelectedOldProcX, Request.QueryString["name"], Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                        rs.Fields["messageX"].Value = "[<b>" + sFrmName + " " + aViewState[1] + "</b>] " + aViewState[4];
+                        actionWorkflow.submitInput(nContext, nAction, Request.QueryString["name"], Type.Missing, Type.Missing, Type.Missing, Type.Missing);
                     }
                     else
-                        workflow2.submitInput(nContext, nSelectedOldProcX, Request.QueryString["name"], Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                        actionWorkflow.submitInput(nContext, nAction, Request.QueryString["name"], Type.Missing, Type.Missing, Type.Missing, Type.Missing);
                     rs = null;
-                    comvcLib.Icolloa_context_wrapper context = workflow2[nContext];
-                    object objCtx5 = Type.Missing, objCtx6 = Type.Missing, objCtx7 = Type.Missing, objCtx8 = Type.Missing, objCtx9 = Type.Missing;
-                    Response.Write(context.onInput(ref objCtx9, ref objCtx5, ref objCtx6, ref objCtx7, ref objCtx8) + ".aspx?context=" + nContext + "&name=" + Server.UrlEncode(Request.QueryString["name"]));
+                    comvcLib.Icolloa_context_wrapper context = actionWorkflow[nContext];
+                    object arg1 = Type.Missing, arg2 = Type.Missing, arg3 = Type.Missing, arg4 = Type.Missing, arg5 = Type.Missing;
+                    Response.Write(context.onInput(ref arg1, ref arg2, ref arg3, ref arg4, ref arg5) + ".aspx?context=" + nContext + "&name=" + Server.UrlEncode(Request.QueryString["name"]));
                     context = null;
                 }
                 catch (Exception ex)
                 {
                     Response.Write(ex.Message);
                 }
-                workflow2 = null;
+                actionWorkflow = null;
             }
         }
     }

@@ -15,9 +15,9 @@ namespace view.view {
 	comvcLib.Icolloa_workflow oWorkflow=(comvcLib.Icolloa_workflow)Session["workflow"];
 	if(oWorkflow==null) { Global.colloaLogin(Application,Session,null,Response); return; }
 	try {
-		object oRst,sFlowName,nSelMode,sRequester,sTitle;
-		oRst=sFlowName=nSelMode=sRequester=sTitle=System.Type.Missing;
-		oWorkflow.onInput(context,ref oRst,ref sFlowName,ref nSelMode,ref sRequester,ref sTitle);
+		object oRst,sFlowName,nSelMode,sProcX,sEvent;
+		oRst=sFlowName=nSelMode=sProcX=sEvent=System.Type.Missing;
+		oWorkflow.onInput(context,ref oRst,ref sFlowName,ref nSelMode,ref sProcX,ref sEvent);
 
 		Response.Write(((string)Session["system.form.head"]).Replace("[!name]",Server.HtmlEncode(Server.UrlDecode(Request.QueryString["name"]))));
 		Response.Write("<form onsubmit='return false;'>:::::: "+sFlowName+" ::::::");
@@ -38,7 +38,7 @@ namespace view.view {
 				comvcLib.Icolloa_catalogue oCatalogue=(comvcLib.Icolloa_catalogue)Session["catalogue"];
 				if(oCatalogue.viewType.IndexOf("Phone")>0) { Response.Write("</tr><tr>"); }
 				oCatalogue=null;
-				Response.Write("<td><fieldset><legend><script language=javaScript>document.write(translate['selectNextParticipants']);</script>["+sRequester+"]</legend><div id=_div.dbf.participants style='height:220px;overflow:auto'>");
+				Response.Write("<td><fieldset><legend><script language=javaScript>document.write(translate['selectNextParticipants']);</script>["+sProcX+"]</legend><div id=_div.dbf.participants style='height:220px;overflow:auto'>");
 				ShowUsers(((ADODB.Recordset)oRst).Fields["participantsSource"].Value,(ADODB.Recordset)oRst);
 				Response.Write("</div></fieldset></td>");
 			}
@@ -80,16 +80,16 @@ namespace view.view {
 			", taskXsubSubject_formToselectResponsor=\""+(((ADODB.Recordset)oRst).Fields["subSubject"].ActualSize>0?HttpUtility.JavaScriptStringEncode(((string)((ADODB.Recordset)oRst).Fields["subSubject"].Value).Replace("\"","&quot;")):"")+"\";");
 		Response.Write("\n function onLoad(){var o=document.getElementById('_div.dbf.responsor'); if(o){ var ec=o.getElementsByTagName('INPUT'); if(ec.length==1) ec[0].checked=true; }if(typeof(window.onLoad_formToselectResponsor)=='function') onLoad_formToselectResponsor("+((ADODB.Recordset)oRst).Fields["flowSid"].Value+",\""+((ADODB.Recordset)oRst).Fields["procXSource"].Value+"\",\""+sFlowName+"\"); }");
 		string sScript="",sScriptHideInNew="";
-		if(sTitle.GetType()==typeof(string)) {
-			int nPos=((string)sTitle).IndexOf("<div style='display:none'>");
+		if(sEvent.GetType()==typeof(string)) {
+			int nPos=((string)sEvent).IndexOf("<div style='display:none'>");
 			if(nPos>-1) {
-				sScript=((string)sTitle).Substring(0,nPos);
+				sScript=((string)sEvent).Substring(0,nPos);
 				if(sScript.StartsWith("{%") && sScript.EndsWith("%}")) { sScript=""; } else {
 					colloaLib.Icolloa_session oSess=(colloaLib.Icolloa_session)Session["colloa"];
 					comvcLib.Icolloa_script oScript=(comvcLib.Icolloa_script)oSess["script"];
 					sScript=oScript.evalStringByRs((ADODB.Recordset)oRst,sScript.Replace("<br>","\n").Replace("&quot;","\""),1,0,null);
 					sScript="if(!(function(sResponsorSids,sResponsors,sParticipantSids,sParticipants){try{"+sScript+";\r\n return 1;}catch(e){alert('[ '+translate['eventHandle']+' ] '+(typeof(e)=='object'?e.message:e)); return 0;}}(sResponsorSids,sResponsors,sParticipantSids,sParticipants))) return 0;";
-					sScriptHideInNew=((string)sTitle).Substring(nPos);
+					sScriptHideInNew=((string)sEvent).Substring(nPos);
 					oSess=null;
 					oScript=null;
 				}
@@ -123,14 +123,14 @@ namespace view.view {
 	try {
 		int nActionId=System.Convert.ToInt32(action);
 		if(nActionId>0) {
-			object oRst,sFlowName,nSelMode,sRequester,sTitle;
-			oRst=sFlowName=nSelMode=sRequester=sTitle=System.Type.Missing;
-			oActionWorkflow.onInput(context,ref oRst,ref sFlowName,ref nSelMode,ref sRequester,ref sTitle);
+			object oRst,sFlowName,nSelMode,sProcX,sEvent;
+			oRst=sFlowName=nSelMode=sProcX=sEvent=System.Type.Missing;
+			oActionWorkflow.onInput(context,ref oRst,ref sFlowName,ref nSelMode,ref sProcX,ref sEvent);
 			
-				if(sTitle.GetType()==typeof(string)) {
-					int nPos=((string)sTitle).IndexOf("<div style='display:none'>");
+				if(sEvent.GetType()==typeof(string)) {
+					int nPos=((string)sEvent).IndexOf("<div style='display:none'>");
 					if(nPos>-1) {
-						string sScript=((string)sTitle).Substring(0,nPos);
+						string sScript=((string)sEvent).Substring(0,nPos);
 						if(sScript.StartsWith("{%") && sScript.EndsWith("%}")) { 
 							colloaLib.Icolloa_session oSess=(colloaLib.Icolloa_session)Session["colloa"];
 							comvcLib.Icolloa_script oScript=(comvcLib.Icolloa_script)oSess["script"];

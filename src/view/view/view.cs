@@ -162,15 +162,15 @@ namespace view.view
                 if (Request.QueryString["context"] != null)
                 {
                     Icolloa_workflow workflow = (Icolloa_workflow)Session["workflow"];
-                    System.Object body = System.Type.Missing;
-                    System.Object parameter = null;
-                    System.Object bodyType = System.Reflection.Missing.Value;
-                    System.Object execute = System.Reflection.Missing.Value;
-                    System.Object attribute = System.Reflection.Missing.Value;
+                    System.Object form = System.Type.Missing;
+                    System.Object notice = null;
+                    System.Object actions = System.Reflection.Missing.Value;
+                    System.Object actionNames = System.Reflection.Missing.Value;
+                    System.Object script = System.Reflection.Missing.Value;
 
-                    workflow.onInput(System.Convert.ToInt32(Request.QueryString["context"]), ref parameter, ref body, ref bodyType, ref execute, ref attribute);
+                    workflow.onInput(System.Convert.ToInt32(Request.QueryString["context"]), ref notice, ref form, ref actions, ref actionNames, ref script);
 
-                    Response.Write(body + "<script language=javaScript>var ecPrint=document.getElementsByTagName('INPUT');for(var iPrint=0;iPrint<ecPrint.length;iPrint++) ecPrint[iPrint].disabled=true;</script>");
+                    Response.Write(form + "<script language=javaScript>var ecPrint=document.getElementsByTagName('INPUT');for(var iPrint=0;iPrint<ecPrint.length;iPrint++) ecPrint[iPrint].disabled=true;</script>");
                     workflow = null;
                 }
                 else

@@ -53,9 +53,9 @@ namespace view.view
                 object formSubmit = Type.Missing;
                 object nextActionKey = Type.Missing;
                 object nextActionName = Type.Missing;
-                object formOpener = Type.Missing;
+                object formScript = Type.Missing;
                 nextAction = colloa_workflow.onInput(engineID, ref rs, ref formSubmit, ref nextActionKey
-                    , ref nextActionName, ref formOpener).ToLower();
+                    , ref nextActionName, ref formScript).ToLower();
 
                 if (nextAction.IndexOf("workflowstop") < 0 && action != null)
                 {
@@ -77,7 +77,7 @@ namespace view.view
                             , Type.Missing, Type.Missing, Type.Missing);
                     }
                     nextAction = colloa_workflow.onInput(engineID, ref rs, ref formSubmit, ref nextActionKey
-                        , ref nextActionName, ref formOpener).ToLower();
+                        , ref nextActionName, ref formScript).ToLower();
                 }
 
                 if (nextAction.IndexOf("workflowstop") == 0)
@@ -96,8 +96,8 @@ namespace view.view
                         Response.Write("</form>");
                         Response.Write("<form method='post'><input type=hidden id=viewState name=viewState></form>");
                     }
-                    if (formOpener.GetType() == typeof(string))
-                        Response.Write(formOpener);
+                    if (formScript.GetType() == typeof(string))
+                        Response.Write(formScript);
                     Response.Write("<script language=javaScript>workflowActionsShow(\"");
                     if (nextActionKey.GetType() == typeof(string))
                         Response.Write(nextActionKey);
@@ -134,10 +134,10 @@ namespace view.view
                         else if (actions[i] == "150")
                             Response.Write("workflowActionShow(translate['saveDraft'],150,1,1);");
                     }
-                    if (formOpener.GetType() == typeof(string))
+                    if (formScript.GetType() == typeof(string))
                     {
                         Icolloa_context_wrapper context = colloa_workflow[engineID];
-                        if(((string)formOpener).IndexOf("opener")>=0)
+                        if(((string)formScript).IndexOf("opener")>=0)
                         {
                             if (context.totalInputs > 1 || ((ADODB.Recordset)rs).EditMode!=ADODB.EditModeEnum.adEditAdd)
                                 Response.Write("if(opener){try{opener=0;}catch(err){opener=null;}/*prevent to get data from opener again*/}");
@@ -156,7 +156,7 @@ namespace view.view
                         if (colloa == null)
                             colloa = (Icolloa_session)Application["colloaSession"];
                         Icolloa_script scriptResult = (Icolloa_script)colloa["script"];
-                        Response.Write(scriptResult.evalStringByRs((ADODB.Recordset)rs, (string)formOpener, 1, 0, context.fullRequest)
+                        Response.Write(scriptResult.evalStringByRs((ADODB.Recordset)rs, (string)formScript, 1, 0, context.fullRequest)
                             .Replace("<br>", "\r\n").Replace("&quot;", "\""));
                         context = null;
                         scriptResult = null;

@@ -12,8 +12,6 @@ namespace view.view
 	
 		protected void Page_Load(object sender, System.EventArgs e)
 		{
-			HttpResponse Response=this.Response;
-			HttpRequest Request=this.Request;
 			this.Response.Expires=-1; this.Response.Buffer=true;
 			string action = this.Request.QueryString["action"];
 			int context = System.Convert.ToInt32(this.Request.QueryString["context"]);
@@ -28,26 +26,26 @@ namespace view.view
 				try
 				{
 					Response.Write(((string)this.Session["system.form.head"]).Replace("[!name]",Server.HtmlEncode(Server.UrlDecode(Request.QueryString["name"]))));
-					object html, actions, saveData, loadData, context_instance;
-					html = actions = saveData = loadData = context_instance = System.Type.Missing;
-					workflow.onInput(context, ref html, ref actions, ref context_instance, ref saveData, ref loadData);
-					if(html.GetType()==typeof(string)) {	//Show notice
-						Response.Write("<p><img src='../images/information.gif'> "+(string)html+"</p>");
+					object notice, form, actionNames, script, actions;
+					notice = form = actionNames = script = actions = System.Type.Missing;
+					workflow.onInput(context, ref notice, ref form, ref actions, ref actionNames, ref script);
+					if(notice.GetType()==typeof(string)) {	//Show notice
+						Response.Write("<p><img src='../images/information.gif'> "+notice+"</p>");
 					}
-					if(actions.GetType()==typeof(string)) {	//form
-						Response.Write("<form onsubmit='return false;'>"+(string)actions+"</form>");
+					if(form.GetType()==typeof(string)) {	//form
+						Response.Write("<form onsubmit='return false;'>"+form+"</form>");
 						Response.Write("<form method='post'><input type=hidden id=viewState name=viewState></form>");
 					}
-					if(loadData.GetType()==typeof(string)) {
-						Response.Write((string)loadData);
+					if(script.GetType()==typeof(string)) {
+						Response.Write(script);
 					}
 					Response.Write("<script language=javaScript>workflowActionsShow(\"");
-					if(context_instance.GetType()==typeof(string)) {
-						Response.Write((string)context_instance);
+					if(actions.GetType()==typeof(string)) {
+						Response.Write(actions);
 					}
-					if(saveData.GetType()==typeof(string)) {
+					if(actionNames.GetType()==typeof(string)) {
 						Response.Write("\",\"");
-						Response.Write(System.Web.HttpUtility.JavaScriptStringEncode((string)saveData));
+						Response.Write(System.Web.HttpUtility.JavaScriptStringEncode((string)actionNames));
 					}
 					Response.Write("\");formOnLoad();</script>");
 					Response.Write(this.Session["system.form.foot"]);
@@ -63,8 +61,8 @@ namespace view.view
 				return;
 			}
 			// attempt to submit & visit new state. 
-			comvcLib.Icolloa_workflow session = (comvcLib.Icolloa_workflow)this.Session["workflow"];
-			if (session == null) { 
+			comvcLib.Icolloa_workflow actionWorkflow = (comvcLib.Icolloa_workflow)this.Session["workflow"];
+			if (actionWorkflow == null) { 
 				this.Response.Write("invalid session"); 
 				return;
 			}
@@ -72,23 +70,23 @@ namespace view.view
 			{
 				string viewState = Request.QueryString["viewState"];
 				if(viewState!=null) {
-					session.submitInput(context, System.Convert.ToInt32(action), Request.QueryString["actionName"], viewState, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
+					actionWorkflow.submitInput(context, System.Convert.ToInt32(action), Request.QueryString["actionName"], viewState, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
 				} else {
 					viewState = Request.Form["viewState"];
 					if(viewState!=null && Request.QueryString["htmlEncoded"]!=null) {
 						viewState = Global.stringDecode(viewState, 1).Replace("%0A", "\n").Replace("&lt;", "<").Replace("&gt;", ">");
 					}
-					session.submitInput(context, System.Convert.ToInt32(action), Request.QueryString["actionName"], viewState, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
+					actionWorkflow.submitInput(context, System.Convert.ToInt32(action), Request.QueryString["actionName"], viewState, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
 				}
-				comvcLib.Icolloa_context_wrapper j = session[context];
-				Response.Write(j.onInput(System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value) + ".aspx?context=" + context + "&name=" + Server.UrlEncode(Request.QueryString["name"]));
-				j=null;
+				comvcLib.Icolloa_context_wrapper wrapper = actionWorkflow[context];
+				Response.Write(wrapper.onInput(System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value) + ".aspx?context=" + context + "&name=" + Server.UrlEncode(Request.QueryString["name"]));
+				wrapper=null;
 			}
 			catch(Exception ex)
 			{
 				Response.Write(ex.Message);	
 			}
-			session=null;
+			actionWorkflow=null;
 		}
 	}
 }

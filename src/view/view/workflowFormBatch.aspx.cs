@@ -29,36 +29,36 @@ namespace view.view
             string action = Request.QueryString["action"];
             if (action == null)
             {
-                object js = System.Type.Missing;
-                object html = System.Type.Missing;
-                object map = System.Type.Missing;
+                object notice = System.Type.Missing;
+                object form = System.Type.Missing;
+                object actions = System.Type.Missing;
                 object formInputUrl = System.Type.Missing;
                 
                 try
                 {
                     int context = Convert.ToInt32(Request.QueryString["context"]);
                     
-                    object identifiers = System.Type.Missing;
+                    object actionNames = System.Type.Missing;
                     
-                    workflow.onInput(context, ref js, ref html, ref map, ref identifiers, ref formInputUrl);
-                    if (js.GetType() == typeof(string))
-                        Response.Write("<p><img src='../images/information.gif'> " + js + "</p>");
+                    workflow.onInput(context, ref notice, ref form, ref actions, ref actionNames, ref formInputUrl);
+                    if (notice.GetType() == typeof(string))
+                        Response.Write("<p><img src='../images/information.gif'> " + notice + "</p>");
                     
-                    if (map.GetType() == typeof(string))
+                    if (actions.GetType() == typeof(string))
                     {
-                        if (html.GetType() == typeof(string))
+                        if (form.GetType() == typeof(string))
                         {
-                            Response.Write("<form>" + html + "</form>");
+                            Response.Write("<form>" + form + "</form>");
                             
                             Response.Write("<form action='workflow.aspx?" + formInputUrl + "' method='post'><input type=hidden id=viewState name=viewState></form>");
                         }
                         
                         Response.Write("<script language=javaScript>workflowActionsShow('");
-                        Response.Write(map);
+                        Response.Write(actions);
                         Response.Write("');formOnLoad();</script><br>");
                     }
-                    else if (html.GetType() == typeof(string))
-                        Response.Write(html);
+                    else if (form.GetType() == typeof(string))
+                        Response.Write(form);
                     
                     workflow.stop(context);
                 }

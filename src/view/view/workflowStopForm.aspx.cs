@@ -12,7 +12,7 @@ namespace view.view
             string sAction = Request.QueryString["action"];
             if (sAction == null)//sync
             {
-                object sErrPropmt = Type.Missing, sOutput = Type.Missing;
+                object sForm = Type.Missing, sActions = Type.Missing;
                 Icolloa_workflow workflow = (Icolloa_workflow)Session["workflow"]; if (workflow == null) { Global.colloaLogin(Application, Session, null, Response); return; }
 
                 Response.Write(((string)Session["system.form.head"]).Replace("[!name]", Server.HtmlEncode(Server.UrlDecode(Request.QueryString["name"]))));
@@ -21,19 +21,19 @@ namespace view.view
                 {
                     int nContext = Convert.ToInt32(Request.QueryString["context"]);
                     object outputKeepResponseProcess = System.Reflection.Missing.Value, keepSubContext = System.Reflection.Missing.Value, yConext = System.Reflection.Missing.Value;
-                    workflow.onInput(nContext, ref sErrPropmt, ref sOutput, ref outputKeepResponseProcess, ref keepSubContext, ref yConext);
-                    if (sOutput.GetType() == typeof(string))
+                    workflow.onInput(nContext, ref sForm, ref sActions, ref outputKeepResponseProcess, ref keepSubContext, ref yConext);
+                    if (sActions.GetType() == typeof(string))
                     {
-                        if (sErrPropmt.GetType() == typeof(string))
+                        if (sForm.GetType() == typeof(string))
                         {
-                            Response.Write("<form onsubmit='return false;'>" + sErrPropmt + "</form>");
+                            Response.Write("<form onsubmit='return false;'>" + sForm + "</form>");
                             Icolloa_context_wrapper cw = workflow[nContext];
                             Response.Write(@"<form action='workflow.aspx?" + cw.fullRequest + "' method='post'><input type=hidden id=viewState name=viewState></form>");
                             cw = null;
                         }
-                        Response.Write("<script language=javaScript>workflowActionsShow('"); Response.Write(sOutput); Response.Write("');formOnLoad();</script><br>");
+                        Response.Write("<script language=javaScript>workflowActionsShow('"); Response.Write(sActions); Response.Write("');formOnLoad();</script><br>");
                     }
-                    else if (sErrPropmt.GetType()==typeof(string)) Response.Write(sErrPropmt);
+                    else if (sForm.GetType()==typeof(string)) Response.Write(sForm);
 
                     workflow.stop(nContext);
                 }
