@@ -35,8 +35,8 @@ namespace view.cms
                     catalogue = colloaSession["catalogue"];
                     if (sid == -99999)
                     {
-                        object name = System.Reflection.Missing.Value;
-                        sid = catalogue.getSidByName("cms", ref name);
+                        object stype = System.Reflection.Missing.Value;
+                        sid = catalogue.getSidByName("cms", ref stype);
                     }
 
                     if (sid < 950000 || sid >= 960000)
@@ -57,8 +57,8 @@ namespace view.cms
                     catalogue = colloaSession["catalogue"];
                     if (sid == -99999)
                     {
-                        object name2 = System.Reflection.Missing.Value;
-                        sid = catalogue.getSidByName("cms", ref name2);
+                        object stype = System.Reflection.Missing.Value;
+                        sid = catalogue.getSidByName("cms", ref stype);
                     }
                 }
                 string body = null;

@@ -48,29 +48,29 @@ namespace view.mvc
                 context.Response.Write(((string)context.Session["system.form.head"]).Replace("[!name]", context.Server.HtmlEncode(context.Server.UrlDecode(context.Request.QueryString["name"]))));
             }
 
-            dynamic tid = 0;
+            dynamic stype = 0;
             int sid = 0;
             string sidText = context.Request.QueryString["sid"];
             if (sidText != null)
             {
                 sid = Convert.ToInt32(sidText);
-                tid = catalogue.getStypeBySid(sid);
+                stype = catalogue.getStypeBySid(sid);
             }
             else
-                sid = catalogue.getSidByName(context.Request.QueryString["name"], ref tid);
+                sid = catalogue.getSidByName(context.Request.QueryString["name"], ref stype);
 
-            if ((long)tid == 10)
+            if ((long)stype == 10)
             {
                 try
                 {
-                    String postx = "";
+                    String data = "";
                     for (int i = 0; i < context.Request.Form.Count; i++)
-                        postx += "&" + context.Request.Form.GetKey(i) + "=" + context.Request.Form[i];
-                    context.Response.Write(catalogue.getView2(sid, (context.Request.QueryString["selfDecode"] != null) ? (context.Request.QueryString.ToString() + postx) : (context.Server.UrlDecode(context.Request.QueryString.ToString()) + postx), (context.Request.QueryString["viewType"] != null) ? context.Request.QueryString["viewType"] : catalogue.viewType, (context.Request.QueryString["pageRows"] != null) ? Convert.ToInt32(context.Request.QueryString["pageRows"]) : catalogue.pageRows));
+                        data += "&" + context.Request.Form.GetKey(i) + "=" + context.Request.Form[i];
+                    context.Response.Write(catalogue.getView2(sid, (context.Request.QueryString["selfDecode"] != null) ? (context.Request.QueryString.ToString() + data) : (context.Server.UrlDecode(context.Request.QueryString.ToString()) + data), (context.Request.QueryString["viewType"] != null) ? context.Request.QueryString["viewType"] : catalogue.viewType, (context.Request.QueryString["pageRows"] != null) ? Convert.ToInt32(context.Request.QueryString["pageRows"]) : catalogue.pageRows));
                 }
-                catch (Exception eX)
+                catch (Exception ex)
                 {
-                    context.Response.Write((requestFromAjax ? "error# " + eX.Message : ((string)context.Application["system.ui.error"]).Replace("[!error]", eX.Message)));
+                    context.Response.Write((requestFromAjax ? "error# " + ex.Message : ((string)context.Application["system.ui.error"]).Replace("[!error]", ex.Message)));
                 }
             }
             else
@@ -80,14 +80,14 @@ namespace view.mvc
                 {
                     try
                     {
-                        String postx = "";
+                        String data = "";
                         for (int i = 0; i < context.Request.Form.Count; i++)
-                            postx += "&" + context.Request.Form.GetKey(i) + "=" + context.Request.Form[i];
-                        context.Response.Write(catalogue.getView2(sid, (context.Request.QueryString["selfDecode"] != null) ? (context.Request.QueryString.ToString() + postx) : (context.Server.UrlDecode(context.Request.QueryString.ToString()) + postx), (context.Request.QueryString["viewType"] != null) ? context.Request.QueryString["viewType"] : catalogue.viewType, (context.Request.QueryString["pageRows"] != null) ? Convert.ToInt32(context.Request.QueryString["pageRows"]) : catalogue.pageRows));
+                            data += "&" + context.Request.Form.GetKey(i) + "=" + context.Request.Form[i];
+                        context.Response.Write(catalogue.getView2(sid, (context.Request.QueryString["selfDecode"] != null) ? (context.Request.QueryString.ToString() + data) : (context.Server.UrlDecode(context.Request.QueryString.ToString()) + data), (context.Request.QueryString["viewType"] != null) ? context.Request.QueryString["viewType"] : catalogue.viewType, (context.Request.QueryString["pageRows"] != null) ? Convert.ToInt32(context.Request.QueryString["pageRows"]) : catalogue.pageRows));
                     }
-                    catch (Exception eX)
+                    catch (Exception ex)
                     {
-                        context.Response.Write((requestFromAjax ? "error# " + eX.Message : ((string)context.Application["system.ui.error"]).Replace("[!error]", eX.Message)));
+                        context.Response.Write((requestFromAjax ? "error# " + ex.Message : ((string)context.Application["system.ui.error"]).Replace("[!error]", ex.Message)));
                     }
                 }
                 else

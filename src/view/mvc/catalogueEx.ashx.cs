@@ -26,14 +26,14 @@ namespace view.mvc
                     return;
                 }
             }
-            int key = Convert.ToInt32(context.Request.QueryString["sid"]);
-            if (key <= 0)
+            int sid = Convert.ToInt32(context.Request.QueryString["sid"]);
+            if (sid <= 0)
             {
                 context.Response.Write("error# invalid request");
             }
             else
             {
-                if (key < 100100)
+                if (sid < 100100)
                 {
                     context.Response.Expires = -1;
                 }
@@ -43,17 +43,17 @@ namespace view.mvc
                 }
                 context.Response.Buffer = true;
                 context.Response.Write(((string) context.Session["system.ui.head"]).Replace("[!name]", context.Server.HtmlEncode(context.Server.UrlDecode(context.Request.QueryString["name"]))));
-                int num2 = (context.Request.QueryString["ex.sid"] != null) ? Convert.ToInt32(context.Request.QueryString["ex.sid"]) : catalogue.getChildFirst(key, 1);
-                if (num2 > 0)
+                int childSid = (context.Request.QueryString["ex.sid"] != null) ? Convert.ToInt32(context.Request.QueryString["ex.sid"]) : catalogue.getChildFirst(sid, 1);
+                if (childSid > 0)
                 {
                     Icolloa_user user = (Icolloa_user) context.Session["user"];
-                    if (user.checkRightObject("catalogueX", num2, 0) > 0 && user.checkRightObject("catalogueX", key, 0) > 0)
+                    if (user.checkRightObject("catalogueX", childSid, 0) > 0 && user.checkRightObject("catalogueX", sid, 0) > 0)
                     {
                         context.Response.Write(context.Session["system.catalogue.head"]);
                         context.Response.Flush();
                         try
                         {
-                            context.Response.Write(catalogue.getView2(key, context.Request.QueryString.ToString() + ((context.Request.QueryString["ex.sid"] == null) ? ("&ex.sid=" + num2.ToString() + "&ex.name=" + ((Icolloa_dbs) context.Application["colloaDbs"]).executeScalar("select name from catalogueX where sid=" + num2.ToString())) : ""), (context.Request.QueryString["viewType"] != null) ? context.Request.QueryString["viewType"] : catalogue.viewType, (context.Request.QueryString["pageRows"] != null) ? Convert.ToInt32(context.Request.QueryString["pageRows"]) : catalogue.pageRows));
+                            context.Response.Write(catalogue.getView2(sid, context.Request.QueryString.ToString() + ((context.Request.QueryString["ex.sid"] == null) ? ("&ex.sid=" + childSid.ToString() + "&ex.name=" + ((Icolloa_dbs) context.Application["colloaDbs"]).executeScalar("select name from catalogueX where sid=" + childSid.ToString())) : ""), (context.Request.QueryString["viewType"] != null) ? context.Request.QueryString["viewType"] : catalogue.viewType, (context.Request.QueryString["pageRows"] != null) ? Convert.ToInt32(context.Request.QueryString["pageRows"]) : catalogue.pageRows));
                         }
                         catch (Exception exception)
                         {

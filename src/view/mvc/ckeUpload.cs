@@ -10,13 +10,13 @@ namespace view.mvc
     {
         public void ProcessRequest(HttpContext context)
         {
-            Icolloa_session IcolloaSession = (Icolloa_session)context.Session["colloa"];
-            if (IcolloaSession == null || IcolloaSession.sid <= 0)
+            Icolloa_session session = (Icolloa_session)context.Session["colloa"];
+            if (session == null || session.sid <= 0)
             {
                 context.Response.Write("error# invalid session");
                 return;
             }
-            IcolloaSession = null;
+            session = null;
 
             HttpFileCollection files = HttpContext.Current.Request.Files;
             if (files.Count == 1)

@@ -25,7 +25,7 @@ namespace view.mvc
                     if (sid == -99999)
                     {
                         string sName = context.Request.Path; sName = sName.Substring(sName.LastIndexOf("/") + 1).Replace(".ashx", "");
-                        object Null = System.Reflection.Missing.Value; sid = catalogue.getSidByName(sName, ref Null);
+                        object stype = System.Reflection.Missing.Value; sid = catalogue.getSidByName(sName, ref stype);
                     }
                     if (sid < 950000 || sid >= 960000)
                     {
@@ -43,7 +43,7 @@ namespace view.mvc
                     if (sid == -99999)
                     {
                         string sName = context.Request.Path; sName = sName.Substring(sName.LastIndexOf("/") + 1).Replace(".ashx", "");
-                        object Null = System.Reflection.Missing.Value; sid = catalogue.getSidByName(sName, ref Null);
+                        object stype = System.Reflection.Missing.Value; sid = catalogue.getSidByName(sName, ref stype);
                     }
                 }
 

@@ -41,11 +41,11 @@ namespace view.mvc
                 int sid = Convert.ToInt32(context.Request.QueryString["catalogue"]);
                 if (sid == 0)
                 {
-                    colloaLib.Icolloa_session melrovelSession = (colloaLib.Icolloa_session)context.Session["colloa"];
-                    cosvrLib.Icolloa_utility utility = (cosvrLib.Icolloa_utility)melrovelSession["utility"];
+                    colloaLib.Icolloa_session colloaSession = (colloaLib.Icolloa_session)context.Session["colloa"];
+                    cosvrLib.Icolloa_utility utility = (cosvrLib.Icolloa_utility)colloaSession["utility"];
                     context.Response.Write(catalogue.getItem(sid, utility.decrypt(context.Request.QueryString["objects"], 1), context.Request.QueryString.ToString()));
                     utility = null;
-                    melrovelSession = null;
+                    colloaSession = null;
                 }
                 else
                 {

@@ -13,9 +13,9 @@ namespace view.view
     {
         protected void Page_Load(object sender, EventArgs e)
         {
-            bool isAjax = Request.QueryString["_ajax"] != null ? true : false;
-            comvcLib.Icolloa_catalogue catalogue_p = (comvcLib.Icolloa_catalogue)Session["catalogue"];
-            if(catalogue_p == null)
+            bool isAjax = Request.QueryString["_ajax"] != null;
+            comvcLib.Icolloa_catalogue catalogue = (comvcLib.Icolloa_catalogue)Session["catalogue"];
+            if(catalogue == null)
             {
                 if (isAjax)
                 {
@@ -24,13 +24,13 @@ namespace view.view
                         Response.Write("error# invalid session and no right for system.webService on "+Request.UrlReferrer.Host);
                         return;
                     }
-                    catalogue_p = (comvcLib.Icolloa_catalogue)((colloaLib.Icolloa_session)Application["colloaSession"])["catalogue"];
+                    catalogue = (comvcLib.Icolloa_catalogue)((colloaLib.Icolloa_session)Application["colloaSession"])["catalogue"];
                 }
                 else
                 {
                     if (Global.colloaLogin(Application, Session, Request, Response))
                     {
-                        catalogue_p = (comvcLib.Icolloa_catalogue)Session["catalogue"];
+                        catalogue = (comvcLib.Icolloa_catalogue)Session["catalogue"];
                     }
                     else
                         return;
@@ -54,11 +54,11 @@ namespace view.view
             if (Request.QueryString["sid"] != null)
             {
                 sid = Convert.ToInt32(Request.QueryString["sid"]);
-                stype = catalogue_p.getStypeBySid(sid);
+                stype = catalogue.getStypeBySid(sid);
             }
             else
             {
-                sid = catalogue_p.getSidByName(Request.QueryString["name"], ref stype);
+                sid = catalogue.getSidByName(Request.QueryString["name"], ref stype);
             }
             if ((long)(dynamic)stype == 10)
             {
@@ -69,7 +69,7 @@ namespace view.view
                     {
                         data += "&" + Request.Form.GetKey(i) + "=" + Request.Form[i];
                     }
-                    Response.Write(catalogue_p.getView2(sid, Request.QueryString["selfDecode"] != null ? Request.QueryString.ToString()+ data : Server.UrlDecode(Request.QueryString.ToString()) + data, Request.QueryString["viewType"] != null ? Request.QueryString["viewType"] : catalogue_p.viewType, Request.QueryString["pageRows"] != null ? Convert.ToInt32(Request.QueryString["pageRows"]) : catalogue_p.pageRows));
+                    Response.Write(catalogue.getView2(sid, Request.QueryString["selfDecode"] != null ? Request.QueryString.ToString()+ data : Server.UrlDecode(Request.QueryString.ToString()) + data, Request.QueryString["viewType"] != null ? Request.QueryString["viewType"] : catalogue.viewType, Request.QueryString["pageRows"] != null ? Convert.ToInt32(Request.QueryString["pageRows"]) : catalogue.pageRows));
                 }
                 catch (Exception ex)
                 {                    
@@ -77,8 +77,8 @@ namespace view.view
                 }
             }else
             {
-                couserLib.Icolloa_user user_x = (couserLib.Icolloa_user)Session["user"];
-                if (user_x != null && user_x.checkRightObject("catalogueX", sid, 0) > 0)
+                couserLib.Icolloa_user user = (couserLib.Icolloa_user)Session["user"];
+                if (user != null && user.checkRightObject("catalogueX", sid, 0) > 0)
                 {
                     try
                     {
@@ -87,7 +87,7 @@ namespace view.view
                         {
                             data += "&" + Request.Form.GetKey(i) + "=" + Request.Form[i];
                         }
-                        Response.Write(catalogue_p.getView2(sid, Request.QueryString["selfDecode"] != null ? Request.QueryString.ToString() + data : Server.UrlDecode(Request.QueryString.ToString()) + data, Request.QueryString["viewType"] != null ? Request.QueryString["viewType"] : catalogue_p.viewType, Request.QueryString["pageRows"] != null ? Convert.ToInt32(Request.QueryString["pageRows"]) : catalogue_p.pageRows));
+                        Response.Write(catalogue.getView2(sid, Request.QueryString["selfDecode"] != null ? Request.QueryString.ToString() + data : Server.UrlDecode(Request.QueryString.ToString()) + data, Request.QueryString["viewType"] != null ? Request.QueryString["viewType"] : catalogue.viewType, Request.QueryString["pageRows"] != null ? Convert.ToInt32(Request.QueryString["pageRows"]) : catalogue.pageRows));
                     }
                     catch (Exception ex)
                     {
@@ -99,13 +99,13 @@ namespace view.view
                 {
                     Response.Write(isAjax ? "error# no right" : ((String)Application["system.ui.error"]).Replace("[!error]", "no right"));                
                 }
-                user_x = null; 
+                user = null; 
             }                
             if (!isAjax)
             {
                 Response.Write(Session["system.form.foot"]);
             }
-            catalogue_p = null;
+            catalogue = null;
         }
     }
 }

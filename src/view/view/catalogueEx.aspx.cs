@@ -11,65 +11,65 @@ namespace view.view
     {
         protected void Page_Load(object sender, EventArgs e)
         {
-            Icolloa_catalogue catalogue = (Icolloa_catalogue) base.Session["catalogue"];
+            Icolloa_catalogue catalogue = (Icolloa_catalogue) Session["catalogue"];
             if (catalogue == null)
             {
-                if (Global.colloaLogin(base.Application, base.Session, base.Request, base.Response))
+                if (Global.colloaLogin(Application, Session, Request, Response))
                 {
-                    catalogue = (Icolloa_catalogue) base.Session["catalogue"];
+                    catalogue = (Icolloa_catalogue) Session["catalogue"];
                 }
                 else
                 {
                     return;
                 }
             }
-            int key = Convert.ToInt32(base.Request.QueryString["sid"]);
-            if (key <= 0)
+            int sid = Convert.ToInt32(Request.QueryString["sid"]);
+            if (sid <= 0)
             {
-                base.Response.Write("error# invalid request");
+                Response.Write("error# invalid request");
             }
             else
             {
-                if (key < 100100)
+                if (sid < 100100)
                 {
-                    base.Response.Expires = -1;
+                    Response.Expires = -1;
                 }
                 else
                 {
-                    base.Response.Expires = (int) base.Application["system.ui.expires"];
+                    Response.Expires = (int) Application["system.ui.expires"];
                 }
-                base.Response.Buffer = true;
-                base.Response.Write(((string) base.Session["system.ui.head"]).Replace("[!name]", base.Server.HtmlEncode(base.Server.UrlDecode(base.Request.QueryString["name"]))));
-                int num2 = (base.Request.QueryString["ex.sid"] != null) ? Convert.ToInt32(base.Request.QueryString["ex.sid"]) : catalogue.getChildFirst(key, 1);
-                if (num2 > 0)
+                Response.Buffer = true;
+                Response.Write(((string) Session["system.ui.head"]).Replace("[!name]", Server.HtmlEncode(Server.UrlDecode(Request.QueryString["name"]))));
+                int childSid = (Request.QueryString["ex.sid"] != null) ? Convert.ToInt32(Request.QueryString["ex.sid"]) : catalogue.getChildFirst(sid, 1);
+                if (childSid > 0)
                 {
-                    Icolloa_user user = (Icolloa_user) base.Session["user"];
-                    if (user.checkRightObject("catalogueX", num2, 0) > 0 && user.checkRightObject("catalogueX", key, 0) > 0)
+                    Icolloa_user user = (Icolloa_user) Session["user"];
+                    if (user.checkRightObject("catalogueX", childSid, 0) > 0 && user.checkRightObject("catalogueX", sid, 0) > 0)
                     {
-                        base.Response.Write(base.Session["system.catalogue.head"]);
-                        base.Response.Flush();
+                        Response.Write(Session["system.catalogue.head"]);
+                        Response.Flush();
                         try
                         {
-                            this.Response.Write(catalogue.getView2(key, base.Request.QueryString.ToString() + ((base.Request.QueryString["ex.sid"] == null) ? ("&ex.sid=" + num2.ToString() + "&ex.name=" + ((Icolloa_dbs) base.Application["colloaDbs"]).executeScalar("select name from catalogueX where sid=" + num2.ToString())) : ""), (base.Request.QueryString["viewType"] != null) ? base.Request.QueryString["viewType"] : catalogue.viewType, (base.Request.QueryString["pageRows"] != null) ? Convert.ToInt32(base.Request.QueryString["pageRows"]) : catalogue.pageRows));
+                            Response.Write(catalogue.getView2(sid, Request.QueryString.ToString() + ((Request.QueryString["ex.sid"] == null) ? ("&ex.sid=" + childSid.ToString() + "&ex.name=" + ((Icolloa_dbs) Application["colloaDbs"]).executeScalar("select name from catalogueX where sid=" + childSid.ToString())) : ""), (Request.QueryString["viewType"] != null) ? Request.QueryString["viewType"] : catalogue.viewType, (Request.QueryString["pageRows"] != null) ? Convert.ToInt32(Request.QueryString["pageRows"]) : catalogue.pageRows));
                         }
                         catch (Exception exception)
                         {
-                            base.Response.Write(((string) base.Application["system.ui.error"]).Replace("[!error]", exception.Message));
+                            Response.Write(((string) Application["system.ui.error"]).Replace("[!error]", exception.Message));
                         }
-                        base.Response.Write(base.Session["system.catalogue.foot"]);
+                        Response.Write(Session["system.catalogue.foot"]);
                     }
                     else
                     {
-                        base.Response.Write(((string) base.Application["system.ui.error"]).Replace("[!error]", "no right"));
+                        Response.Write(((string) Application["system.ui.error"]).Replace("[!error]", "no right"));
                     }
                     user = null;
                 }
                 else
                 {
-                    base.Response.Write(base.Session["system.catalogue.head"]);
-                    base.Response.Write(base.Session["system.catalogue.foot"]);
+                    Response.Write(Session["system.catalogue.head"]);
+                    Response.Write(Session["system.catalogue.foot"]);
                 }
-                base.Response.Write(base.Session["system.ui.foot"]);
+                Response.Write(Session["system.ui.foot"]);
                 catalogue = null;
             }
         }

@@ -12,13 +12,13 @@ namespace view.view
     {
         protected void Page_Load(object sender, EventArgs e)
         {
-            colloaLib.Icolloa_session melrovel = (colloaLib.Icolloa_session)Session["colloa"];
-            if (melrovel == null || melrovel.sid <= 0)
+            colloaLib.Icolloa_session colloa = (colloaLib.Icolloa_session)Session["colloa"];
+            if (colloa == null || colloa.sid <= 0)
             {
                 Response.Write("error# invalid session");
                 return;
             }
-            melrovel = null;
+            colloa = null;
 
             HttpFileCollection uploadFiles = HttpContext.Current.Request.Files;
             if (uploadFiles.Count == 1)

@@ -25,24 +25,24 @@ namespace view.view
 
                 comvcLib.Icolloa_catalogue catalogue = null;
 
-                colloaLib.Icolloa_session melrovelSession = (colloaLib.Icolloa_session)context.Session["colloa"];
-                if (melrovelSession == null || melrovelSession.sid <= 0)
+                colloaLib.Icolloa_session colloaSession = (colloaLib.Icolloa_session)context.Session["colloa"];
+                if (colloaSession == null || colloaSession.sid <= 0)
                 {
-                    melrovelSession = (colloaLib.Icolloa_session)context.Application["colloaSession"];
-                    catalogue = melrovelSession["catalogue"];
+                    colloaSession = (colloaLib.Icolloa_session)context.Application["colloaSession"];
+                    catalogue = colloaSession["catalogue"];
                     if (sid == -99999)
                     {
                         string fullName = context.Request.Path;
                         fullName = fullName.Substring(fullName.LastIndexOf("/") + 1).Replace(".ashx", "");
-                        object tid = System.Reflection.Missing.Value;
-                        sid = catalogue.getSidByName(fullName, ref tid);
+                        object stype = System.Reflection.Missing.Value;
+                        sid = catalogue.getSidByName(fullName, ref stype);
                     }
                     if (sid < 950000 || sid >= 960000)
                     {
                         if (Global.colloaLogin(context.Application, context.Session, context.Request, context.Response))
                         {
-                            melrovelSession = (colloaLib.Icolloa_session)context.Session["colloa"];
-                            catalogue = melrovelSession["catalogue"];
+                            colloaSession = (colloaLib.Icolloa_session)context.Session["colloa"];
+                            catalogue = colloaSession["catalogue"];
                         }
                         else
                             return;
@@ -50,33 +50,33 @@ namespace view.view
                 }
                 else
                 {
-                    catalogue = melrovelSession["catalogue"];
+                    catalogue = colloaSession["catalogue"];
                     if (sid == -99999)
                     {
                         string fullName = context.Request.Path;
                         fullName = fullName.Substring(fullName.LastIndexOf("/") + 1).Replace(".ashx", "");
-                        object tid = System.Reflection.Missing.Value;
-                        sid = catalogue.getSidByName(fullName, ref tid);
+                        object stype = System.Reflection.Missing.Value;
+                        sid = catalogue.getSidByName(fullName, ref stype);
                     }
                 }
 
-                string postx = null;
-                int xl = (int)context.Request.InputStream.Length;
-                if (xl > 0)
+                string sPostValue = null;
+                int nPostLen = (int)context.Request.InputStream.Length;
+                if (nPostLen > 0)
                 {
-                    byte[] xg = new byte[xl];
-                    context.Request.InputStream.Read(xg, 0, xl);
-                    postx = context.Server.UrlDecode(System.Text.Encoding.Default.GetString(xg));
+                    byte[] byData = new byte[nPostLen];
+                    context.Request.InputStream.Read(byData, 0, nPostLen);
+                    sPostValue = context.Server.UrlDecode(System.Text.Encoding.Default.GetString(byData));
                 }
 
                 if (sid >= 950000 && sid < 960000)
-                    context.Response.Write(catalogue.getView2(sid, context.Request.QueryString.ToString() + (xl > 0 ? "&active.post=" + postx : ""), catalogue.viewType, (context.Request.QueryString["pageRows"] != null) ? Convert.ToInt32(context.Request.QueryString["pageRows"]) : catalogue.pageRows));
+                    context.Response.Write(catalogue.getView2(sid, context.Request.QueryString.ToString() + (nPostLen > 0 ? "&active.post=" + sPostValue : ""), catalogue.viewType, (context.Request.QueryString["pageRows"] != null) ? Convert.ToInt32(context.Request.QueryString["pageRows"]) : catalogue.pageRows));
                 else
                 {
-                    couserLib.Icolloa_user user = (couserLib.Icolloa_user)melrovelSession["user"];
+                    couserLib.Icolloa_user user = (couserLib.Icolloa_user)colloaSession["user"];
                     if (user.checkRightObject("catalogueX", sid, 0) > 0)
                     {
-                        string txt = catalogue.getView2(sid, context.Request.QueryString.ToString() + (xl > 0 ? "&active.post=" + postx : ""), catalogue.viewType, (context.Request.QueryString["pageRows"] != null) ? Convert.ToInt32(context.Request.QueryString["pageRows"]) : catalogue.pageRows);
+                        string txt = catalogue.getView2(sid, context.Request.QueryString.ToString() + (nPostLen > 0 ? "&active.post=" + sPostValue : ""), catalogue.viewType, (context.Request.QueryString["pageRows"] != null) ? Convert.ToInt32(context.Request.QueryString["pageRows"]) : catalogue.pageRows);
                         if(txt.IndexOf("../skin") > 0 && (bool)context.Application["presentWithoutSkinPath"])
                             txt = txt.Replace("../skin", "../pad/skin").Replace("/view.css", ".css");
                         context.Response.Write(txt);
@@ -86,7 +86,7 @@ namespace view.view
                     user = null;
                 }
                 catalogue = null;
-                melrovelSession = null;
+                colloaSession = null;
             }
             catch (Exception eX)
             {

@@ -17,10 +17,10 @@ namespace view.view
 	{
         protected void Page_Load(System.Object sender, System.EventArgs e)
         {
-			Icolloa_catalogue m_catalogue=(Icolloa_catalogue)Session["catalogue"];
-			if(m_catalogue==null)
+			Icolloa_catalogue catalogue=(Icolloa_catalogue)Session["catalogue"];
+			if(catalogue==null)
 			{
-				if(Global.colloaLogin(Application,Session,Request,Response)) m_catalogue=(Icolloa_catalogue)Session["catalogue"];
+				if(Global.colloaLogin(Application,Session,Request,Response)) catalogue=(Icolloa_catalogue)Session["catalogue"];
 				else return;
 			}
 			
@@ -29,11 +29,11 @@ namespace view.view
 			Response.Write(((string)Session["system.form.head"]).Replace("[!name]",Server.HtmlEncode(Server.UrlDecode(Request.QueryString["name"]))));
 			Response.Flush();
 
-			Icolloa_user m_user=(Icolloa_user)Session["user"];
-            int n_oid_cata=Convert.ToInt32(Request.QueryString["catalogue"]);
-            int vSid=Convert.ToInt32(Request.QueryString["sid"]);
+			Icolloa_user user=(Icolloa_user)Session["user"];
+            int catalogueID=Convert.ToInt32(Request.QueryString["catalogue"]);
+            int sessionID=Convert.ToInt32(Request.QueryString["sid"]);
 
-			if(m_user.checkRightObject("catalogueX",n_oid_cata,R.Select)>0||((string)Application["system.cataloguePortal.rightX"]).IndexOf(","+Request.QueryString["catalogue"]+",")>=0)
+			if(user.checkRightObject("catalogueX",catalogueID,R.Select)>0||((string)Application["system.cataloguePortal.rightX"]).IndexOf(","+Request.QueryString["catalogue"]+",")>=0)
 			{
 				string sCriteria=null;
 
@@ -91,7 +91,7 @@ namespace view.view
 				
 				try
 				{
-					Response.Write(m_catalogue.getFinder(n_oid_cata,vSid,sCriteria,Request.QueryString.ToString(),Request.QueryString["pageRows"]!=null?Convert.ToInt32(Request.QueryString["pageRows"]):m_catalogue.pageRows));
+					Response.Write(catalogue.getFinder(catalogueID,sessionID,sCriteria,Request.QueryString.ToString(),Request.QueryString["pageRows"]!=null?Convert.ToInt32(Request.QueryString["pageRows"]):catalogue.pageRows));
 
 					Response.Write("<script language=javaScript>var _sCriteria=\""+System.Web.HttpUtility.JavaScriptStringEncode(sCriteria)+"\";");
 					Response.Write("\n");
@@ -144,11 +144,11 @@ namespace view.view
 				}
 			}
 			else Response.Write(((string)Application["system.ui.error"]).Replace("[!error]","no right"));
-			m_user=null;
+			user=null;
 
 			Response.Write(Session["system.form.foot"]);
 
-			m_catalogue=null;
+			catalogue=null;
 		}
 	}
 }
