@@ -401,29 +401,29 @@ namespace view
 
                 if (res != null)
                 {
-                    string sAutomaticF1 = (string)appNet["system.ui.sso"];
-                    if (sAutomaticF1.Length > 0)
+                    string sSSO = (string)appNet["system.ui.sso"];
+                    if (sSSO.Length > 0)
                     {
-                        int iDomainStart = sAutomaticF1.IndexOf("domain://");
+                        int iDomainStart = sSSO.IndexOf("domain://");
                         if (iDomainStart >= 0)
                         {
-                            sAutomaticF1 = sAutomaticF1.Substring(iDomainStart + 9);
+                            sSSO = sSSO.Substring(iDomainStart + 9);
 
-                            string sAutoF1 = HttpContext.Current.Request.LogonUserIdentity.Name;
-                            if (sAutoF1.Length == 0)
+                            string sLogonUser = HttpContext.Current.Request.LogonUserIdentity.Name;
+                            if (sLogonUser.Length == 0)
                             {
                                 sError += "<div style='position:fixed;top:0px;right:0px;padding:2px 5px;color:goldenrod;background-color:black;'>" +
                                             "Please set Anonymous Authentication disabled and Windows Authentication enabled in IIS</div>";
                             }
-                            else if (sAutoF1.IndexOf(sAutomaticF1 + "\\") < 0)
+                            else if (sLogonUser.IndexOf(sSSO + "\\") < 0)
                             {
                                 sError += "<div style='position:fixed;top:0px;right:0px;padding:2px 5px;color:goldenrod;background-color:black;'>" +
-                                            sAutoF1 + " : invalid domain to automatically log in the system</div>";
+                                            sLogonUser + " : invalid domain to automatically log in the system</div>";
                             }
                             else
                             {
-                                string sAutoUser = sAutoF1.Substring((sAutomaticF1 + "\\").Length).Replace("\"", "\"\"");
-                                sAutomaticF1 = sError;
+                                string sAutoUser = sLogonUser.Substring((sSSO + "\\").Length).Replace("\"", "\"\"");
+                                sSSO = sError;
                                 sError = "select * from userX where name = \"" + sAutoUser + "\"";
                             }
                         }
@@ -477,10 +477,10 @@ namespace view
                                 string sNameLogin = ((Icolloa_dbs)appNet["colloaDbs"]).executeScalar(sError.Replace("select * from userX", "select nameLogin from userX"));
                                 if (sNameLogin == null)
                                 {
-                                    if (sAutomaticF1.Length > 0)
+                                    if (sSSO.Length > 0)
                                     {
                                         res.Write(sHead.Replace("[!name]", "Login"));
-                                        res.Write(sAutomaticF1 + "<div style='position:fixed;top:0px;right:0px;padding:2px 5px;color:goldenrod;background-color:black;'>" +
+                                        res.Write(sSSO + "<div style='position:fixed;top:0px;right:0px;padding:2px 5px;color:goldenrod;background-color:black;'>" +
                                                     sError.Replace("select * from userX", "") + " : user not found in the system</div>");
                                         res.Write(sFoot);
                                     }

@@ -8,8 +8,8 @@ namespace view {
 			dynamic utility = app.get_objects("utility");
 			string sid, lastTime, responsor = "", responsorSource = "";
 			int sender;
-			string[] rs;
-			string[] rss;
+			string[] responsors;
+			string[] responsorSources;
 			dynamic rt;
 			lastTime = utility["taskflow.validate.lastTime"];
 			if (lastTime.Length == 0) return;
@@ -35,11 +35,11 @@ namespace view {
 						rt.MoveNext();
 					}
 					rt = null;
-					rs = responsor.Split(',');
-					rss = responsorSource.Split(',');
+					responsors = responsor.Split(',');
+					responsorSources = responsorSource.Split(',');
 					// Split leaves one empty entry after the last comma, so a length of 1 means
 					// everyone is covered. That is also why the loop stops at Length - 1.
-					if (rs.Length > 1) {
+					if (responsors.Length > 1) {
 						sender = 0;
 						string senderSource = "";
 						rt = db.executeQuery("select TOP 1 * from messageX where modello='taskX' and modelloSid=" + sid + " and subSubject<>\"" + rst.Fields["procXSource"].Value.Replace("\"", "\"\"") + "\" order by sid desc");
@@ -55,7 +55,7 @@ namespace view {
 								db.updateRecordset(rt, 1);
 							}
 						}
-						for (int i = 0; i < rs.Length - 1; i++) {
+						for (int i = 0; i < responsors.Length - 1; i++) {
 							// New rows go into the recordset from the earlier-step query. This
 							// works even when that query found no rows.
 							rt.AddNew();
@@ -75,8 +75,8 @@ namespace view {
 								rt.Fields["sender"].Value = rst.Fields["sender"].Value;
 								rt.Fields["senderSource"].Value = rst.Fields["senderSource"].Value;
 							}
-							rt.Fields["ownerX"].Value = rs[i];
-							rt.Fields["receiverSource"].Value = rss[i];
+							rt.Fields["ownerX"].Value = responsors[i];
+							rt.Fields["receiverSource"].Value = responsorSources[i];
 							rt.Fields["createdTime"].Value = utility.now();
 							rt.Fields["alertTime"].Value = rst.Fields["alertTime"].Value;
 							db.updateRecordset(rt, 1);

@@ -75,9 +75,9 @@ namespace view.addon
                     RfcRepository repo = rfcDest.Repository;
                     context.Application["sap.connector.rfcDestination"] = rfcDest;
                 }
-                catch (Exception exx)
+                catch (Exception ex)
                 {
-                    rsp.Write("error# [SAP Connector] " + exx.Message);
+                    rsp.Write("error# [SAP Connector] " + ex.Message);
                     rfcDest = null;
                     return;
                 }
@@ -123,9 +123,9 @@ namespace view.addon
                     function = null;
                     repo = null;
                 }
-                catch (Exception exy)
+                catch (Exception ex)
                 {
-                    rsp.Write("error# [SAP Connector] " + exy.Message);
+                    rsp.Write("error# [SAP Connector] " + ex.Message);
                 }
 
             }
@@ -170,57 +170,57 @@ namespace view.addon
                         function.SetValue(qs.GetKey(i), qs[i]);
                     }
 
-                    JObject bpObj = JObject.Parse(body);
-                    foreach (JProperty bpProp in bpObj.Properties())
+                    JObject bodyObject = JObject.Parse(body);
+                    foreach (JProperty bodyProperty in bodyObject.Properties())
                     {
 
-                        JToken bpToken = bpProp.Value;
-                        if (bpToken.Type == JTokenType.Object)
+                        JToken bodyToken = bodyProperty.Value;
+                        if (bodyToken.Type == JTokenType.Object)
                         {
-                            IRfcStructure struc = function[bpProp.Name].GetStructure();
-                            foreach (JToken tokenxx in bpToken)
+                            IRfcStructure struc = function[bodyProperty.Name].GetStructure();
+                            foreach (JToken token in bodyToken)
                             {
-                                JProperty propxx = (JProperty)tokenxx;
-                                struc.SetValue(propxx.Name, propxx.Value.Value<string>());
+                                JProperty property = (JProperty)token;
+                                struc.SetValue(property.Name, property.Value.Value<string>());
                             }
                             continue;
                         }
 
-                        if (bpToken.Type == JTokenType.Array)
+                        if (bodyToken.Type == JTokenType.Array)
                         {
-                            IRfcTable tbl = function[bpProp.Name].GetTable();
-                            foreach (JToken subXX in bpToken.Children())
+                            IRfcTable tbl = function[bodyProperty.Name].GetTable();
+                            foreach (JToken row in bodyToken.Children())
                             {
                                 IRfcStructure struc = tbl.Metadata.LineType.CreateStructure();
-                                foreach (JToken tokenxx in subXX)
+                                foreach (JToken token in row)
                                 {
-                                    JProperty propxx = (JProperty)tokenxx;
-                                    struc.SetValue(propxx.Name, propxx.Value.Value<string>());
+                                    JProperty property = (JProperty)token;
+                                    struc.SetValue(property.Name, property.Value.Value<string>());
                                 }
                                 tbl.Insert(struc);
                             }
                             continue;
                         }
 
-                        if (bpToken.Type > JTokenType.Comment)
+                        if (bodyToken.Type > JTokenType.Comment)
                         {
-                            function.SetValue(bpProp.Name, bpToken.Value<string>());
+                            function.SetValue(bodyProperty.Name, bodyToken.Value<string>());
                         }
                     }
 
                     function.Invoke(rfcDest);
                     funcCommit.Invoke(rfcDest);
 
-                    IRfcTable tbl0 = function[qs[1]].GetTable();
+                    IRfcTable resultTable = function[qs[1]].GetTable();
                     string sTemplateResult = qs["templateResult"];
-                    rsp.Write(getResultOfTable(sTemplateResult != null ? sTemplateResult : "json", tbl0));
-                    tbl0 = null;
+                    rsp.Write(getResultOfTable(sTemplateResult != null ? sTemplateResult : "json", resultTable));
+                    resultTable = null;
                     function = null;
                     repo = null;
                 }
-                catch (Exception exzz)
+                catch (Exception ex)
                 {
-                    rsp.Write("error# [SAP Connector] " + exzz.Message);
+                    rsp.Write("error# [SAP Connector] " + ex.Message);
                 }
                 finally
                 {

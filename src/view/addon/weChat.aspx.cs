@@ -47,7 +47,7 @@ namespace view.addon {
                     String file=objX.Fields["thumbnails"].Value;
                     s=file.IndexOf("file=");
                     file=file.Substring(s+5,file.IndexOf('"',s)-s-5);
-                    file=(String)Application["system.files.path"]+file.Replace("%5C","\\").Replace("%5C","\\");
+                    file=(String)Application["system.files.path"]+file.Replace("%5C","\\");
 
                     requestData=requestWeb.UploadFile(weChatFileApi+"/cgi-bin/media/upload?access_token="+token+"&type=thumb","POST",file);
                     String thumb=System.Text.Encoding.UTF8.GetString(requestData);

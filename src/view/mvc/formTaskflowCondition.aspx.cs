@@ -95,7 +95,7 @@ namespace view.mvc
                             {
                                 if (sExpression[1] == "user.level") { Icolloa_user user = (Icolloa_user)context.Session["user"];
 
-                                    sScript += (String)(sExpression[0] + (user["jobLevel"] + sExpression[2] + sExpression[3].Replace("&nbsp;", " ") + sExpression[4])) + sExpression[5];
+                                    sScript += sExpression[0] + (user["jobLevel"] + sExpression[2] + sExpression[3].Replace("&nbsp;", " ") + sExpression[4]) + sExpression[5];
 
                                     user = null;
                                 }
@@ -110,8 +110,8 @@ namespace view.mvc
 
                             Icolloa_user user = (Icolloa_user)context.Session["user"];
 
-                            if (roles.Substring(0, 1) == "!") { if ((int)user.isRoleOf(roles.Substring(1)) > 0) { sScript += "false"; } else { sScript += "true"; } }
-                            else { if ((int)user.isRoleOf(roles) > 0) { sScript += "true"; } else { sScript += "false"; } } user = null;
+                            if (roles.Substring(0, 1) == "!") { if (user.isRoleOf(roles.Substring(1)) > 0) { sScript += "false"; } else { sScript += "true"; } }
+                            else { if (user.isRoleOf(roles) > 0) { sScript += "true"; } else { sScript += "false"; } } user = null;
                         }
                         else if (sScript.Length > 2) { sScript = sScript.Remove(sScript.Length - 2); }
                         if (sScript.Length > 0) { sScript = "if(!( " + sScript + " )) return 0;"; }
@@ -157,7 +157,7 @@ namespace view.mvc
 
                                 Icolloa_user user = (Icolloa_user)context.Session["user"];
 
-                                if ((int)user.isRoleOf(roles) < 1) { sScript += "return 0;\n"; }
+                                if (user.isRoleOf(roles) < 1) { sScript += "return 0;\n"; }
 
                                 user = null;
                             }

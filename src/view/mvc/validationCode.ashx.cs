@@ -25,9 +25,9 @@ namespace view.mvc
 
         private String createRandomCode(int iCodeCount)
         {
-            String s_All = "0,1,2,3,4,5,6,7,8,9,a,b,c,d,e,f,g,h,j,k,m,n,p,q,r,s,t,u,w,x,y,z";
+            String allChar = "0,1,2,3,4,5,6,7,8,9,a,b,c,d,e,f,g,h,j,k,m,n,p,q,r,s,t,u,w,x,y,z";
 
-            String[] allCharArray = s_All.Split(',');
+            String[] allCharArray = allChar.Split(',');
             String randomCode = "";
             int temp = -1;
 
@@ -51,7 +51,7 @@ namespace view.mvc
 
         private void createImage(HttpContext context,String sCheckCode)
         {
-            int iwidth = (int)(sCheckCode.Length*12);
+            int iwidth = sCheckCode.Length*12;
 
             System.Drawing.Bitmap image= new System.Drawing.Bitmap(iwidth,20);
             System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(image);

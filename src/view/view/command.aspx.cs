@@ -100,10 +100,10 @@ namespace view.view
                         return;
                     }
 
-                    String s_UserAgent = System.Web.HttpContext.Current.Request.UserAgent;
-                    if(s_UserAgent!=null) {
-                        session["client.mobile"] = (Request.Browser.IsMobileDevice || ( !s_UserAgent.Contains("Windows NT") && !s_UserAgent.Contains("Macintosh") ));
-                        session["client.phone"] = (s_UserAgent.Contains("Android") || s_UserAgent.Contains("iPhone") || s_UserAgent.Contains("Windows Phone") || s_UserAgent.Contains("MQQBrowser"));
+                    String sUserAgent = System.Web.HttpContext.Current.Request.UserAgent;
+                    if(sUserAgent!=null) {
+                        session["client.mobile"] = (Request.Browser.IsMobileDevice || ( !sUserAgent.Contains("Windows NT") && !sUserAgent.Contains("Macintosh") ));
+                        session["client.phone"] = (sUserAgent.Contains("Android") || sUserAgent.Contains("iPhone") || sUserAgent.Contains("Windows Phone") || sUserAgent.Contains("MQQBrowser"));
                     }
 
                     HttpCookieCollection cookies = Request.Cookies;
@@ -126,9 +126,9 @@ namespace view.view
                         cookie = null;
                     }
 
-                    String s_Native = Request.Form["osidLogin"];
-                    if(s_Native!=null) {
-                        session["profile.osidLogin"] = s_Native;
+                    String sOsidLogin = Request.Form["osidLogin"];
+                    if(sOsidLogin!=null) {
+                        session["profile.osidLogin"] = sOsidLogin;
                         session["profile.osidLoginSource"] = Request.Form["osidLoginSource"];
                     }
 

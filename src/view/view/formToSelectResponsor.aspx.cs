@@ -174,7 +174,7 @@ namespace view.view {
 		}
 		comvcLib.Icolloa_context_wrapper oContext=oActionWorkflow[context];
 		object oMissing1=System.Reflection.Missing.Value,oMissing2=System.Reflection.Missing.Value,oMissing3=System.Reflection.Missing.Value,oMissing4=System.Reflection.Missing.Value,oMissing5=System.Reflection.Missing.Value;
-		Response.Write((string)oContext.onInput(ref oMissing1,ref oMissing2,ref oMissing3,ref oMissing4,ref oMissing5)+".aspx?context="+context+"&name="+Server.UrlEncode(Request.QueryString["name"]));
+		Response.Write(oContext.onInput(ref oMissing1,ref oMissing2,ref oMissing3,ref oMissing4,ref oMissing5)+".aspx?context="+context+"&name="+Server.UrlEncode(Request.QueryString["name"]));
 		oContext=null;
 	} catch(Exception ex) {
 		Response.Write(ex.Message);

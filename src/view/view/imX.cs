@@ -25,7 +25,7 @@ namespace view.view
             }
             string action = context.Request.QueryString["key"];
             string str;
-            object tmpMgs;
+            object value;
             object missing = System.Reflection.Missing.Value;
 
             if (action == "getMessage")
@@ -155,21 +155,21 @@ namespace view.view
             {
                 codataLib.Icolloa_dbs dbs = (codataLib.Icolloa_dbs)context.Application["colloaDbs"];
                 couserLib.Icolloa_user user = (couserLib.Icolloa_user)context.Session["user"];
-                tmpMgs = dbs.executeScalar("select psid from imXgroup where stype=" + user.uid + " and userX=" + SqlIds(context.Request.QueryString["userX"]));
-                if (tmpMgs != null)
+                value = dbs.executeScalar("select psid from imXgroup where stype=" + user.uid + " and userX=" + SqlIds(context.Request.QueryString["userX"]));
+                if (value != null)
                 {
-                    context.Response.Write(tmpMgs);
+                    context.Response.Write(value);
                 }
                 else
                 {
-                    tmpMgs = ((cosvrLib.Icolloa_form)colloa["form"]).getUniqueId("imXgroup", "sid");
-                    str = tmpMgs.ToString();
+                    value = ((cosvrLib.Icolloa_form)colloa["form"]).getUniqueId("imXgroup", "sid");
+                    str = value.ToString();
                     dbs.executeNonQuery("insert into imXgroup(psid,sid,stype,name,createdTime,updatedTime,statusX) values(0," + str + ",0,'" + SqlText(context.Request.QueryString["userXSource"], '\'') + "," + SqlText(user.name, '\'') + ",','" + colloa.get_variable("now") + "','" + colloa.get_variable("now") + "',1)");
-                    tmpMgs = ((cosvrLib.Icolloa_form)colloa["form"]).getUniqueId("imXgroup", "sid");
-                    string tsid = tmpMgs.ToString();
+                    value = ((cosvrLib.Icolloa_form)colloa["form"]).getUniqueId("imXgroup", "sid");
+                    string tsid = value.ToString();
                     dbs.executeNonQuery("insert into imXgroup(psid,sid,stype,userX,userXSource,createdTime,updatedTime,notifyX,statusX) values(" + str + "," + tsid + "," + user.uid.ToString() + "," + SqlIds(context.Request.QueryString["userX"]) + ",'" + SqlText(context.Request.QueryString["userXSource"], '\'') + "','" + colloa.get_variable("now") + "','" + colloa.get_variable("now") + "',0,1)");
-                    tmpMgs = ((cosvrLib.Icolloa_form)colloa["form"]).getUniqueId("imXgroup", "sid");
-                    tsid = tmpMgs.ToString();
+                    value = ((cosvrLib.Icolloa_form)colloa["form"]).getUniqueId("imXgroup", "sid");
+                    tsid = value.ToString();
                     dbs.executeNonQuery("insert into imXgroup(psid,sid,stype,userX,userXSource,createdTime,updatedTime,notifyX,statusX) values(" + str + "," + tsid + "," + SqlIds(context.Request.QueryString["userX"]) + "," + user.uid.ToString() + ",'" + SqlText(user.name, '\'') + "','" + colloa.get_variable("now") + "','" + colloa.get_variable("now") + "',0,1)");
                     context.Response.Write(str);
                 }
@@ -255,8 +255,8 @@ namespace view.view
                 {
                     cosvrLib.Icolloa_form form = (cosvrLib.Icolloa_form)colloa["form"];
                     couserLib.Icolloa_user user = (couserLib.Icolloa_user)context.Session["user"];
-                    tmpMgs = form.getUniqueId("imXgroup", "sid");
-                    str = tmpMgs.ToString();
+                    value = form.getUniqueId("imXgroup", "sid");
+                    str = value.ToString();
                     string name = SqlText(context.Request.Form["name"], '"');
                     string desc = SqlText(context.Request.Form["desc"], '"');
                     string member = SqlIds(context.Request.Form["member"]);
