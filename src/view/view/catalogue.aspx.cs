@@ -16,7 +16,7 @@ namespace view.view
 
             Response.Write(((string)Session["system.ui.head"]).Replace("[!name]", Server.HtmlEncode(Server.UrlDecode(Request.QueryString["name"]))));
             Icolloa_user loggedInUser = (Icolloa_user)Session["user"];
-            if (loggedInUser.checkRightObject("catalogueX", nSid, 0) > 0)
+            if (loggedInUser.checkRightObject("catalogueX", nSid, R.Select) > 0)
             {
                 Response.Write(Session["system.catalogue.head"]);
                 Response.Flush();

@@ -78,7 +78,7 @@ namespace view.view
             }else
             {
                 couserLib.Icolloa_user user = (couserLib.Icolloa_user)Session["user"];
-                if (user != null && user.checkRightObject("catalogueX", sid, 0) > 0)
+                if (user != null && user.checkRightObject("catalogueX", sid, R.Select) > 0)
                 {
                     try
                     {

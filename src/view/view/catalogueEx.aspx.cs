@@ -44,7 +44,7 @@ namespace view.view
                 if (childSid > 0)
                 {
                     Icolloa_user user = (Icolloa_user) Session["user"];
-                    if (user.checkRightObject("catalogueX", childSid, 0) > 0 && user.checkRightObject("catalogueX", sid, 0) > 0)
+                    if (user.checkRightObject("catalogueX", childSid, R.Select) > 0 && user.checkRightObject("catalogueX", sid, R.Select) > 0)
                     {
                         Response.Write(Session["system.catalogue.head"]);
                         Response.Flush();

@@ -74,7 +74,7 @@ namespace view.view
                 else
                 {
                     couserLib.Icolloa_user user = (couserLib.Icolloa_user)colloaSession["user"];
-                    if (user.checkRightObject("catalogueX", sid, 0) > 0)
+                    if (user.checkRightObject("catalogueX", sid, R.Select) > 0)
                     {
                         string txt = catalogue.getView2(sid, context.Request.QueryString.ToString() + (nPostLen > 0 ? "&active.post=" + sPostValue : ""), catalogue.viewType, (context.Request.QueryString["pageRows"] != null) ? Convert.ToInt32(context.Request.QueryString["pageRows"]) : catalogue.pageRows);
                         if(txt.IndexOf("../skin") > 0 && (bool)context.Application["presentWithoutSkinPath"])

@@ -46,7 +46,7 @@ namespace view.view
                 else
                 {
                     Icolloa_user user = (Icolloa_user)Session["user"];
-                    if (user.checkRightObject("catalogueX", catalogueID, 0) > 0
+                    if (user.checkRightObject("catalogueX", catalogueID, R.Select) > 0
                         || ((string)Application["system.cataloguePortal.rightX"]).IndexOf("," + Request.QueryString["catalogue"] + ",") >= 0)
                         Response.Write(catalogue.getItem(catalogueID, Request.QueryString["objects"], Request.QueryString.ToString()));
                     else
@@ -54,9 +54,9 @@ namespace view.view
                     user = null;
                 }
             }
-            catch (Exception enError)
+            catch (Exception ex)
             {
-                Response.Write(((string)Application["system.ui.error"]).Replace("[!error]", enError.Message));
+                Response.Write(((string)Application["system.ui.error"]).Replace("[!error]", ex.Message));
             }
             if (!ajax)
             {

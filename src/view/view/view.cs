@@ -187,7 +187,7 @@ namespace view.view
                     else
                     {
                         Icolloa_user user = (Icolloa_user)Session["user"];
-                        if (user.checkRightObject("catalogueX", sid, 0) > 0)
+                        if (user.checkRightObject("catalogueX", sid, R.Select) > 0)
                         {
                             Response.Write(catalogue.getItem(sid, Request.QueryString["objects"], Request.QueryString.ToString() + "&_print=1"));
                         }
